@@ -1,0 +1,95 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace ValheimDeepWaters
+{
+    sealed class FishingSession
+    {
+        public FishDefinition Fish;
+        public BaitDefinition Bait;
+        public RodDefinition Rod;
+        public ItemDrop.ItemData RodItem;
+        public HookDefinition Hook;
+        public BaitDefinition Lure;
+        public BaitDefinition Trailer;
+        public FishDefinition ForcedFish;
+        public TackleDefinition Weight;
+        public bool Leader;
+        public float RigInterest;
+        public bool Dragged;
+        public float Worked;
+        public float DragSlip;
+        public RetrieveStyle Style;
+        public bool Pulling;
+        public Vector3 FloatPos;
+        public float Slack;
+        public bool WornWarned;
+        public FishingPhase Phase;
+        public float HookDeadline;
+        public float BiteTime;
+        public float FishStamina;
+        public float FishStaminaMax;
+        public float FishWeight;
+        public int Variant;
+        public float Tension;
+        public float LineDistance;
+        public float StartDistance;
+        public float SlackTime;
+        public bool Running;
+        public float StateTimer;
+        public float SkillTimer;
+        public float NextSplash;
+        public float Drag;
+        public Vector3 CastDir;
+        public float Angle;
+        public float AngleSpeed;
+        public float LeapEnd;
+        public float WaterY;
+        public float Depth;
+        public float BaitDepth = -1f;
+        public bool Ocean;
+        public Vector3 Spot;
+        public Heightmap.Biome Biome;
+        public BobberVisual Bobber;
+        public HookedFishVisual HookedFish;
+        public HookedFishVisual BaitVisual;
+        public Suitor Biter;
+        public float NextRespawn;
+        public BossInfo Boss;
+        public float OmenStart;
+        public int OmenStep;
+        public float ShudderUntil;
+        public GameObject Swirl;
+        public int FightPhase;
+        public float NextDive;
+        public SerpentMove Serpent;
+        public float SerpentStart;
+        public float SerpentUntil;
+        public float NextSerpentMove;
+        public float NextHump;
+        public bool RearCrashed;
+        public Vector3? Anchor;
+        public string RigName = "";
+        public float DragWarnedAt = -100f;
+        public float LastMoved = -100f;
+        public readonly RetrieveTracker Tracker = new RetrieveTracker();
+        public Dictionary<string, Vector3> Nearby = new Dictionary<string, Vector3>();
+        public List<Suitor> Suitors = new List<Suitor>();
+        public float CircleDir = 1f;
+        public bool Prepaid;
+        public string PaidBait = "";
+        public string PaidTrailer = "";
+        public string PaidHook = "";
+        public string PaidWeight = "";
+        public string PaidLeader = "";
+        public bool BaitUsed;
+        public bool TrailerUsed;
+        public bool HookLost;
+        public bool RigLost;
+        public float UnattendedUntil;
+        public bool IceHole;
+
+        public Vector3 LineDir => Quaternion.AngleAxis(Angle, Vector3.up) * CastDir;
+        public float MaxLine => Mathf.Max(StartDistance, Rod.LineCapacity);
+    }
+}
