@@ -2345,7 +2345,7 @@ namespace ValheimDeepWaters
             // The other fish hold off a moment before trying again.
             foreach (Suitor other in s.Suitors)
             {
-                if (other.State == FishState.Decided)
+                if (other.State == SuitorState.Wander)
                 {
                     other.DecideTime = Mathf.Max(other.DecideTime, Time.time +
                         Random.Range(2f, 5f));
@@ -3153,7 +3153,8 @@ namespace ValheimDeepWaters
 
         private static bool TakesWeight(BaitDefinition lure)
         {
-            return lure.LureKind == "Soft bait" || lure.LureKind == "Texas rig" || lure.LureKind == "Swimbait";
+            LureKind kind = Lures.KindOf(lure);
+            return kind == LureKind.SoftPlastic || kind == LureKind.TexasRig || kind == LureKind.Swimbait;
         }
 
         // The weight in the tackle slot, if the rig can take it.

@@ -124,9 +124,9 @@ namespace ValheimDeepWaters
             else AnglerSync.Fx(Player.m_localPlayer, kind, arg);
         }
 
-        public static void Nibble(Vector3 pos, bool share = true)
+        public static void Nibble(Vector3 pos, bool share = true, bool strong = false)
         {
-            Play(() => _nibble, pos);
+            Play(() => _nibble, pos, strong ? 1.5f : 1f);
             Share(share, FishFx.Nibble);
         }
 
@@ -144,8 +144,9 @@ namespace ValheimDeepWaters
             Share(share, FishFx.HookSet);
         }
 
-        public static void FishSplash(Vector3 pos, float size, bool share = true)
+        public static void FishSplash(Vector3 pos, float size, bool share = true, bool big = false)
         {
+            if (big) size *= 2f;
             Play(() => _jump, pos, Mathf.Clamp(size, 0.4f, 1.6f));
             Share(share, FishFx.Splash, size);
         }

@@ -378,9 +378,9 @@ namespace ValheimDeepWaters
                     }
                     if (s.Lure != null)
                     {
-                        line = s.Style == Retrieve.Still ? "Work the lure: reel, pause, twitch"
+                        line = s.Style == RetrieveStyle.None ? "Work the lure: reel, pause, twitch"
                             : Retrieves.Name(s.Style) + " retrieve";
-                        if (s.Style == Retrieve.Still) lineColor = Dim;
+                        if (s.Style == RetrieveStyle.None) lineColor = Dim;
                         else if (Retrieves.IsNatural(s.Lure, s.Style)) lineColor = Moss;
                         keys = new[] { ("Hold RMB", "Retrieve"), ("LMB", "Twitch"), (reel, "Speed"), (drag, "Drag") };
                     }

@@ -17,7 +17,7 @@ namespace ValheimDeepWaters
 
         // Sell value, scaling with the fish's size and fight; cooked fish
         // are worth more.
-        internal static int SellValue(FishDefinition f, bool cooked)
+        internal static int SellValue(FishDefinition f, bool cooked = false)
         {
             if (f.SellValue > 0)
             {

@@ -441,7 +441,7 @@ namespace ValheimDeepWaters
         public static void Share(Player local)
         {
             FishingSession session = FishingController.Session;
-            string say = session?.Boss != null && (session.Phase != FishingSession.PhaseType.Curious || session.OmenStep >= 1)
+            string say = session?.Boss != null && (session.Phase != FishingPhase.Waiting || session.OmenStep >= 1)
                 && !local.IsDead()
                 ? session.Boss.FishId : "";
 

@@ -197,6 +197,56 @@ namespace ValheimDeepWaters
             }
         }
 
+        // The defaults this version ships: the fish in code, the rest as Data/<kind>.json embedded in the mod.
+        private static string ShippedDefaults(string kind)
+        {
+            if (kind == "Fish") return VanillaFishJson;
+            using var stream = typeof(ContentRegistry).Assembly.GetManifestResourceStream("ValheimDeepWaters.Data." + kind + ".json");
+            if (stream == null)
+            {
+                Plugin.Log.LogWarning("The mod carries no default " + kind + ".json.");
+                return "[]";
+            }
+            using var reader = new StreamReader(stream);
+            return reader.ReadToEnd();
+        }
+
+        // A file just written holds every default as shipped: it is all recorded as offered, as a merge would.
+        private static void RecordOffered(string kind, JArray shipped, JObject offered)
+        {
+            var items = shipped.OfType<JObject>().Where(o => o["Id"] != null).ToList();
+            offered[kind] = new JArray(items.Select(o => (string)o["Id"]));
+            offered[kind + "_retired"] = new JArray(RetiredDefaults.Where(r => r.Item1 == kind).Select(r => r.Item2));
+            offered[kind + "_fields"] = new JArray(AddedFields.Where(f => f.Item1 == kind)
+                .SelectMany(f => items.Where(o => o[f.Item2] != null).Select(o => (string)o["Id"] + "." + f.Item2)));
+            offered[kind + "_replaced"] = new JArray(ReplacedFields.Where(f => f.Item1 == kind).Select(f => f.Item3 + "." + f.Item2).Distinct());
+        }
+
+        // Each data file gets the shipped defaults when it is missing, or else the defaults merged into it;
+        // then the record of what was offered is saved.
+        private static void EnsureDataFiles()
+        {
+            var offered = LoadOffered();
+            foreach (var (kind, path) in new[]
+                     {
+                         ("Fish", VdwConfig.FishFile), ("Baits", VdwConfig.BaitFile), ("Rods", VdwConfig.RodsFile),
+                         ("Hooks", VdwConfig.HooksFile), ("Tackle", VdwConfig.TackleFile), ("Buffs", VdwConfig.BuffsFile),
+                     })
+            {
+                string defaults = ShippedDefaults(kind);
+                if (File.Exists(path))
+                {
+                    MergeDefaults(path, defaults, kind, offered);
+                    continue;
+                }
+                var shipped = JArray.Parse(defaults);
+                File.WriteAllText(path, shipped.ToString(Formatting.Indented));
+                RecordOffered(kind, shipped, offered);
+            }
+            try { File.WriteAllText(OfferedFile, offered.ToString(Formatting.Indented)); }
+            catch (Exception e) { Plugin.Log.LogWarning("Could not save the defaults record (" + e.Message + ")."); }
+        }
+
         private static void LoadData()
         {
             Fish.Clear();

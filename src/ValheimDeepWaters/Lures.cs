@@ -95,7 +95,7 @@ namespace ValheimDeepWaters
             };
 
         /// <summary>Whether a record truly draws the fish, including through another lure behind it.</summary>
-        public static bool Takes(FishDefinition fish, BaitDefinition bait, BaitDefinition trailer)
+        public static bool Takes(FishDefinition fish, BaitDefinition bait, BaitDefinition trailer = null)
         {
             if (bait == null)
             {

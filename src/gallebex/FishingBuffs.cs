@@ -203,7 +203,7 @@ namespace ValheimDeepWaters
 
         /// <summary>A status effect kept for the player's gear rather than for a drink:
         /// no timer, and a category of its own.</summary>
-        internal static StatusEffect MakeGearStatus(BuffDefinition b, Sprite icon)
+        internal static StatusEffect MakeGearStatus(BuffDefinition b, Sprite icon = null)
         {
             StatusEffect se = MakeStatus(b, icon, 0f);
             se.m_category = "vdw_gear_" + b.Id;

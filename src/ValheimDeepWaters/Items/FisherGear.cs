@@ -481,7 +481,7 @@ internal static class FisherGear
     {
         if (Built.TryGetValue(p.Model, out var cached))
             return cached;
-        var result = new List<(Mesh, Material[])>();
+        var result = new List<(Mesh mesh, Material[] materials)>();
         Built[p.Model] = result;            // registered up front: a failed build stays empty
 
         var bodyMesh = body.sharedMesh;

@@ -119,7 +119,7 @@ namespace ValheimDeepWaters
       /// With a lure, a fish that would take it first gets one roll on the retrieve style;
       /// if that fails it follows the lure and turns away.
       /// </summary>
-      public static Suitor Update(FishingSession s, BobberVisual bobber, Vector3 bobberPos, bool waiting)
+      public static Suitor Update(FishingSession s, BobberVisual bobber, Vector3 bobberPos, bool waiting = false)
       {
           float now = Time.time;
           float dt  = Time.deltaTime;

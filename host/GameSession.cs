@@ -1,0 +1,259 @@
+// The start shared by the host and the tests: loads the plug-in as BepInEx does, starts the stand-in game,
+// runs frames and carries out what the player types (a host verb, or else a console line).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace DeepWatersHost;
+
+public sealed class GameSession
+{
+    public const float FrameTime = 1f / 30f;
+    public static GameSession? Current { get; private set; }
+    public string GameFolder { get; }
+    private readonly HashSet<string> _held = new(StringComparer.OrdinalIgnoreCase);
+
+    private GameSession(string folder) { GameFolder = folder; }
+
+    // BepInEx: paths under the game folder, Jotunn first (the mod depends on it), then the mod; then the game.
+    public static GameSession Start(string gameFolder)
+    {
+        if (Current != null) return Current;
+        var session = Current = new GameSession(Path.GetFullPath(gameFolder));
+        BepInEx.Paths.SetRoot(session.GameFolder);
+        var loader = new GameObject("BepInEx_Manager");
+        Object.DontDestroyOnLoad(loader);
+        loader.AddComponent<Jotunn.Main>();
+        loader.AddComponent<ValheimDeepWaters.Plugin>();
+        StandInGame.Boot();
+        session.Frames(2);
+        return session;
+    }
+
+    // Runs one typed line and returns what was printed while it ran (it is printed as well).
+    public string Run(string line)
+    {
+        var old = System.Console.Out;
+        var captured = new StringWriter();
+        System.Console.SetOut(new TeeWriter(old, captured));
+        try { Execute(line); }
+        finally { System.Console.SetOut(old); }
+        return captured.ToString();
+    }
+
+    public void Execute(string line)
+    {
+        line = line.Trim();
+        if (line.Length == 0 || line.StartsWith("#")) return;
+        string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        string rest = line.Substring(words[0].Length).Trim();
+        try
+        {
+            switch (words[0].ToLowerInvariant())
+            {
+                case "wait": Wait(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
+                case "press": SetKeys(rest, true); Frames(1); SetKeys(rest, false); Frames(1); break;
+                case "hold": SetKeys(rest, true); Frames(1); break;
+                case "release": SetKeys(rest, false); Frames(1); break;
+                case "scroll":
+                    Input.SetScroll(float.Parse(rest, CultureInfo.InvariantCulture));
+                    GUI.QueueEvent(new UnityEngine.Event { type = EventType.ScrollWheel, delta = new Vector2(0, -float.Parse(rest, CultureInfo.InvariantCulture)) });
+                    Frames(1); break;
+                case "equip": Equip(rest); break;
+                case "useitem": UseItem(rest); break;
+                case "craft": Craft(rest); break;
+                case "build": Build(rest); break;
+                case "use": Use(words.Length > 2 && words[^1] == "alt" ? rest.Substring(0, rest.Length - 4).Trim() : rest, words.Length > 2 && words[^1] == "alt"); break;
+                case "hover": Hover(rest); break;
+                case "click": Click(rest); break;
+                case "go": Go(rest); break;
+                case "biome": Say("Biome: " + Heightmap.FindBiome(Player.m_localPlayer.transform.position)); break;
+                case "weather": Weather(rest); break;
+                case "time": Time(rest); break;
+                case "screen": Screen(); break;
+                case "inv": Inventory(); break;
+                case "drop": Drop(rest); break;
+                default: global::Console.instance.TryRunCommand(line); Frames(1); break;
+            }
+        }
+        catch (Exception e) { Say("host: " + words[0] + " failed: " + e.Message); }
+    }
+
+    public void Frames(int n)
+    {
+        for (int i = 0; i < n; i++)
+        {
+            EngineLoop.Step(FrameTime);
+            ZInput.Tick();
+        }
+    }
+
+    public void Wait(float seconds) => Frames(Math.Max(1, (int)Math.Round(seconds / FrameTime)));
+
+    private static void Say(string text) => System.Console.WriteLine(text);
+
+    private static Player Me => Player.m_localPlayer;
+
+    // A key is a game button (Attack, Block, Run, ...) or a Unity key; "LeftAlt+U" holds both.
+    private void SetKeys(string keys, bool down)
+    {
+        foreach (string key in keys.Split('+', StringSplitOptions.RemoveEmptyEntries))
+        {
+            if (Enum.TryParse(key, true, out KeyCode code)) Input.SetKey(code, down);
+            else ZInput.SetButton(key, down);
+            if (down) _held.Add(key); else _held.Remove(key);
+        }
+    }
+
+    private static ItemDrop.ItemData? FindItem(string name)
+    {
+        var items = Me.GetInventory().GetAllItems();
+        return items.FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name.Equals(name, StringComparison.OrdinalIgnoreCase))
+            ?? items.FirstOrDefault(i => i.m_shared.m_name.Equals(name, StringComparison.OrdinalIgnoreCase));
+    }
+
+    private void Equip(string name)
+    {
+        var item = FindItem(name);
+        if (item == null) { Say("host: no " + name + " in the inventory"); return; }
+        Me.EquipItem(item);
+        Frames(1);
+    }
+
+    private void UseItem(string name)
+    {
+        var item = FindItem(name);
+        if (item == null) { Say("host: no " + name + " in the inventory"); return; }
+        Me.UseItem(Me.GetInventory(), item, true);
+        Frames(1);
+    }
+
+    private void Craft(string name)
+    {
+        var recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.name.Equals(name, StringComparison.OrdinalIgnoreCase));
+        if (recipe == null) { Say("host: no recipe for " + name); return; }
+        InventoryGui.instance.Craft(Me, recipe);
+        Frames(1);
+    }
+
+    private void Build(string name)
+    {
+        var prefab = ZNetScene.instance.GetPrefab(name);
+        var piece = prefab != null ? prefab.GetComponent<Piece>() : null;
+        if (piece == null) { Say("host: no piece " + name); return; }
+        Vector3 at = Me.transform.position + Me.transform.forward * 2f;
+        Me.PlacePiece(piece, at, Me.transform.rotation);
+        Frames(1);
+    }
+
+    private static T? Nearest<T>(string name) where T : class
+    {
+        Vector3 me = Me.transform.position;
+        return Object.FindObjectsOfType<Component>()
+            .Where(c => c is T && c.gameObject.activeInHierarchy && Matches(c.gameObject, name) && c.gameObject != Me.gameObject)
+            .OrderBy(c => Vector3.Distance(c.transform.position, me))
+            .Select(c => c as T).FirstOrDefault();
+    }
+
+    private static bool Matches(GameObject go, string name)
+    {
+        for (Transform t = go.transform; t != null; t = t.parent)
+            if (t.gameObject.name.Replace("(Clone)", "").Trim().Equals(name, StringComparison.OrdinalIgnoreCase)) return true;
+        return false;
+    }
+
+    private void Use(string name, bool alt)
+    {
+        var target = Nearest<Interactable>(name);
+        if (target == null) { Say("host: nothing named " + name + " to use"); return; }
+        if (alt) Input.SetKey(KeyCode.LeftShift, true);
+        bool done = target.Interact(Me, false, alt);
+        if (alt) Input.SetKey(KeyCode.LeftShift, false);
+        if (!done) Say("host: " + name + " did nothing");
+        Frames(1);
+    }
+
+    private void Hover(string name)
+    {
+        var target = Nearest<Hoverable>(name);
+        Say(target == null ? "host: nothing named " + name + " to hover" : Localization.instance.Localize(target.GetHoverText()));
+    }
+
+    private void Click(string label)
+    {
+        var button = Object.FindObjectsOfType<UnityEngine.UI.Button>()
+            .FirstOrDefault(b => b.gameObject.activeInHierarchy && Label(b.gameObject).Contains(label, StringComparison.OrdinalIgnoreCase));
+        if (button != null) button.onClick.Invoke();
+        else GUI.ClickNext(label);
+        Frames(1);
+    }
+
+    private static string Label(GameObject go) => string.Join(" ",
+        go.GetComponentsInChildren<UnityEngine.UI.Text>().Select(t => t.text)
+          .Concat(go.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text)));
+
+    private void Go(string place)
+    {
+        if (!StandInGame.Places.TryGetValue(place, out var at)) { Say("host: places are " + string.Join(", ", StandInGame.Places.Keys)); return; }
+        Me.transform.position = at;
+        Frames(1);
+        Say($"You are at {place} ({Heightmap.FindBiome(Me.transform.position)}).");
+    }
+
+    private void Weather(string name)
+    {
+        if (name.Length > 0) EnvMan.instance.SetForceEnvironment(name);
+        Frames(1);
+        Say("Weather: " + EnvMan.instance.GetCurrentEnvironment().m_name);
+    }
+
+    private void Time(string value)
+    {
+        if (value.Length > 0) EnvMan.instance.SetTimeOfDay(float.Parse(value, CultureInfo.InvariantCulture));
+        Frames(1);
+        Say("Time of day: " + EnvMan.instance.GetDayFraction().ToString("0.00", CultureInfo.InvariantCulture));
+    }
+
+    private void Drop(string name)
+    {
+        var item = FindItem(name);
+        if (item == null) { Say("host: no " + name + " in the inventory"); return; }
+        Me.DropItem(Me.GetInventory(), item, item.m_stack);
+        Frames(1);
+    }
+
+    // What the player sees now: the messages on screen, what IMGUI drew this frame, and the open panels' texts.
+    private void Screen()
+    {
+        Frames(1);
+        var sb = new StringBuilder();
+        foreach (var text in GUI.Drawn.Where(t => !string.IsNullOrWhiteSpace(t))) sb.AppendLine(text);
+        foreach (var text in Object.FindObjectsOfType<UnityEngine.UI.Text>().Where(t => t.gameObject.activeInHierarchy).Select(t => t.text)
+                     .Concat(Object.FindObjectsOfType<TMPro.TMP_Text>().Where(t => t.gameObject.activeInHierarchy).Select(t => t.text)))
+            if (!string.IsNullOrWhiteSpace(text)) sb.AppendLine(text);
+        Say(sb.Length == 0 ? "(nothing on screen)" : Localization.instance.Localize(sb.ToString().TrimEnd()));
+    }
+
+    private void Inventory()
+    {
+        foreach (var item in Me.GetInventory().GetAllItems())
+        {
+            string data = item.m_customData.Count == 0 ? "" : "  {" + string.Join(", ", item.m_customData.Select(kv => kv.Key + "=" + kv.Value)) + "}";
+            string equipped = item.m_equipped ? " (equipped)" : "";
+            Say($"{(item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name)} x{item.m_stack} q{item.m_quality}{equipped}{data}");
+        }
+    }
+
+    private sealed class TeeWriter(TextWriter a, TextWriter b) : TextWriter
+    {
+        public override Encoding Encoding => a.Encoding;
+        public override void Write(char value) { a.Write(value); b.Write(value); }
+        public override void Write(string? value) { a.Write(value); b.Write(value); }
+        public override void WriteLine(string? value) { a.WriteLine(value); b.WriteLine(value); }
+    }
+}

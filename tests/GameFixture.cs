@@ -1,0 +1,22 @@
+// Starts the plug-in once per test run, as the host starts it, in a fresh game folder.
+using System;
+using System.IO;
+using DeepWatersHost;
+using Xunit;
+
+namespace DeepWatersTests;
+
+public sealed class GameFixture
+{
+    public GameSession Game { get; }
+
+    public GameFixture()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "vdw-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        Game = GameSession.Start(folder);
+    }
+}
+
+[CollectionDefinition("game")]
+public sealed class GameCollection : ICollectionFixture<GameFixture> { }
