@@ -15,6 +15,7 @@ public sealed class GameFixture
         string folder = Path.Combine(Path.GetTempPath(), "vdw-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         Game = GameSession.Start(folder);
+        Game.Run("devcommands");
     }
 }
 

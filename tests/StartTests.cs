@@ -20,6 +20,6 @@ public sealed class StartTests(GameFixture fixture)
         Assert.NotNull(ObjectDB.instance.GetItemPrefab("VDW_FishingRod"));
         Assert.NotNull(ZNetScene.instance.GetPrefab("VDW_RodHolder"));
         Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item != null && r.m_item.name == "VDW_FishingRod");
-        Assert.Contains("rod_copper", Game.Run("vdw_debug listrods") + Game.Run("devcommands") + Game.Run("vdw_debug listrods"));
+        Assert.Contains("rod_copper", Game.Run("vdw_debug listrods"));
     }
 }

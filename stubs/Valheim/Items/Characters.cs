@@ -80,8 +80,6 @@ public class Humanoid : Character
     }
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? (m_leftItem != null && m_leftItem.IsWeapon() ? m_leftItem : m_unarmedWeapon);
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public bool InAttack() => m_currentAttack != null;
     public IEnumerable<ItemDrop.ItemData> EquippedItems() =>
         new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem }.Where(i => i != null);
@@ -181,6 +179,7 @@ public class Humanoid : Character
     {
         if (inventory == null) inventory = m_inventory;
         if (item == null || !inventory.ContainsItem(item)) return;
+        if (!fromInventoryGui && this is Player pl && pl.FindHoverObject() is GameObject hover && hover.GetComponentInParent<Interactable>() is Interactable target && target.UseItem(this, item)) return;
         if (item.IsEquipable()) { if (IsItemEquiped(item)) UnequipItem(item); else EquipItem(item); return; }
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable && this is Player p) { p.ConsumeItem(inventory, item); return; }
         Message(MessageHud.MessageType.Center, "$msg_cantuseitem");
@@ -251,7 +250,6 @@ public class Player : Humanoid
     public string GetPlayerName() => m_playerName;
     public override string GetHoverName() => m_playerName;
     public float GetStamina() => m_stamina;
-    public float GetMaxStamina() => m_maxStamina;
     public void UseStamina(float v) { m_stamina = Mathf.Max(0f, m_stamina - v); }
     public bool HaveStamina(float amount = 0f) => m_stamina > amount;
     public bool IsRunning() => m_run;
@@ -263,7 +261,6 @@ public class Player : Humanoid
     public float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkillFactor(skill);
     public float GetSkillLevel(Skills.SkillType skill) => m_skills.GetSkillLevel(skill);
     public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
-    public Skills GetSkills() => m_skills;
     public bool TakeInput() => !InventoryGui.IsVisible() && !StoreGui.IsVisible() && !Menu.IsVisible() && !TextInput.IsVisible() && !Console.IsVisible();
 
     public override void Update()
@@ -300,7 +297,6 @@ public class Player : Humanoid
     {
         foreach (var f in m_foods.ToList()) { f.m_time -= dt; if (f.m_time <= 0f) m_foods.Remove(f); }
     }
-    public List<ItemDrop.ItemData> GetFoods() => m_foods;
 
     public void UpdateDoodadControls(float dt)
     {
@@ -322,7 +318,7 @@ public class Player : Humanoid
         GameObject best = null; float bd = m_interactDistance;
         foreach (var mb in FindObjectsOfType<MonoBehaviour>())
         {
-            if (!(mb is Interactable) || mb.gameObject == gameObject) continue;
+            if (!(mb is Interactable) || !mb.isActiveAndEnabled || mb.transform.IsChildOf(transform)) continue;
             float d = Vector3.Distance(mb.transform.position, transform.position);
             if (d <= bd) { bd = d; best = mb.gameObject; }
         }
@@ -604,10 +600,6 @@ public class Skills : MonoBehaviour
         }
         m_accumulator[t] = acc;
     }
-    public void CheatRaiseSkill(string name, float value)
-    {
-        if (Enum.TryParse(name, true, out SkillType t)) m_levels[t] = Mathf.Clamp(GetSkillLevel(t) + value, 0f, 100f);
-    }
 }
 
 public class SEMan
@@ -657,7 +649,6 @@ public class SEMan
             if (se.IsDone()) { se.Stop(); m_statusEffects.Remove(se); }
         }
     }
-    public void ModifySkillLevel(Skills.SkillType skill, ref float level) { foreach (var se in m_statusEffects) se.ModifySkillLevel(skill, ref level); }
 }
 
 public class StatusEffect : ScriptableObject
@@ -682,23 +673,9 @@ public class StatusEffect : ScriptableObject
     }
     public void ResetTime() => m_time = 0f;
     public float GetRemaningTime() => m_ttl - m_time;
-    public virtual string GetTooltipString() => m_tooltip;
-    public virtual void ModifySkillLevel(Skills.SkillType skill, ref float level) { }
-    public virtual void ModifyFishingStaminaUse(float baseStaminaUse, ref float staminaUse) { }
 }
 
-public class SE_Stats : StatusEffect
-{
-    public float m_healthRegenMultiplier = 1f, m_staminaRegenMultiplier = 1f, m_addMaxCarryWeight, m_speedModifier;
-    public Skills.SkillType m_raiseSkill, m_skillLevel, m_skillLevel2;
-    public float m_raiseSkillModifier, m_skillLevelModifier, m_skillLevelModifier2, m_fishingStaminaUseModifier;
-    public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
-    public override void ModifySkillLevel(Skills.SkillType skill, ref float level)
-    {
-        if (m_skillLevel == skill || m_skillLevel == Skills.SkillType.All) level += m_skillLevelModifier;
-        if (m_skillLevel2 == skill || m_skillLevel2 == Skills.SkillType.All) level += m_skillLevelModifier2;
-    }
-}
+public class SE_Stats : StatusEffect { }
 
 public class HitData
 {

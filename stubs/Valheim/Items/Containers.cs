@@ -60,7 +60,6 @@ public class DropTable
     public int m_dropMin = 1, m_dropMax = 1;
     public float m_dropChance = 1f;
     public bool m_oneOfEach;
-    public bool IsEmpty() => m_drops.Count == 0;
     public List<GameObject> GetDropList() => GetDropList(UnityEngine.Random.Range(m_dropMin, m_dropMax + 1));
     public List<GameObject> GetDropList(int amount)
     {
@@ -145,7 +144,6 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
     [NonSerialized] public int m_visualVariant;
 
     public bool HaveAttachment() => m_item != null;
-    public string GetAttachedItem() => m_item != null && m_item.m_dropPrefab != null ? m_item.m_dropPrefab.name : "";
     public bool CanAttach(ItemDrop.ItemData item)
     {
         if (item == null || item.m_dropPrefab == null) return false;
@@ -363,7 +361,6 @@ public class PlayerProfile
     public string GetName() => m_playerName;
     public long GetPlayerID() => m_playerID;
     public void SetLogoutPoint(Vector3 point) { m_logoutPoint = point; m_haveLogoutPoint = true; }
-    public void IncrementStat(PlayerStatType stat, float amount = 1f) => m_stats[stat] = (m_stats.TryGetValue(stat, out var v) ? v : 0f) + amount;
     public void IncrementStatPickable(string pickable, float amount = 1f, bool allowZero = false) =>
         m_knownPickables[pickable] = (m_knownPickables.TryGetValue(pickable, out var v) ? v : 0f) + amount;
 }

@@ -303,7 +303,7 @@ public class InventoryGui : MonoBehaviour
 public class InventoryGrid : MonoBehaviour
 {
     public enum Modifier { Select, Split, Move, Drop }
-    public class Element { public Vector2i m_pos; public GameObject m_go; public Image m_icon; public TMP_Text m_amount; public bool m_used; }
+    public class Element : MonoBehaviour { public Vector2i m_pos; public GameObject m_go; public Image m_icon; public TMP_Text m_amount; public bool m_used; }
     public RectTransform m_gridRoot;
     public float m_elementSpace = 70f;
     public UIGroupHandler m_uiGroup;
@@ -341,14 +341,14 @@ public class InventoryGrid : MonoBehaviour
             {
                 var rt = GuiBuild.Rect("Element (" + x + "," + y + ")", m_gridRoot != null ? (Transform)m_gridRoot : transform);
                 rt.anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
-                var e = new Element { m_pos = new Vector2i(x, y), m_go = rt.gameObject, m_icon = rt.gameObject.AddComponent<Image>() };
+                var e = rt.gameObject.AddComponent<Element>();
+                e.m_pos = new Vector2i(x, y); e.m_go = rt.gameObject; e.m_icon = rt.gameObject.AddComponent<Image>();
                 e.m_amount = GuiBuild.Label("amount", rt);
                 m_elements.Add(e);
             }
     }
     public void Click(int x, int y, Modifier mod = Modifier.Select) => m_onSelected?.Invoke(this, m_inventory?.GetItemAt(x, y), new Vector2i(x, y), mod);
     public void RightClick(int x, int y) => m_onRightClick?.Invoke(this, m_inventory?.GetItemAt(x, y), new Vector2i(x, y));
-    public Element GetElement(int x, int y, int width) => m_elements.FirstOrDefault(e => e.m_pos.x == x && e.m_pos.y == y);
     public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
     {
         if (m_inventory == null) return false;
@@ -473,7 +473,6 @@ public class Hud : MonoBehaviour
         m_status = GuiBuild.Label("Status", m_rootObject.transform);
     }
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
-    public static bool InRadial() => false;
     public void Update()
     {
         var p = Player.m_localPlayer;
@@ -573,9 +572,13 @@ public class ZInput
     public static void SetButton(string name, bool down) { if (down) s_down.Add(name); else s_down.Remove(name); }
     public static void SetScroll(float delta) => s_scroll = delta;
     public static void Tick() { s_prev.Clear(); s_prev.UnionWith(s_down); s_scroll = 0f; }
-    public static bool GetButton(string name) => s_down.Contains(name);
-    public static bool GetButtonDown(string name) => s_down.Contains(name) && !s_prev.Contains(name);
-    public static bool GetButtonUp(string name) => !s_down.Contains(name) && s_prev.Contains(name);
+    public static readonly Dictionary<string, KeyCode> s_keys = new Dictionary<string, KeyCode>(StringComparer.OrdinalIgnoreCase) {
+        ["Attack"] = KeyCode.Mouse0, ["SecondaryAttack"] = KeyCode.Mouse2, ["Block"] = KeyCode.Mouse1, ["Use"] = KeyCode.E, ["Inventory"] = KeyCode.Tab, ["Jump"] = KeyCode.Space,
+        ["Run"] = KeyCode.LeftShift, ["AltPlace"] = KeyCode.LeftShift, ["Crouch"] = KeyCode.LeftControl, ["Hide"] = KeyCode.R, ["JoyButtonB"] = KeyCode.Escape };
+    static bool Key(string name, Func<KeyCode, bool> f) => s_keys.TryGetValue(name, out var k) && f(k);
+    public static bool GetButton(string name) => s_down.Contains(name) || Key(name, Input.GetKey);
+    public static bool GetButtonDown(string name) => (s_down.Contains(name) && !s_prev.Contains(name)) || Key(name, Input.GetKeyDown);
+    public static bool GetButtonUp(string name) => (!s_down.Contains(name) && s_prev.Contains(name)) || Key(name, Input.GetKeyUp);
     public static float GetMouseScrollWheel() => Internal_GetMouseScrollWheel();
     public static float Internal_GetMouseScrollWheel() => s_scroll != 0f ? s_scroll : Input.mouseScrollDelta.y;
 }

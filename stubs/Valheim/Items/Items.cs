@@ -71,7 +71,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return t == ItemType.OneHandedWeapon || t == ItemType.Bow || t == ItemType.TwoHandedWeapon || t == ItemType.TwoHandedWeaponLeft || t == ItemType.Torch;
         }
         public bool IsTwoHanded() => m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow;
-        public bool HavePrefab() => m_dropPrefab != null;
         public Sprite GetIcon() => m_shared.m_icons != null && m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
@@ -205,7 +204,6 @@ public class Inventory
     public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false) =>
         m_inventory.FirstOrDefault(i => (isPrefabName ? i.m_dropPrefab != null && i.m_dropPrefab.name == name : i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality));
     public ItemDrop.ItemData GetItem(int index) => m_inventory[index];
-    public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Any(i => i.m_shared.m_name == name);
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
         m_inventory.Where(i => (name == null || i.m_shared.m_name == name) && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
@@ -227,8 +225,6 @@ public class Inventory
     }
     public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel) =>
         m_inventory.FirstOrDefault(i => i.m_shared.m_name == name && i.m_quality == quality && i.m_stack < i.m_shared.m_maxStackSize);
-    public int FindFreeStackSpace(string name, float worldLevel) =>
-        m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_shared.m_maxStackSize - i.m_stack);
 
     public bool CanAddItem(GameObject prefab, int stack = -1)
     {
@@ -370,7 +366,6 @@ public class Inventory
         }
         return true;
     }
-    public void MoveAll(Inventory fromInventory) { foreach (var i in fromInventory.GetAllItems().ToList()) MoveItemToThis(fromInventory, i); }
     public void MoveInventoryToGrave(Inventory original)
     {
         m_inventory.Clear();
@@ -468,7 +463,6 @@ public class ObjectDB : MonoBehaviour
     public Recipe GetRecipe(ItemDrop.ItemData item) =>
         item == null ? null : m_recipes.FirstOrDefault(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(s => s != null && s.NameHash() == nameHash);
-    public StatusEffect GetStatusEffectByName(string name) => GetStatusEffect(name.GetStableHashCode());
 }
 
 public class Recipe : ScriptableObject
@@ -491,7 +485,7 @@ public class Recipe : ScriptableObject
     }
 }
 
-public class Piece : MonoBehaviour, Hoverable
+public class Piece : MonoBehaviour
 {
     public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
     public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
@@ -518,10 +512,6 @@ public class Piece : MonoBehaviour, Hoverable
     public float m_spaceRequirement;
     [NonSerialized] public long m_creator;
     public void SetCreator(long uid) => m_creator = uid;
-    public long GetCreator() => m_creator;
-    public bool IsPlacedByPlayer() => m_creator != 0;
-    public string GetHoverText() => Localization.instance.Localize(m_name);
-    public string GetHoverName() => Localization.instance.Localize(m_name);
 }
 
 public class PieceTable : MonoBehaviour
@@ -550,12 +540,8 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
                 && Vector3.Distance(e.transform.position, transform.position) <= e.m_maxStationDistance) names.Add(Utils.GetPrefabName(e.gameObject));
         return 1 + names.Count;
     }
-    public bool CheckUsable(Player player, bool showMessage) => true;
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point) =>
         m_allStations.FirstOrDefault(s => s != null && s.isActiveAndEnabled && (name == null || s.m_name == name) && Vector3.Distance(s.transform.position, point) <= s.m_rangeBuild);
-    public static CraftingStation GetCraftingStation(Vector3 point) =>
-        m_allStations.Where(s => s != null && s.isActiveAndEnabled && Vector3.Distance(s.transform.position, point) <= s.m_useDistance + 1f)
-            .OrderBy(s => Vector3.Distance(s.transform.position, point)).FirstOrDefault();
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
     public string GetHoverName() => Localization.instance.Localize(m_name);
     public bool Interact(Humanoid user, bool repeat, bool alt)
@@ -568,7 +554,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-public class StationExtension : MonoBehaviour, Hoverable
+public class StationExtension : MonoBehaviour
 {
     public static List<StationExtension> m_allExtensions = new List<StationExtension>();
     public CraftingStation m_craftingStation;
@@ -576,8 +562,6 @@ public class StationExtension : MonoBehaviour, Hoverable
     public bool m_stack;
     public void Awake() { if (!m_allExtensions.Contains(this)) m_allExtensions.Add(this); }
     public void OnDestroy() => m_allExtensions.Remove(this);
-    public string GetHoverText() => Localization.instance.Localize(GetComponent<Piece>()?.m_name ?? "");
-    public string GetHoverName() => GetHoverText();
 }
 
 [Serializable]

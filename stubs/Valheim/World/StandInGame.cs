@@ -35,6 +35,7 @@ public static class StandInGame
         worldPrefabs.SetActive(false);
         Object.DontDestroyOnLoad(worldPrefabs);
         prefabs.AddRange(WorldPrefabs(worldPrefabs.transform, prefabs));
+        foreach (var ship in prefabs.Where(p => p != null).Select(p => p.GetComponent<Ship>()).Where(s => s != null)) CompleteShip(ship);
         var fire = prefabs.FirstOrDefault(p => p != null && p.name == "fire_pit");
         if (fire != null && fire.GetComponentInChildren<SmokeSpawner>(true) == null)
         {
@@ -90,6 +91,33 @@ public static class StandInGame
         Player.m_localPlayer = player;
         player.OnSpawned(false);
         return player;
+    }
+
+    // A ship prefab gets the parts a ship has: hull, float box, on-board volume and the controls with their seat.
+    static void CompleteShip(Ship ship)
+    {
+        GameObject Part(string name, Vector3 center, Vector3 size, bool trigger)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(ship.transform, false);
+            var box = go.AddComponent<BoxCollider>();
+            box.center = center;
+            box.size = size;
+            box.isTrigger = trigger;
+            return go;
+        }
+        if (ship.GetComponentInChildren<Collider>(true) == null) Part("hull", new Vector3(0f, 0.3f, 0f), new Vector3(2f, 0.6f, 4f), false);
+        if (ship.m_floatCollider == null) ship.m_floatCollider = Part("FloatCollider", Vector3.zero, new Vector3(1.8f, 0.5f, 3.6f), true).GetComponent<BoxCollider>();
+        if (ship.m_shipControlls != null) return;
+        Part("OnboardTrigger", new Vector3(0f, 1f, 0f), new Vector3(2f, 2f, 4f), true);
+        var controls = Part("ship_controls", Vector3.zero, new Vector3(0.5f, 0.5f, 0.5f), false);
+        controls.transform.localPosition = new Vector3(0f, 0.6f, -1.5f);
+        var attach = new GameObject("attachpoint");
+        attach.transform.SetParent(controls.transform, false);
+        var c = controls.AddComponent<ShipControlls>();
+        c.m_ship = ship;
+        c.m_attachPoint = attach.transform;
+        ship.m_shipControlls = c;
     }
 
     public static Vector3 Ground(float x, float z, float above = 0f) => new Vector3(x, WorldGenerator.Map.GroundAt(x, z) + above, z);

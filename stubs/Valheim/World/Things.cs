@@ -15,11 +15,7 @@ public class Game : MonoBehaviour
     public void Awake() { instance = this; }
     public void OnDestroy() { if (instance == this) instance = null; }
 
-    public void Start()
-    {
-        m_started = true;
-        ZRoutedRpc.instance?.Register("SleepStart", (long sender) => { });
-    }
+    public void Start() => m_started = true;
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
@@ -34,8 +30,6 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public GameObject m_hideWhenPicked;
     public GameObject m_itemPrefab;
     public int m_amount = 1;
-    public bool m_dontScale;
-    public DropTable m_extraDrops = new DropTable();
     public string m_overrideName = "";
     public float m_respawnTimeMinutes;
     public float m_spawnOffset = 0.5f;
@@ -109,7 +103,13 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
 
 public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7 }
 
-public class Destructible : MonoBehaviour
+public interface IDestructible
+{
+    DestructibleType GetDestructibleType();
+    void Damage(HitData hit);
+}
+
+public class Destructible : MonoBehaviour, IDestructible
 {
     public DestructibleType m_destructibleType = DestructibleType.Default;
     public float m_health = 1f;
@@ -139,7 +139,7 @@ public class Destructible : MonoBehaviour
     }
 }
 
-public class TreeLog : MonoBehaviour
+public class TreeLog : MonoBehaviour, IDestructible
 {
     public float m_health = 60f;
     public int m_minToolTier;
@@ -204,7 +204,7 @@ public class TerrainOp : MonoBehaviour
     }
 }
 
-public class WearNTear : MonoBehaviour
+public class WearNTear : MonoBehaviour, IDestructible
 {
     public static List<WearNTear> s_allInstances = new List<WearNTear>();
     public GameObject m_new;
@@ -220,10 +220,16 @@ public class WearNTear : MonoBehaviour
     public void Awake() => s_allInstances.Add(this);
     public void OnDestroy() => s_allInstances.Remove(this);
 
-    public float GetHealthPercentage()
+    public DestructibleType GetDestructibleType() => DestructibleType.Default;
+
+    public void Damage(HitData hit)
     {
         var zdo = GetComponent<ZNetView>()?.GetZDO();
-        return zdo == null ? 1f : Mathf.Clamp01(zdo.GetFloat("health", m_health) / m_health);
+        if (zdo == null || hit == null) return;
+        float health = zdo.GetFloat("health", m_health) - hit.GetTotalDamage();
+        zdo.Set("health", health);
+        m_hitEffect?.Create(transform.position, Quaternion.identity, null, 1f);
+        if (health <= 0f) Destroy();
     }
 
     public bool Remove(bool blockDrop = false)

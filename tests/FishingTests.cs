@@ -1,0 +1,53 @@
+using System.Globalization;
+using System.Linq;
+using DeepWatersHost;
+using UnityEngine;
+using ValheimDeepWaters;
+using Xunit;
+
+namespace DeepWatersTests;
+
+[Collection("game")]
+public sealed class FishingTests(GameFixture fixture)
+{
+    private GameSession Game => fixture.Game;
+
+    // Casts with vdw_debug catch, sets the hook on "FISH ON!", reels until the fish lands.
+    internal static string CatchOne(GameSession game, string fish)
+    {
+        game.Run("vdw_give rod");
+        game.Run("vdw_give worm 5");
+        game.Run("vdw_give hook_small 5");
+        game.Run("equip VDW_FishingRod");
+        game.Run("press H");
+        game.Run("press B");
+        game.Run("go shore");
+        string seen = "";
+        // Setting the hook is a chance, as in the game: cast again after a miss.
+        for (int cast = 0; cast < 6 && !seen.Contains("Caught "); cast++)
+        {
+            game.Run("vdw_debug catch " + fish);
+            string now = game.Run("hold Attack") + game.Run("wait 1") + game.Run("release Attack");
+            for (int i = 0; i < 60 && !now.Contains("FISH ON!"); i++) now += game.Run("wait 0.5");
+            now += game.Run("press Block") + game.Run("hold Block");
+            for (int i = 0; i < 120 && !now.Contains("Caught ") && !now.Contains("reel in your line"); i++) now += game.Run("wait 0.5");
+            game.Run("release Block");
+            seen += now;
+        }
+        return seen;
+    }
+
+    [Fact]
+    public void ACastEndsWithTheFishLandedWeighedAndLogged()
+    {
+        string seen = CatchOne(Game, "perch");
+        Assert.True(seen.Contains("Caught Perch!"), seen);
+        var fish = Object.FindObjectsOfType<ItemDrop>().Select(d => d.m_itemData)
+            .Concat(Player.m_localPlayer.GetInventory().GetAllItems())
+            .First(i => i.m_customData.ContainsKey("vdw_weight_kg"));
+        Assert.Equal(ContentRegistry.FishItems["perch"].GetComponent<ItemDrop>().m_itemData.m_shared.m_name, fish.m_shared.m_name);
+        float kg = float.Parse(fish.m_customData["vdw_weight_kg"], CultureInfo.InvariantCulture);
+        Assert.InRange(kg, 0.01f, 5f);
+        Assert.True(CatchLog.Load(Player.m_localPlayer)["perch"].Count >= 1);
+    }
+}
