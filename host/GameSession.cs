@@ -78,6 +78,7 @@ public sealed class GameSession
                 case "screen": Screen(); break;
                 case "inv": Inventory(); break;
                 case "drop": Drop(rest); break;
+                case "tooltip": Tooltip(rest); break;
                 default: global::Console.instance.TryRunCommand(line); Frames(1); break;
             }
         }
@@ -225,6 +226,12 @@ public sealed class GameSession
         if (item == null) { Say("host: no " + name + " in the inventory"); return; }
         Me.DropItem(Me.GetInventory(), item, item.m_stack);
         Frames(1);
+    }
+
+    private void Tooltip(string name)
+    {
+        var item = FindItem(name);
+        Say(item == null ? "host: no " + name + " in the inventory" : Localization.instance.Localize(item.GetTooltip()));
     }
 
     // What the player sees now: the messages on screen, what IMGUI drew this frame, and the open panels' texts.

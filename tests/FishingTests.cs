@@ -40,7 +40,7 @@ public sealed class FishingTests(GameFixture fixture)
     [Fact]
     public void ACastEndsWithTheFishLandedWeighedAndLogged()
     {
-        string seen = CatchOne(Game, "perch");
+        string seen = CatchOne(fixture.Fresh(), "perch");
         Assert.True(seen.Contains("Caught Perch!"), seen);
         var fish = Object.FindObjectsOfType<ItemDrop>().Select(d => d.m_itemData)
             .Concat(Player.m_localPlayer.GetInventory().GetAllItems())

@@ -17,6 +17,16 @@ public sealed class GameFixture
         Game = GameSession.Start(folder);
         Game.Run("devcommands");
     }
+
+    // A test starts from an empty bag on the Meadows shore.
+    public GameSession Fresh()
+    {
+        var player = Player.m_localPlayer;
+        player.UnequipAllItems();
+        player.GetInventory().RemoveAll();
+        Game.Run("go shore");
+        return Game;
+    }
 }
 
 [CollectionDefinition("game")]
