@@ -50,4 +50,21 @@ public sealed class FishingTests(GameFixture fixture)
         Assert.InRange(kg, 0.01f, 5f);
         Assert.True(CatchLog.Load(Player.m_localPlayer)["perch"].Count >= 1);
     }
+
+    [Fact]
+    public void TheVanillaRodAndACastWithoutBaitAreRefused()
+    {
+        var game = fixture.Fresh();
+        var oldRod = Player.m_localPlayer.GetInventory().AddItem("FishingRod", 1);
+        Assert.Contains("This old rod is no use here", game.Run("equip FishingRod"));
+        Assert.False(oldRod.m_equipped);
+
+        game.Run("vdw_give rod");
+        game.Run("vdw_give hook_small 1");
+        game.Run("equip VDW_FishingRod");
+        game.Run("press H");
+        string cast = game.Run("hold Attack") + game.Run("wait 1") + game.Run("release Attack") + game.Run("wait 1");
+        Assert.True(cast.Contains("Put bait in your tackle slot"), cast);
+        Assert.DoesNotContain("Cast...", cast);
+    }
 }

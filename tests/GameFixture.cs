@@ -18,12 +18,14 @@ public sealed class GameFixture
         Game.Run("devcommands");
     }
 
-    // A test starts from an empty bag on the Meadows shore.
+    // A test starts with no line out, an empty bag and tackle, on the Meadows shore.
     public GameSession Fresh()
     {
         var player = Player.m_localPlayer;
+        ValheimDeepWaters.FishingController.Shutdown();
         player.UnequipAllItems();
         player.GetInventory().RemoveAll();
+        ValheimDeepWaters.Tackle.Get(player).RemoveAll();
         Game.Run("go shore");
         return Game;
     }

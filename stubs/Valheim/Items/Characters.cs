@@ -190,6 +190,7 @@ public class Humanoid : Character
         if (item == null || amount <= 0 || !inventory.ContainsItem(item)) return false;
         if (IsItemEquiped(item)) UnequipItem(item, false);
         var drop = ItemDrop.DropItem(item, amount, transform.position + transform.forward + Vector3.up, transform.rotation);
+        drop.m_autoPickup = false;
         if (amount >= item.m_stack) inventory.RemoveItem(item); else inventory.RemoveItem(item, amount);
         Message(MessageHud.MessageType.TopLeft, "$msg_dropped " + drop.m_itemData.m_shared.m_name, drop.m_itemData.m_stack, item.GetIcon());
         return true;
@@ -280,12 +281,22 @@ public class Player : Humanoid
         if (input && ZInput.GetButtonDown("Use")) Interact(FindHoverObject(), false, ZInput.GetButton("AltPlace"));
         UpdateEnvStatusEffects();
         UpdateFood(dt);
+        AutoPickup();
         if ((m_knownTimer += dt) > 1f) { m_knownTimer = 0f; UpdateKnownRecipesList(); }
     }
 
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
         m_attack = attack; m_attackHold = attackHold; m_secondaryAttack = secondaryAttack; m_blocking = blockHold; m_crouch = crouch; m_run = run;
+    }
+
+    public float m_autoPickupRange = 2f;
+    // Items lying within reach go into the bag by themselves, as the game does.
+    void AutoPickup()
+    {
+        foreach (var drop in FindObjectsOfType<ItemDrop>())
+            if (drop.m_autoPickup && drop.m_itemData != null && Vector3.Distance(drop.transform.position, transform.position) < m_autoPickupRange
+                && m_inventory.CanAddItem(drop.m_itemData)) Pickup(drop.gameObject);
     }
 
     public void UpdateEnvStatusEffects()
