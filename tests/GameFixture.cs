@@ -13,7 +13,10 @@ public sealed class GameFixture
     public GameFixture()
     {
         string folder = Path.Combine(Path.GetTempPath(), "vdw-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
+        // An older install: its settings file has the old name, a changed setting and one this version dropped.
+        Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "trippy.valheimdeepwaters.cfg"),
+            "[1 General]\nReel Sound Volume = 0.3\nOld Removed Setting = 7\n");
         Game = GameSession.Start(folder);
         Game.Run("devcommands");
     }
