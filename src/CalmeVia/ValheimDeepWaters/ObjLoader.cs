@@ -13,7 +13,18 @@ namespace ValheimDeepWaters
     /// </summary>
     internal static class ObjLoader
     {
+        /// <summary>The mesh, or null with a warning when the file can't be read.</summary>
         public static Mesh Load(string path)
+        {
+            try { return Read(path); }
+            catch (Exception ex) when (ex is IOException or FormatException or ArgumentException or IndexOutOfRangeException)
+            {
+                Plugin.Log.LogWarning($"Custom models: failed loading '{path}' ({ex.Message}).");
+                return null;
+            }
+        }
+
+        private static Mesh Read(string path)
         {
             var v = new List<Vector3>();
             var vt = new List<Vector2>();
