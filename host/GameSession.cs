@@ -130,7 +130,7 @@ public sealed class GameSession
     {
         var item = FindItem(name);
         if (item == null) { Say("host: no " + name + " in the inventory"); return; }
-        Me.UseItem(Me.GetInventory(), item, true);
+        Me.UseItem(Me.GetInventory(), item, false);
         Frames(1);
     }
 

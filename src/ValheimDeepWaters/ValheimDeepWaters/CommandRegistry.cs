@@ -61,7 +61,7 @@ namespace ValheimDeepWaters
                 else if (what.StartsWith("buff_", StringComparison.OrdinalIgnoreCase) &&
                          FishingBuffs.Buffs.ContainsKey(what.Substring(5))) prefabName = "VDW_Buff_" + what.Substring(5);
                 else if (ContentRegistry.Baits.ContainsKey(what)) prefabName = "VDW_Bait_" + what;
-                else if (ContentRegistry.Fish.ContainsKey(what)) prefabName = "VDW_Fish_" + what;
+                else if (ContentRegistry.Fish.ContainsKey(what)) prefabName = ContentRegistry.FishItems.TryGetValue(what, out GameObject fishItem) ? fishItem.name : "VDW_Fish_" + what;
                 else
                 {
                     Console.instance.Print("Unknown item. See vdw_debug listfish / listbait / listrods / listhooks / listbuffs.");
@@ -85,7 +85,7 @@ namespace ValheimDeepWaters
             public override string Name => "vdw_debug";
             public override bool IsCheat => true;
             public override string Help =>
-                "Deep Waters testing tools. Usage: vdw_debug [bite | catch <fish> | boss <fish> | worms | horn | resetlog | rank <points> | resetrank | master <fish> <count> | variant <golden|albino> | rarefish <fish> <golden|albino> | wear <crown|pearl|rune> [axis value] | paint <chest|legs|both|alpha|off|dump> | pose <name> [seconds] [delay] [fps] | tokens | listrods | listhooks | listbuffs | listfish | listbait]";
+                "Deep Waters testing tools. Usage: vdw_debug [bite | catch <fish> | boss <fish> | worms | horn | resetlog | rank <points> | resetrank | master <fish> <count> | variant <golden|albino> | rarefish <fish> <golden|albino> | ice | wear <crown|pearl|rune> [axis value] | paint <chest|legs|both|alpha|off|dump> | pose <name> [seconds] [delay] [fps] | tokens | listrods | listhooks | listbuffs | listfish | listbait]";
 
             public override void Run(string[] args)
             {
