@@ -79,6 +79,10 @@ public sealed class GameSession
                 case "inv": Inventory(); break;
                 case "drop": Drop(rest); break;
                 case "tooltip": Tooltip(rest); break;
+                case "rightclick": RightClick(rest); break;
+                case "dragitem": DragItem(words); break;
+                case "mousedrag": MouseDrag(rest); break;
+                case "setting": Setting(rest); break;
                 default: global::Console.instance.TryRunCommand(line); Frames(1); break;
             }
         }
@@ -187,8 +191,9 @@ public sealed class GameSession
 
     private void Click(string label)
     {
-        var button = Object.FindObjectsOfType<UnityEngine.UI.Button>()
-            .FirstOrDefault(b => b.gameObject.activeInHierarchy && Label(b.gameObject).Contains(label, StringComparison.OrdinalIgnoreCase));
+        var shown = Object.FindObjectsOfType<UnityEngine.UI.Button>().Where(b => b.gameObject.activeInHierarchy).ToList();
+        var button = shown.FirstOrDefault(b => Label(b.gameObject).Trim().Equals(label, StringComparison.OrdinalIgnoreCase))
+            ?? shown.FirstOrDefault(b => Label(b.gameObject).Contains(label, StringComparison.OrdinalIgnoreCase));
         if (button != null) button.onClick.Invoke();
         else GUI.ClickNext(label);
         Frames(1);
@@ -197,6 +202,61 @@ public sealed class GameSession
     private static string Label(GameObject go) => string.Join(" ",
         go.GetComponentsInChildren<UnityEngine.UI.Text>().Select(t => t.text)
           .Concat(go.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text)));
+
+    // An inventory slot holding ITEM, in the open inventory screen's grids (the player's, a container's, the mod's own).
+    private static (InventoryGrid grid, ItemDrop.ItemData item)? SlotOf(string name) =>
+        Object.FindObjectsOfType<InventoryGrid>().Where(g => g.gameObject.activeInHierarchy && g.GetInventory() != null)
+            .SelectMany(g => g.GetInventory().GetAllItems().Select(i => (grid: g, item: i)))
+            .Where(s => (s.item.m_dropPrefab != null ? s.item.m_dropPrefab.name : s.item.m_shared.m_name).Equals(name, StringComparison.OrdinalIgnoreCase))
+            .Select(s => ((InventoryGrid, ItemDrop.ItemData)?)s).FirstOrDefault();
+
+    // Right-click on an item in the open inventory screen.
+    private void RightClick(string name)
+    {
+        if (SlotOf(name) is not var (grid, item)) { Say("host: no " + name + " on screen (open the inventory: press Tab)"); return; }
+        grid.RightClick(item.m_gridPos.x, item.m_gridPos.y);
+        Frames(1);
+    }
+
+    // dragitem ITEM PANEL X Y: picks ITEM up and drops it on cell X,Y of the grid in PANEL (Player, Container, VDW_Tackle).
+    private void DragItem(string[] w)
+    {
+        var target = Object.FindObjectsOfType<InventoryGrid>().FirstOrDefault(g => g.gameObject.activeInHierarchy && g.transform.parent != null
+            && g.transform.parent.name.Contains(w[2], StringComparison.OrdinalIgnoreCase));
+        if (SlotOf(w[1]) is not var (grid, item) || target == null) { Say("host: no " + w[1] + " or no " + w[2] + " on screen"); return; }
+        grid.Click(item.m_gridPos.x, item.m_gridPos.y);
+        target.Click(int.Parse(w[3]), w.Length > 4 ? int.Parse(w[4]) : 0);
+        Frames(1);
+    }
+
+    // mousedrag LABEL DX DY: presses the left button on the drawn LABEL, moves the mouse by DX,DY screen pixels, lets go.
+    private void MouseDrag(string rest)
+    {
+        string[] w = rest.Split(' ');
+        string label = string.Join(" ", w[..^2]);
+        var at = GUI.DrawnItems.Where(i => i.text.Contains(label, StringComparison.OrdinalIgnoreCase)).Select(i => i.rect.center).DefaultIfEmpty(new Vector2(-1, -1)).Last();
+        if (at.x < 0) { Say("host: no " + label + " on screen"); return; }
+        var to = at + new Vector2(float.Parse(w[^2], CultureInfo.InvariantCulture), float.Parse(w[^1], CultureInfo.InvariantCulture));
+        foreach (var (type, p) in new[] { (EventType.MouseDown, at), (EventType.MouseDrag, to), (EventType.MouseUp, to) })
+        {
+            Input.SetMousePosition(new Vector3(p.x, UnityEngine.Screen.height - p.y, 0));
+            Input.SetMouseButton(0, type != EventType.MouseUp);
+            GUI.QueueEvent(new UnityEngine.Event { type = type, button = 0, screenMousePosition = p });
+            Frames(1);
+        }
+    }
+
+    // setting KEY [= VALUE]: shows or changes a plug-in setting, as the in-game configuration manager does.
+    private void Setting(string rest)
+    {
+        string[] kv = rest.Split(" = ", 2);
+        var entry = Object.FindObjectsOfType<BepInEx.BaseUnityPlugin>().SelectMany(p => p.Config.Entries.Values)
+            .FirstOrDefault(e => e.Definition.Key.Equals(kv[0].Trim(), StringComparison.OrdinalIgnoreCase));
+        if (entry == null) { Say("host: no setting " + kv[0]); return; }
+        if (kv.Length > 1) entry.SetSerializedValue(kv[1].Trim());
+        Frames(1);
+        Say(entry.Definition.Key + " = " + entry.GetSerializedValue());
+    }
 
     private void Go(string place)
     {

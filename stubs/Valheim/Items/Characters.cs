@@ -69,8 +69,6 @@ public class Humanoid : Character
     }
     void OnInventoryChanged()
     {
-        foreach (var it in EquippedItems().ToList())
-            if (!m_inventory.ContainsItem(it)) UnequipItem(it, false);
         if (this is Player p) p.UpdateKnownRecipesList();
     }
     public override void Update()
@@ -102,7 +100,7 @@ public class Humanoid : Character
 
     public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
-        if (item == null || !item.IsEquipable() || IsItemEquiped(item)) return false;
+        if (item == null || !item.IsEquipable() || IsItemEquiped(item) || !m_inventory.ContainsItem(item)) return false;
         var t = item.m_shared.m_itemType;
         switch (t)
         {
