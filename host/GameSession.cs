@@ -62,7 +62,7 @@ public sealed class GameSession
                 case "release": SetKeys(rest, false); Frames(1); break;
                 case "scroll":
                     Input.SetScroll(float.Parse(rest, CultureInfo.InvariantCulture));
-                    GUI.QueueEvent(new UnityEngine.Event { type = EventType.ScrollWheel, delta = new Vector2(0, -float.Parse(rest, CultureInfo.InvariantCulture)) });
+                    GUI.QueueEvent(new UnityEngine.Event { type = EventType.ScrollWheel, delta = new Vector2(0, -float.Parse(rest, CultureInfo.InvariantCulture)), alt = Input.GetKey(KeyCode.LeftAlt) });
                     Frames(1); break;
                 case "equip": Equip(rest); break;
                 case "useitem": UseItem(rest); break;
