@@ -72,6 +72,39 @@ public sealed class TackleTests(GameFixture fixture) : IDisposable
         Assert.Null(Tackle.ItemIn(Me, Tackle.HookSlot));
     }
 
+    [Fact]
+    public void TackleGoesToTheGraveAndComesBackSeatedWhenLooted()
+    {
+        var game = Give(fixture, "rod", "worm 5", "tackle_leader_gut 2");
+        game.Run("press Tab");
+        foreach (string item in new[] { "VDW_FishingRod", "VDW_Bait_worm", "VDW_Tackle_leader_gut" }) game.Run("rightclick " + item);
+        game.Run("press Tab");
+        game.Run("die");
+        Assert.Null(Tackle.RodIn(Me));
+        game.Run("use Player_tombstone");
+        game.Run("click Take all");
+        game.Run("press Tab");
+        Assert.Equal("Worm", Name(Tackle.BaitSlot));
+        Assert.Equal("Gut Leader", Name(Tackle.LeaderSlot));
+        Assert.True(Me.GetCurrentWeapon() == Tackle.RodIn(Me) && Tackle.RodIn(Me) != null);
+    }
+
+    [Fact]
+    public void TurningReelsLinesAndFloatsOffTurnsTheirRecipesAndSlotsOff()
+    {
+        var game = Clean(fixture);
+        var reel = ObjectDB.instance.m_recipes.First(r => r.m_item != null && r.m_item.name == "VDW_Tackle_reel_bronze");
+        try
+        {
+            game.Run("setting Reels, Lines and Floats = false");
+            Assert.False(reel.m_enabled);
+            Assert.Equal(-1, Tackle.SlotFor(reel.m_item.m_itemData));
+        }
+        finally { game.Run("setting Reels, Lines and Floats = true"); }
+        Assert.True(reel.m_enabled);
+        Assert.Equal(Tackle.ReelSlot, Tackle.SlotFor(reel.m_item.m_itemData));
+    }
+
     [Theory]
     [InlineData("Carolina rig", "tackle_weight_egg_sinker", "tackle_leader_gut")]
     [InlineData("Bottom rig", "tackle_weight_egg_sinker")]

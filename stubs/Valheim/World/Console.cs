@@ -97,6 +97,8 @@ public class Terminal : MonoBehaviour
         });
         new ConsoleCommand("spawn", "[prefab] [amount] [level] - spawns in front of you", Spawn, isCheat: true,
             optionsFetcher: () => ZNetScene.instance != null ? ZNetScene.instance.m_prefabs.Where(p => p != null).Select(p => p.name).ToList() : new List<string>());
+        // The player dies (his grave is left where he fell) and, in this stand-in, gets up again on the spot.
+        new ConsoleCommand("die", "kill yourself", a => { var p = Player.m_localPlayer; if (p == null) return; p.OnDeath(); p.m_dead = false; });
         new ConsoleCommand("pos", "Prints your position", a =>
         {
             var p = Player.m_localPlayer;
