@@ -101,8 +101,9 @@ public sealed class CatchRewardsTests(GameFixture fixture)
         game.Run("vdw_give worm 5000");
         Assert.False(Bag.HaveEmptySlot());
         Assert.Contains("Catch log: 5 species! You receive 3 Small Hooks.", game.Run("vdw_debug master trout 1"));
-        Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), d => d.name.StartsWith("VDW_Hook_small") && d.m_itemData.m_stack == 3
+        var dropped = Object.FindObjectsOfType<ItemDrop>().Single(d => d.name.StartsWith("VDW_Hook_small") && d.m_itemData.m_stack == 3
             && Vector3.Distance(d.transform.position, Player.m_localPlayer.transform.position) < 2f);
+        Object.DestroyImmediate(dropped.gameObject);
         Bag.RemoveAll();
         Assert.DoesNotContain("Catch log:", game.Run("vdw_debug master herring 1"));
         Assert.Empty(Bag.GetAllItems());
