@@ -79,6 +79,8 @@ public sealed class GameSession
                 case "inv": Inventory(); break;
                 case "drop": Drop(rest); break;
                 case "tooltip": Tooltip(rest); break;
+                case "spawns": Spawns(); break;
+                case "look": Look(float.Parse(rest, CultureInfo.InvariantCulture)); break;
                 default: global::Console.instance.TryRunCommand(line); Frames(1); break;
             }
         }
@@ -232,6 +234,23 @@ public sealed class GameSession
     {
         var item = FindItem(name);
         Say(item == null ? "host: no " + name + " in the inventory" : Localization.instance.Localize(item.GetTooltip()));
+    }
+
+    // Looks DEGREES down (negative: up) from straight ahead; 0 looks ahead again.
+    private void Look(float down)
+    {
+        Me.m_lookDir = down == 0f ? Vector3.zero : Quaternion.AngleAxis(down, Me.transform.right) * Me.transform.forward;
+        Frames(1);
+        Say("Looking " + Me.GetLookDir().ToString("F2"));
+    }
+
+    // The spawn data of the nearest zone's SpawnSystem for the biome the player stands in.
+    private static void Spawns()
+    {
+        var biome = Heightmap.FindBiome(Me.transform.position);
+        var sys = SpawnSystem.m_instances.OrderBy(s => Vector3.Distance(s.transform.position, Me.transform.position)).FirstOrDefault();
+        var names = sys == null ? [] : sys.m_spawnLists.Where(l => l != null).SelectMany(l => l.m_spawners).Where(s => (s.m_biome & biome) != 0).Select(s => s.m_name);
+        Say($"Spawns ({biome}): " + string.Join(", ", names));
     }
 
     // What the player sees now: the messages on screen, what IMGUI drew this frame, and the open panels' texts.

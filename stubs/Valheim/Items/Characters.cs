@@ -43,7 +43,8 @@ public class Character : MonoBehaviour, Hoverable
     public virtual bool IsSwimming() => Floating.GetLiquidLevel(transform.position) - transform.position.y > 1.2f;
     public virtual bool IsOnGround() => !IsSwimming();
     public bool IsAttached() => this is Player p && p.m_attached;
-    public Vector3 GetLookDir() => transform.forward;
+    [NonSerialized] public Vector3 m_lookDir;
+    public Vector3 GetLookDir() => m_lookDir == Vector3.zero ? transform.forward : m_lookDir;
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool localize = true)
     {
         if (this == Player.m_localPlayer) MessageHud.instance?.ShowMessage(type, msg, amount, icon, false, localize);
@@ -737,11 +738,12 @@ public class Attack
     {
         var t = m_character.transform;
         var pos = t.position + Vector3.up * 1.5f + t.forward * 0.5f;
+        var aim = m_character.GetLookDir();
         var go = UnityEngine.Object.Instantiate(m_attackProjectile, pos, t.rotation);
         go.SetActive(true);
         var proj = go.GetComponent<Projectile>() ?? go.AddComponent<Projectile>();
         var hit = new HitData { m_damage = m_weapon.m_shared.m_damages, m_attacker = m_character, m_skill = m_weapon.m_shared.m_skillType };
-        proj.Setup(m_character, (t.forward + Vector3.up * 0.15f).normalized * m_projectileVel, 10f, hit, m_weapon, null);
+        proj.Setup(m_character, (aim + Vector3.up * 0.15f).normalized * m_projectileVel, 10f, hit, m_weapon, null);
         if (m_weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon || m_weapon.m_shared.m_skillType == Skills.SkillType.Spears && m_attackType == AttackType.Projectile)
         {
             m_character.UnequipItem(m_weapon, false);
