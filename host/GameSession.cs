@@ -79,6 +79,8 @@ public sealed class GameSession
                 case "inv": Inventory(); break;
                 case "drop": Drop(rest); break;
                 case "tooltip": Tooltip(rest); break;
+                case "move": Move(rest, false); break;
+                case "take": Move(rest, true); break;
                 default: global::Console.instance.TryRunCommand(line); Frames(1); break;
             }
         }
@@ -228,9 +230,22 @@ public sealed class GameSession
         Frames(1);
     }
 
+    // Ctrl+click on an item: from the bag into the open chest, or out of it.
+    private void Move(string name, bool take)
+    {
+        var gui = InventoryGui.instance;
+        var item = take ? InChest(name) : FindItem(name);
+        if (item == null || gui.m_currentContainer == null) { Say("host: no " + name + " to move (or no chest open)"); return; }
+        gui.OnSelectedItem(take ? gui.m_containerGrid : gui.m_playerGrid, item, item.m_gridPos, InventoryGrid.Modifier.Move);
+        Frames(1);
+    }
+
+    private static ItemDrop.ItemData? InChest(string name) => InventoryGui.instance.m_currentContainer?.GetInventory().GetAllItems()
+        .FirstOrDefault(i => (i.m_dropPrefab != null && i.m_dropPrefab.name.Equals(name, StringComparison.OrdinalIgnoreCase)) || i.m_shared.m_name.Equals(name, StringComparison.OrdinalIgnoreCase));
+
     private void Tooltip(string name)
     {
-        var item = FindItem(name);
+        var item = FindItem(name) ?? InChest(name);
         Say(item == null ? "host: no " + name + " in the inventory" : Localization.instance.Localize(item.GetTooltip()));
     }
 

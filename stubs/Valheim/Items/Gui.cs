@@ -108,7 +108,7 @@ public class InventoryGui : MonoBehaviour
         if (p == null) return;
         if (ZInput.GetButtonDown("Inventory") || (m_visible && ZInput.GetButtonDown("JoyButtonB"))) { if (m_visible) Hide(); else Show(null); }
         if (!m_visible) return;
-        if (m_currentContainer != null && (m_currentContainer == null || Vector3.Distance(m_currentContainer.transform.position, p.transform.position) > 4f)) Hide();
+        if ((object)m_currentContainer != null && (m_currentContainer == null || Vector3.Distance(m_currentContainer.transform.position, p.transform.position) > 4f)) Hide();
         if (!m_visible) return;
         UpdateInventory(p);
         UpdateContainer(p);
