@@ -190,7 +190,8 @@ public sealed class GameSession
     private void Click(string label)
     {
         var button = Object.FindObjectsOfType<UnityEngine.UI.Button>()
-            .FirstOrDefault(b => b.gameObject.activeInHierarchy && Label(b.gameObject).Contains(label, StringComparison.OrdinalIgnoreCase));
+            .Where(b => b.gameObject.activeInHierarchy && Label(b.gameObject).Contains(label, StringComparison.OrdinalIgnoreCase))
+            .OrderBy(b => Label(b.gameObject).Trim().Equals(label, StringComparison.OrdinalIgnoreCase) ? 0 : 1).FirstOrDefault();
         if (button != null) button.onClick.Invoke();
         else GUI.ClickNext(label);
         Frames(1);

@@ -151,6 +151,14 @@ namespace ValheimDeepWaters
                 }
                 try
                 {
+                    FisherGear.Register();
+                }
+                catch (Exception ex)
+                {
+                    Plugin.Log.LogError("Fisherman's gear failed: " + ex);
+                }
+                try
+                {
                     Hildir.Register();
                 }
                 catch (Exception ex)
@@ -174,14 +182,6 @@ namespace ValheimDeepWaters
                     Plugin.Log.LogError("Spear fishing failed: " + ex);
                 }
                 TraderPanel.Ensure();
-                try
-                {
-                    FisherGear.Register();
-                }
-                catch (Exception ex)
-                {
-                    Plugin.Log.LogError("Fisherman's gear failed: " + ex);
-                }
                 RemoveVanillaFishingGear();
                 BaitSources.Register();
                 try
