@@ -77,7 +77,9 @@ public sealed class WorldTests(GameFixture fixture)
         bag.AddItem("FishingBaitSwamp", 7);
         game.Run("drop FishingRod");
         game.Run("drop FishingBaitSwamp");
-        var drops = Object.FindObjectsOfType<ItemDrop>().Select(d => (Utils.GetPrefabName(d.gameObject), d.m_itemData.m_stack)).ToList();
+        // What lies within reach is picked up again, as in the game: look on the ground and in the bag.
+        var drops = Object.FindObjectsOfType<ItemDrop>().Select(d => (Utils.GetPrefabName(d.gameObject), d.m_itemData.m_stack))
+            .Concat(bag.GetAllItems().Select(i => (i.m_dropPrefab.name, i.m_stack))).ToList();
         Assert.DoesNotContain(drops, d => d.Item1 == "FishingRod" || d.Item1 == "FishingBaitSwamp");
         Assert.Contains(("VDW_FishingRod", 1), drops);
         Assert.Contains(("VDW_Bait_leech", 7), drops);
