@@ -136,9 +136,13 @@ public sealed class GameSession
 
     private void Craft(string name)
     {
+        bool upgrade = name.EndsWith(" upgrade", StringComparison.OrdinalIgnoreCase);
+        if (upgrade) name = name[..^8].Trim();
         var recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.name.Equals(name, StringComparison.OrdinalIgnoreCase));
         if (recipe == null) { Say("host: no recipe for " + name); return; }
-        InventoryGui.instance.Craft(Me, recipe);
+        // The player steps up to the station the recipe needs (E on it), then crafts.
+        Me.SetCraftingStation(recipe.m_craftingStation == null ? null : CraftingStation.HaveBuildStationInRange(recipe.m_craftingStation.m_name, Me.transform.position));
+        InventoryGui.instance.Craft(Me, recipe, upgrade);
         Frames(1);
     }
 

@@ -190,6 +190,7 @@ public class Humanoid : Character
         if (item == null || amount <= 0 || !inventory.ContainsItem(item)) return false;
         if (IsItemEquiped(item)) UnequipItem(item, false);
         var drop = ItemDrop.DropItem(item, amount, transform.position + transform.forward + Vector3.up, transform.rotation);
+        drop.m_autoPickup = false;
         if (amount >= item.m_stack) inventory.RemoveItem(item); else inventory.RemoveItem(item, amount);
         Message(MessageHud.MessageType.TopLeft, "$msg_dropped " + drop.m_itemData.m_shared.m_name, drop.m_itemData.m_stack, item.GetIcon());
         return true;
@@ -219,6 +220,7 @@ public class Player : Humanoid
     public EffectList m_consumeItemEffects = new EffectList();
     public float m_maxStamina = 100f;
     public float m_interactDistance = 3f;
+    public float m_autoPickupRange = 2.5f;
     [NonSerialized] public float m_stamina = 100f;
     [NonSerialized] public HashSet<string> m_knownRecipes = new HashSet<string>();
     [NonSerialized] public HashSet<string> m_knownMaterial = new HashSet<string>();
@@ -278,6 +280,7 @@ public class Player : Humanoid
         if (m_secondaryAttack) { m_secondaryAttack = false; StartAttack(null, true); }
         if (m_doodadController != null) UpdateDoodadControls(dt);
         if (input && ZInput.GetButtonDown("Use")) Interact(FindHoverObject(), false, ZInput.GetButton("AltPlace"));
+        AutoPickup(dt);
         UpdateEnvStatusEffects();
         UpdateFood(dt);
         if ((m_knownTimer += dt) > 1f) { m_knownTimer = 0f; UpdateKnownRecipesList(); }
@@ -286,6 +289,18 @@ public class Player : Humanoid
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
         m_attack = attack; m_attackHold = attackHold; m_secondaryAttack = secondaryAttack; m_blocking = blockHold; m_crouch = crouch; m_run = run;
+    }
+
+    // Items within reach (those spawned two metres ahead too) are pulled in and picked up; dropped ones are not.
+    void AutoPickup(float dt)
+    {
+        Vector3 at = transform.position + Vector3.up;
+        foreach (var d in FindObjectsOfType<ItemDrop>())
+        {
+            float dist = Vector3.Distance(d.transform.position, at);
+            if (!d.m_autoPickup || !d.isActiveAndEnabled || dist > m_autoPickupRange || !m_inventory.CanAddItem(d.m_itemData)) continue;
+            if (dist < 0.3f) Pickup(d.gameObject); else d.transform.position += (at - d.transform.position).normalized * 15f * dt;
+        }
     }
 
     public void UpdateEnvStatusEffects()
@@ -380,7 +395,9 @@ public class Player : Humanoid
             available.Add(r);
         }
     }
-    public CraftingStation GetCurrentCraftingStation() => CraftingStation.HaveBuildStationInRange(null, transform.position);
+    [NonSerialized] public CraftingStation m_currentStation;
+    public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation != null ? m_currentStation : CraftingStation.HaveBuildStationInRange(null, transform.position);
 
     public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
     {
@@ -388,9 +405,8 @@ public class Player : Humanoid
         if (discover)
         {
             if (recipe.m_craftingStation != null && !KnowStationLevel(recipe.m_craftingStation.m_name, recipe.m_minStationLevel)) return false;
-            foreach (var r in recipe.m_resources)
-                if (r.m_resItem != null && !IsKnownMaterial(r.m_resItem.m_itemData.m_shared.m_name) && !m_noPlacementCost) return false;
-            return true;
+            var needed = recipe.m_resources.Where(r => r.m_resItem != null && r.m_amount > 0).Select(r => IsKnownMaterial(r.m_resItem.m_itemData.m_shared.m_name));
+            return m_noPlacementCost || (recipe.m_requireOnlyOneIngredient ? needed.Any(k => k) : needed.All(k => k));
         }
         if (!HaveRequirementItems(recipe, false, qualityLevel, amount)) return false;
         var station = recipe.GetRequiredStation(qualityLevel);

@@ -257,13 +257,29 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
         for (int i = m_cooking.Count - 1; i >= 0; i--)
         {
             var (c, t) = m_cooking[i];
-            t += Time.deltaTime; m_cooking[i] = (c, t);
-            if (t >= c.m_cookTime) { m_cooking.RemoveAt(i); Instantiate(c.m_to.gameObject, transform.position + Vector3.up, Quaternion.identity).SetActive(true); }
+            m_cooking[i] = (c, t + Time.deltaTime);
         }
     }
-    public string GetHoverText() => Localization.instance.Localize(m_name);
+    public string GetHoverText() => Localization.instance.Localize(m_name + string.Concat(m_cooking.Select(x => "\n" + x.conv.m_from.m_itemData.m_shared.m_name +
+        (x.t >= x.conv.m_cookTime * 2f && m_overCookedItem != null ? ": burnt" : x.t >= x.conv.m_cookTime ? ": done" : ": cooking"))));
     public string GetHoverName() => Localization.instance.Localize(m_name);
-    public bool Interact(Humanoid user, bool hold, bool alt) => false;
+    // E takes a done item off (burnt past twice its time), else puts the first cookable item of the bag on.
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold) return false;
+        int i = m_cooking.FindIndex(x => x.t >= x.conv.m_cookTime);
+        if (i >= 0)
+        {
+            var (c, t) = m_cooking[i];
+            m_cooking.RemoveAt(i);
+            var made = t >= c.m_cookTime * 2f && m_overCookedItem != null ? m_overCookedItem : c.m_to;
+            Instantiate(made.gameObject, transform.position + Vector3.up, Quaternion.identity).SetActive(true);
+            return true;
+        }
+        var item = user.GetInventory().GetAllItems().FirstOrDefault(it => m_conversion.Any(x => x.m_from != null && x.m_from.m_itemData.m_shared.m_name == it.m_shared.m_name));
+        if (item == null) { user.Message(MessageHud.MessageType.Center, "$msg_nocookitems"); return false; }
+        return UseItem(user, item);
+    }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         var c = m_conversion.FirstOrDefault(x => x.m_from != null && x.m_to != null && item != null && x.m_from.m_itemData.m_shared.m_name == item.m_shared.m_name);

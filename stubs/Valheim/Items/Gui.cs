@@ -261,6 +261,9 @@ public class InventoryGui : MonoBehaviour
         if (m_craftUpgradeItem != null && !player.GetInventory().ContainsItem(m_craftUpgradeItem)) return;
         if (m_craftUpgradeItem == null && m_craftRecipe.m_noCraftOnlyUpgrade) return;
         if (m_craftUpgradeItem == null && !player.GetInventory().CanAddItem(m_craftRecipe.m_item.gameObject, m_craftRecipe.m_amount)) { player.Message(MessageHud.MessageType.Center, "$inventory_full"); return; }
+        // A recipe asking any one of its ingredients takes the first one carried (and gives its extra amount).
+        int oneAmount = 0, extra = 0;
+        var one = m_craftRecipe.m_requireOnlyOneIngredient ? player.GetFirstRequiredItem(player.GetInventory(), m_craftRecipe, qualityLevel, out oneAmount, out extra) : null;
         if (m_craftUpgradeItem != null)
         {
             var up = m_craftUpgradeItem;
@@ -276,11 +279,12 @@ public class InventoryGui : MonoBehaviour
         }
         else
         {
-            int amount = m_craftRecipe.m_amount;
+            int amount = m_craftRecipe.m_amount + (one != null ? extra : 0);
             if (qualityLevel > 1) amount = Mathf.RoundToInt(amount * m_craftRecipe.m_qualityResultAmountMultiplier);
             player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject.name, amount, qualityLevel, m_craftVariant, player.GetPlayerID(), player.GetPlayerName());
         }
-        player.ConsumeResources(m_craftRecipe.m_resources, qualityLevel);
+        if (one != null) player.GetInventory().RemoveItem(one.m_shared.m_name, oneAmount);
+        else player.ConsumeResources(m_craftRecipe.m_resources, qualityLevel);
         var station = player.GetCurrentCraftingStation();
         if (station != null) { station.m_craftItemDoneEffects.Create(player.transform.position, Quaternion.identity); player.RaiseSkill(station.m_craftingSkill, 1f); }
         player.Message(MessageHud.MessageType.Center, "$msg_crafted " + Localization.instance.Localize(shared.m_name) + (qualityLevel > 1 ? " (quality " + qualityLevel + ")" : ""));

@@ -86,6 +86,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             sb.Append("\nWeight: " + (useNonStackedWeight ? item.GetNonStackedWeight() : item.GetWeight(stackOverride)).ToString("0.0"));
             if (s.m_maxQuality > 1) sb.Append("\nQuality: " + qualityLevel);
             if (s.m_useDurability) sb.Append("\nDurability: " + item.m_durability.ToString("0") + "/" + item.GetMaxDurability(qualityLevel).ToString("0"));
+            if (s.m_food > 0f || s.m_foodStamina > 0f) sb.Append("\nHealth: " + s.m_food.ToString("0") + "\nStamina: " + s.m_foodStamina.ToString("0") + "\nDuration: " + (s.m_foodBurnTime / 60f).ToString("0") + "m");
             if (s.m_value > 0) sb.Append("\nValue: " + s.m_value);
             return sb.ToString();
         }
@@ -548,6 +549,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     {
         if (repeat || !(user is Player p) || p != Player.m_localPlayer) return false;
         p.m_knownStations.Add(m_name);
+        p.SetCraftingStation(this);
         InventoryGui.instance?.Show(null, 3);
         return true;
     }

@@ -18,9 +18,9 @@ public static class VanillaPrefabs
             "Copper:30:12 Tin:30:12 Bronze:30:12 Iron:30:12 Silver:30:12 BlackMetal:30:12 FlametalNew:30:12 CopperOre:30:10 TinOre:30:10 IronScrap:30:10 SilverOre:30:10 BronzeNails:100:0.1 IronNails:100:0.1 Coal:50:2 SurtlingCore:50:1 " +
             "Feathers:50:0.1 BoneFragments:50:0.5 GreydwarfEye:50:0.2 Guck:50:0.5 Ooze:50:0.5 Crystal:50:0.5 Chitin:50:0.5 SerpentScale:50:1 HardAntler:50:1 Root:50:0.5 FreezeGland:50:0.5 FrostCore:50:1 JuteRed:50:0.1 LinenThread:50:0.1 Flax:50:0.1 " +
             "MooseSinew:50:0.5 NeckTail:20:0.5 Entrails:50:0.5 Bloodbag:50:0.5 WitheredBone:50:0.5 WolfFang:50:0.5 Carapace:50:0.5 Sap:50:0.1 Eitr:50:0.1 RoyalJelly:50:0.1 CrownJewel:1:0.5 DragonTear:1:0.5 QueenDrop:1:0.5 YagluthDrop:1:0.5 " +
-            "ElakingHairBundle:50:0.5 AncientSeed:50:0.5 BarkaBranch:50:0.5 Ice:50:1 Frostwood:50:2 FreshSeaweed:50:0.1 SealBlubber:50:0.5 Barley:50:0.1 Onion:50:0.1 Thistle:50:0.1 Dandelion:50:0.1 MushroomJotunPuffs:50:0.1 " +
+            "ElakingHairBundle:50:0.5 AncientSeed:50:0.5 BarkaBranch:50:0.5 Ice:50:1 Frostwood:50:2 FreshSeaweed:50:0.1 SealBlubber:50:0.5 Barley:50:0.1 Onion:50:0.1 Carrot:50:0.1 Mushroom:50:0.1 Thistle:50:0.1 Dandelion:50:0.1 MushroomJotunPuffs:50:0.1 " +
             "Thunderstone:50:1:50 Coins:999:0 Amber:50:0.1:5 AmberPearl:50:0.1:10 Ruby:50:0.1:20 SilverNecklace:50:0.1:30"),
-        (T.Consumable, "RawMeat:20:1 LoxMeat:20:1 WolfMeat:20:1 FishRaw:20:1 FishCooked:20:1 CookedMeat:20:1 FishWraps:10:1 Honey:50:0.2 Blueberries:50:0.1 Raspberry:50:0.1 Cloudberry:50:0.1 Lingonberry:50:0.1 " +
+        (T.Consumable, "RawMeat:20:1 LoxMeat:20:1 WolfMeat:20:1 FishRaw:20:1 FishCooked:20:1 CookedMeat:20:1 FishWraps:10:1 Honey:50:0.2 Blueberries:50:0.1 Raspberry:50:0.1 Cloudberry:50:0.1 Lingonberry:50:0.1 Vineberry:50:0.1 Bread:10:0.5 " +
             "MeadHealthMinor:10:1 MeadBaseHealthMinor:10:1 MeadBase:10:1 SpiceForests:50:0.1 SpiceOceans:50:0.1 SpiceMountains:50:0.1 SpicePlains:50:0.1 SpiceMistlands:50:0.1 SpiceAshlands:50:0.1 SpiceDeepNorth:50:0.1"),
         (T.Ammo, "FishingBait:100:0.1 FishingBaitForest:100:0.1 FishingBaitSwamp:100:0.1 FishingBaitPlains:100:0.1 FishingBaitOcean:100:0.1 FishingBaitDeepNorth:100:0.1 FishingBaitCave:100:0.1 FishingBaitMistlands:100:0.1 FishingBaitAshlands:100:0.1 ArrowWood:100:0.1"),
         (T.Fish, "Fish1:1:1:10 Fish2:1:4:20 Fish3:1:8:30 Fish4_cave:1:2:25 Fish5:1:3:30 Fish6:1:2:35 Fish7:1:5:40 Fish8:1:2:40 Fish9:1:8:50 Fish10:1:3:50 Fish11:1:3:60 Fish12:1:2:35"),
@@ -44,7 +44,7 @@ public static class VanillaPrefabs
     static readonly string[] Stations = { "piece_workbench:$piece_workbench", "forge:$piece_forge", "blackforge:$piece_blackforge", "piece_cauldron:$piece_cauldron", "piece_preptable:$piece_preptable",
         "piece_stonecutter:$piece_stonecutter", "piece_artisanstation:$piece_artisanstation", "piece_magetable:$piece_magetable" };
     static readonly string[] Extensions = { "piece_workbench_ext1:piece_workbench", "piece_workbench_ext2:piece_workbench", "forge_ext1:forge", "forge_ext2:forge", "blackforge_ext1:blackforge" };
-    const string GameWords = "inventory_full=Your inventory is full|msg_added=Added|msg_bought=Bought|msg_built=Built|msg_cantcook=This can't be cooked here|msg_cantuseitem=You can't use that|" +
+    const string GameWords = "inventory_full=Your inventory is full|msg_added=Added|msg_bought=Bought|msg_built=Built|msg_cantcook=This can't be cooked here|msg_nocookitems=You have nothing to cook|piece_cookingstation=Cooking station|msg_cantuseitem=You can't use that|" +
         "msg_consumed=Consumed|msg_crafted=Crafted|msg_dropped=Dropped|msg_missingrequirement=Missing requirements|msg_nomore=You can't eat more of that|msg_norepairable=Nothing to repair|" +
         "msg_noroom=No room in your inventory|msg_nostamina=Not enough stamina|msg_notenoughcoins=Not enough coins|msg_repaired=Repaired|msg_welcome=Welcome to Valheim|msg_youdied=You died|" +
         "npc_dontneedthis=I don't need that|piece_chair=Chair|piece_chest=Chest|piece_fermenter=Fermenter|piece_fire=Fire|piece_itemstand=Item stand|piece_itemstand_cantattach=That can't go on this stand|" +
@@ -265,7 +265,17 @@ public static class VanillaPrefabs
         vis.m_rightHand = Child(player, "RightHand"); vis.m_leftHand = Child(player, "LeftHand"); vis.m_helmet = Child(player, "Helmet");
         vis.m_backShield = Child(player, "BackShield"); vis.m_backMelee = Child(player, "BackMelee");
         var body = Child(player, "body").gameObject.AddComponent<SkinnedMeshRenderer>();
-        body.sharedMesh = new Mesh { name = "body" };
+        body.sharedMesh = Mesh.Box("body");
+        // The body's skin, chest and legs layers, and the bones the mod names (a chain from the hips up, legs and shoulders).
+        body.sharedMaterial = new Material(Shader.Find("Custom/Player")) { name = "PlayerMat" };
+        foreach (var layer in new[] { "_MainTex", "_ChestTex", "_LegsTex" }) body.sharedMaterial.SetTexture(layer, new Texture2D(8, 8) { name = "player" + layer });
+        var bones = new List<Transform>();
+        Transform Bone(Transform parent, string name, float up) { var b = Child(parent.gameObject, name); b.localPosition = new Vector3(0f, up, 0f); bones.Add(b); return b; }
+        var hips = Bone(player.transform, "Hips", 1f);
+        var chest = Bone(Bone(Bone(hips, "Spine", 0.1f), "Spine1", 0.15f), "Spine2", 0.15f);
+        Bone(Bone(chest, "Neck", 0.2f), "Head", 0.1f);
+        Bone(chest, "LeftShoulder", 0.15f); Bone(chest, "RightShoulder", 0.15f); Bone(hips, "LeftUpLeg", -0.1f); Bone(hips, "RightUpLeg", -0.1f);
+        body.bones = bones.ToArray(); body.rootBone = hips;
         vis.m_bodyModel = body;
         player.AddComponent<CapsuleCollider>();
         var p = player.AddComponent<Player>();

@@ -107,7 +107,7 @@ internal static class RodUpgrades
             {
                 if (ContentRegistry.GetRod(item) == null || item.m_quality >= item.m_shared.m_maxQuality) continue;
                 var rec = ObjectDB.instance.GetRecipe(item);
-                if (rec != null && rec.m_enabled) set.Add(rec.name);
+                if (rec != null && rec.m_enabled) set.Add(rec.m_item.m_itemData.m_shared.m_name);
             }
         }
     }
