@@ -57,6 +57,8 @@ public sealed class CraftingTests(GameFixture fixture)
         game.Run("build piece_workbench");
         game.Run("build VDW_CleaningTable");
         Spawn(game, "Fish2 1", "Fish5 1");
+        game.Run("use Fish2");
+        game.Run("use Fish5");
         game.Run("wait 2");
         Assert.Contains("Crafted Fish Scales", game.Run("craft VDW_Mat_scales"));
         Assert.Equal(2, Count("VDW_Mat_scales"));

@@ -1,6 +1,9 @@
 // Starts the plug-in once per test run, as the host starts it, in a fresh game folder.
 using System;
 using System.IO;
+using System.Linq;
+using UnityEngine;
+using Object = UnityEngine.Object;
 using DeepWatersHost;
 using Xunit;
 
@@ -21,14 +24,22 @@ public sealed class GameFixture
         Game.Run("devcommands");
     }
 
-    // A test starts with no line out, an empty bag and tackle, on the Meadows shore.
+    // A test starts with no screen open, no line out, nothing built or dropped nearby, an empty bag and tackle, dry, in the world's own weather, on the Meadows shore.
     public GameSession Fresh()
     {
         var player = Player.m_localPlayer;
+        if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
         ValheimDeepWaters.FishingController.Shutdown();
         player.UnequipAllItems();
         player.GetInventory().RemoveAll();
         ValheimDeepWaters.Tackle.Get(player).RemoveAll();
+        player.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectWet);
+        // What earlier tests built or left lying on this shore goes.
+        Vector3 shore = StandInGame.Places["shore"];
+        foreach (var thing in Object.FindObjectsOfType<Piece>().Select(p => p.gameObject)
+                     .Concat(Object.FindObjectsOfType<ItemDrop>().Select(d => d.gameObject)).ToList())
+            if (thing.transform.parent == null && Vector3.Distance(thing.transform.position, shore) < 40f) ZNetScene.instance.Destroy(thing);
+        Game.Run("resetenv");
         Game.Run("go shore");
         return Game;
     }

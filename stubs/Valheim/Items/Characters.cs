@@ -290,14 +290,14 @@ public class Player : Humanoid
         m_attack = attack; m_attackHold = attackHold; m_secondaryAttack = secondaryAttack; m_blocking = blockHold; m_crouch = crouch; m_run = run;
     }
 
-    // Items within reach (those spawned two metres ahead too) are pulled in and picked up; dropped ones are not.
+    // Items within reach (those spawned two metres ahead too) are pulled in and picked up; dropped ones and fish (taken with E) are not.
     void AutoPickup(float dt)
     {
         Vector3 at = transform.position + Vector3.up;
         foreach (var d in FindObjectsOfType<ItemDrop>())
         {
             float dist = Vector3.Distance(d.transform.position, at);
-            if (!d.m_autoPickup || !d.isActiveAndEnabled || dist > m_autoPickupRange || !m_inventory.CanAddItem(d.m_itemData)) continue;
+            if (!d.m_autoPickup || d.GetComponent<Fish>() != null || !d.isActiveAndEnabled || dist > m_autoPickupRange || !m_inventory.CanAddItem(d.m_itemData)) continue;
             if (dist < 0.3f) Pickup(d.gameObject); else d.transform.position += (at - d.transform.position).normalized * 15f * dt;
         }
     }
