@@ -79,6 +79,8 @@ public sealed class GameSession
                 case "inv": Inventory(); break;
                 case "drop": Drop(rest); break;
                 case "tooltip": Tooltip(rest); break;
+                case "where": Where(); break;
+                case "logout": Game.instance.m_playerProfile.SavePlayerData(Me); Say("Logout point: " + Place(Game.instance.m_playerProfile.m_logoutPoint)); break;
                 default: global::Console.instance.TryRunCommand(line); Frames(1); break;
             }
         }
@@ -205,6 +207,17 @@ public sealed class GameSession
         Frames(1);
         Say($"You are at {place} ({Heightmap.FindBiome(Me.transform.position)}).");
     }
+
+    // Where the player is and which way he faces; and the ship he is on, if any.
+    private static void Where()
+    {
+        var ship = Me.m_attachPoint != null ? Me.m_attachPoint.GetComponentInParent<Ship>() : Me.GetComponentInParent<Ship>();
+        Say($"You are at {Place(Me.transform.position)} heading {Heading(Me.transform)}" + (Me.m_attached ? ", seated" : "")
+            + (ship == null ? "" : $"; {ship.name.Replace("(Clone)", "")} at {Place(ship.transform.position)} heading {Heading(ship.transform)}, speed {ship.GetSpeedSetting()}"));
+    }
+
+    private static string Place(Vector3 p) => string.Format(CultureInfo.InvariantCulture, "({0:0.0}, {1:0.0}, {2:0.0})", p.x, p.y, p.z);
+    private static string Heading(Transform t) => ((Mathf.Atan2(t.forward.x, t.forward.z) * Mathf.Rad2Deg + 360f) % 360f).ToString("0", CultureInfo.InvariantCulture) + "°";
 
     private void Weather(string name)
     {

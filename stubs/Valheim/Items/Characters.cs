@@ -255,7 +255,9 @@ public class Player : Humanoid
     public bool IsRunning() => m_run;
     public bool IsCrouching() => m_crouch;
     public bool InIntro() => false;
-    public float GetNoiseRange() => m_run ? 30f : m_crouch ? 5f : 15f;
+    // The noise a step makes fades as the player stands still.
+    [NonSerialized] public float m_noiseRange; [NonSerialized] public Vector3 m_lastPos;
+    public float GetNoiseRange() => m_noiseRange;
     public Ship GetStandingOnShip() => m_attachedToShip ? null : GetComponentInParent<Ship>();
     public bool IsAttachedToShip() => m_attached && m_attachedToShip;
     public float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkillFactor(skill);
@@ -269,6 +271,9 @@ public class Player : Humanoid
         if (m_localPlayer != this || IsDead()) return;
         float dt = Time.deltaTime;
         m_stamina = Mathf.Min(m_maxStamina, m_stamina + 6f * dt);
+        m_noiseRange = Mathf.Max(0f, m_noiseRange - 4f * dt);
+        if (!m_attached && (transform.position - m_lastPos).sqrMagnitude > 1e-4f) m_noiseRange = Mathf.Max(m_noiseRange, m_run ? 30f : m_crouch ? 5f : 15f);
+        m_lastPos = transform.position;
         bool input = TakeInput();
         if (input && m_doodadController == null)
             SetControls(Vector3.zero, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"), ZInput.GetButtonDown("SecondaryAttack"), ZInput.GetButton("SecondaryAttack"),
@@ -281,6 +286,12 @@ public class Player : Humanoid
         UpdateEnvStatusEffects();
         UpdateFood(dt);
         if ((m_knownTimer += dt) > 1f) { m_knownTimer = 0f; UpdateKnownRecipesList(); }
+    }
+
+    // A seated player goes where his seat goes (a ship's bench moves with the ship).
+    public void LateUpdate()
+    {
+        if (m_attached && m_attachPoint != null) transform.SetPositionAndRotation(m_attachPoint.position, m_attachPoint.rotation);
     }
 
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)

@@ -110,8 +110,10 @@ public static class StandInGame
         if (ship.m_floatCollider == null) ship.m_floatCollider = Part("FloatCollider", Vector3.zero, new Vector3(1.8f, 0.5f, 3.6f), true).GetComponent<BoxCollider>();
         if (ship.m_shipControlls != null) return;
         Part("OnboardTrigger", new Vector3(0f, 1f, 0f), new Vector3(2f, 2f, 4f), true);
-        var controls = Part("ship_controls", Vector3.zero, new Vector3(0.5f, 0.5f, 0.5f), false);
+        var controls = new GameObject("ship_controls");
+        controls.transform.SetParent(ship.transform, false);
         controls.transform.localPosition = new Vector3(0f, 0.6f, -1.5f);
+        Part("collider", Vector3.zero, new Vector3(0.5f, 0.5f, 0.5f), false).transform.SetParent(controls.transform, false);
         var attach = new GameObject("attachpoint");
         attach.transform.SetParent(controls.transform, false);
         var c = controls.AddComponent<ShipControlls>();

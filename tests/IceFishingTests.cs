@@ -1,0 +1,103 @@
+using System.Linq;
+using DeepWatersHost;
+using UnityEngine;
+using ValheimDeepWaters;
+using Xunit;
+
+namespace DeepWatersTests;
+
+[Collection("game")]
+public sealed class IceFishingTests(GameFixture fixture)
+{
+    // On the frozen lake with no hole about, the auger in the bag.
+    private GameSession OnTheIce()
+    {
+        var game = fixture.Fresh();
+        foreach (var hole in IceHole.All.ToList()) Object.DestroyImmediate(hole.gameObject);
+        game.Run("go ice");
+        game.Run("spawn VDW_IceAuger");
+        game.Run("use VDW_IceAuger");
+        game.Run("equip VDW_IceAuger");
+        return game;
+    }
+
+    private static string Drill(GameSession game) => game.Run("hold Attack") + game.Run("wait 5") + game.Run("release Attack");
+
+    [Fact]
+    public void AHoleIsDrilledAndAFishLandsThroughIt()
+    {
+        var game = OnTheIce();
+        Assert.Contains("You drill through the ice. 4 m of water under it.", Drill(game));
+        Assert.NotNull(IceHole.Near(Player.m_localPlayer.transform.position, 1f));
+        Assert.Contains("Freezes over in 20 min", game.Run("hover VDW_IceHole"));
+
+        game.Run("vdw_give rod_frostwood");
+        game.Run("vdw_give worm 5");
+        game.Run("vdw_give hook_small 5");
+        game.Run("equip VDW_Rod_frostwood");
+        game.Run("press H");
+        game.Run("press B");
+        string seen = "";
+        // Setting the hook is a chance: drop the line again after a miss.
+        for (int drop = 0; drop < 6 && !seen.Contains("Caught "); drop++)
+        {
+            game.Run("vdw_debug catch burbot");
+            string now = game.Run("hold Attack") + game.Run("wait 3") + game.Run("release Attack");
+            for (int i = 0; i < 60 && !now.Contains("FISH ON!"); i++) now += game.Run("wait 0.25");
+            now += game.Run("press Block") + game.Run("hold Block");
+            for (int i = 0; i < 120 && !now.Contains("Caught ") && !now.Contains("out of the hole"); i++) now += game.Run("wait 0.5");
+            game.Run("release Block");
+            seen += now;
+        }
+        Assert.Contains("Down the hole", seen);
+        Assert.Contains("Caught Burbot", seen);
+        game.Run("use VDW_Fish_burbot");
+        Assert.Contains(Player.m_localPlayer.GetInventory().GetAllItems(), i => i.m_dropPrefab?.name == "VDW_Fish_burbot");
+    }
+
+    [Fact]
+    public void TheShelterSpeedsTheBiteInsideOnlyAndOnlyThroughTheIce()
+    {
+        var game = OnTheIce();
+        game.Run("nocost");
+        var player = Player.m_localPlayer;
+        float Bite(bool ice)
+        {
+            FishingController.IceContext = ice;
+            try { return FishingBuffs.PlaceBite(player, false, 4f, Heightmap.Biome.Mountain); }
+            finally { FishingController.IceContext = false; }
+        }
+        float bare = Bite(true), open = Bite(false);
+        game.Run("build VDW_IceShelter");
+        var shelter = IceShelter.Instances.Single(s => s.KindName == "VDW_IceShelter");
+        try
+        {
+            Assert.Equal(bare + 0.15f, Bite(true), 3);
+            Assert.Equal(open, Bite(false), 3);
+            player.transform.position -= player.transform.forward * 4f;
+            game.Run("wait 0.1");
+            Assert.Equal(bare, Bite(true), 3);
+        }
+        finally { Object.DestroyImmediate(shelter.gameObject); game.Run("nocost"); }
+    }
+
+    [Fact]
+    public void DrillingAndIceRodsNeedIceAndAHole()
+    {
+        var game = OnTheIce();
+        game.Run("vdw_give rod_frostwood");
+        game.Run("vdw_give rod");
+        game.Run("vdw_give worm 5");
+        game.Run("vdw_give hook_small 5");
+        game.Run("equip VDW_Rod_frostwood");
+        Assert.Contains("An ice rod fishes down a hole in the ice", game.Run("hold Attack") + game.Run("wait 1") + game.Run("release Attack"));
+        game.Run("equip VDW_FishingRod");
+        game.Run("press H");
+        game.Run("press B");
+        Assert.Contains("There is no water deep enough to fish there.", game.Run("hold Attack") + game.Run("wait 1") + game.Run("release Attack") + game.Run("wait 1"));
+        game.Run("go shore");
+        game.Run("equip VDW_IceAuger");
+        Assert.Contains("There's no ice here to drill.", Drill(game));
+        Assert.Empty(IceHole.All);
+    }
+}
