@@ -99,6 +99,11 @@ public class Terminal : MonoBehaviour
             optionsFetcher: () => ZNetScene.instance != null ? ZNetScene.instance.m_prefabs.Where(p => p != null).Select(p => p.name).ToList() : new List<string>());
         // The player dies (his grave is left where he fell) and, in this stand-in, gets up again on the spot.
         new ConsoleCommand("die", "kill yourself", a => { var p = Player.m_localPlayer; if (p == null) return; p.OnDeath(); p.m_dead = false; });
+        new ConsoleCommand("nocost", "Toggles building without resources", a =>
+        {
+            var p = Player.m_localPlayer;
+            if (p != null) a.Context.AddString("No placement cost: " + (p.m_noPlacementCost = !p.m_noPlacementCost));
+        }, isCheat: true);
         new ConsoleCommand("pos", "Prints your position", a =>
         {
             var p = Player.m_localPlayer;
