@@ -79,6 +79,7 @@ public sealed class GameSession
                 case "inv": Inventory(); break;
                 case "drop": Drop(rest); break;
                 case "tooltip": Tooltip(rest); break;
+                case "peer": Peer(words, rest); break;
                 default: global::Console.instance.TryRunCommand(line); Frames(1); break;
             }
         }
@@ -253,6 +254,50 @@ public sealed class GameSession
             string data = item.m_customData.Count == 0 ? "" : "  {" + string.Join(", ", item.m_customData.Select(kv => kv.Key + "=" + kv.Value)) + "}";
             string equipped = item.m_equipped ? " (equipped)" : "";
             Say($"{(item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name)} x{item.m_stack} q{item.m_quality}{equipped}{data}");
+        }
+    }
+
+    // A remote player beside the local one, as another client's: his own ZDO, owned by his peer id. With "send METHOD [TEXT]"
+    // a routed RPC comes in from his id (a Vector3 argument is where he stands, a ZDOID his, the rest the text).
+    private void Peer(string[] w, string rest)
+    {
+        var peer = Player.GetAllPlayers().FirstOrDefault(p => p != Me && p.GetPlayerName() == w[1]);
+        if (w.Length > 3 && w[2] == "send")
+        {
+            if (peer == null || !ZRoutedRpc.instance.m_functions.TryGetValue(w[3].GetStableHashCode(), out var f)) { Say("host: no peer " + w[1] + " or no routed RPC " + w[3]); return; }
+            string text = rest.Substring(rest.IndexOf(w[3]) + w[3].Length).Trim();
+            ZRoutedRpc.instance.Deliver(peer.m_playerID, w[3], f.Method.GetParameters().Skip(1).Select(p => p.ParameterType == typeof(Vector3) ? peer.transform.position
+                : p.ParameterType == typeof(ZDOID) ? peer.GetZDOID() : (object)text).ToArray());
+            Frames(1); return;
+        }
+        if (peer == null)
+        {
+            peer = Object.Instantiate(ZNetScene.instance.GetPrefab("Player")).GetComponent<Player>();
+            peer.m_playerName = w[1];
+            peer.GetComponent<ZNetView>().GetZDO().SetOwner(peer.m_playerID = w[1].GetStableHashCode());
+            peer.gameObject.AddComponent<PeerLink>();
+        }
+        float d = w.Length > 2 ? float.Parse(w[2], CultureInfo.InvariantCulture) : 5f;
+        peer.transform.SetPositionAndRotation(Me.transform.position + Me.transform.right * d, Me.transform.rotation);
+        var before = Roots().ToHashSet();
+        Frames(2);
+        Say($"{w[1]} stands {d:0} m away (peer {peer.m_playerID}). New in the world: {string.Join(", ", Roots().Except(before).Select(g => g.name).Distinct())}");
+    }
+
+    private static IEnumerable<GameObject> Roots() => Object.FindObjectsOfType<Transform>().Where(t => t.parent == null).Select(t => t.gameObject);
+
+    // What the network carries from the peer's client: his angler keys (AnglerSync's), mirrored from what this mod writes
+    // for the local angler, and the item in his right hand.
+    private sealed class PeerLink : MonoBehaviour
+    {
+        static readonly int[] Keys = "vdw_ang vdw_ang_load vdw_ang_charge vdw_ang_angle vdw_ang_target vdw_ang_event vdw_ang_fx vdw_ang_fxarg vdw_ang_float vdw_ang_fish vdw_ang_fscale"
+            .Split(' ').Select(k => k.GetStableHashCode()).ToArray();
+        void LateUpdate()
+        {
+            var mine = Me?.GetComponent<ZNetView>().GetZDO(); var his = GetComponent<ZNetView>().GetZDO();
+            if (mine == null || his == null) return;
+            foreach (int k in Keys) if (mine.m_values.TryGetValue(k, out var v)) his.m_values[k] = v;
+            GetComponent<VisEquipment>().m_rightItem = Me!.GetComponent<VisEquipment>().m_rightItem;
         }
     }
 

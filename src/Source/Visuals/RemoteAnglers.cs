@@ -145,33 +145,33 @@ namespace ValheimDeepWaters
             var fx = AnglerSync.ReadFx(p, out float power);
             switch (fx)
             {
-                case FishFx.Bite:     FishingFx.Bite(line.At); break;
-                case FishFx.Nibble:   FishingFx.Nibble(line.At); line.Bobber.Nibble(0.08f); break;
-                case FishFx.HookSet:  FishingFx.HookSet(line.At); break;
-                case FishFx.Splash:   FishingFx.FishSplash(line.At, power); break;
+                case FishFx.Bite:     FishingFx.Bite(line.At, false); break;
+                case FishFx.Nibble:   FishingFx.Nibble(line.At, false); line.Bobber.Nibble(0.08f); break;
+                case FishFx.HookSet:  FishingFx.HookSet(line.At, false); break;
+                case FishFx.Splash:   FishingFx.FishSplash(line.At, power, false); break;
                 case FishFx.Leap:
                     line.Fish?.Leap(power, Mathf.Lerp(0.7f, 1.2f, power / 2f));
-                    FishingFx.FishSplash(line.At, 0.5f + power * 0.4f);
+                    FishingFx.FishSplash(line.At, 0.5f + power * 0.4f, false);
                     break;
-                case FishFx.Snap:     FishingFx.LineSnap(line.At); break;
-                case FishFx.Landing:  FishingFx.Landing(line.At); break;
+                case FishFx.Snap:     FishingFx.LineSnap(line.At, false); break;
+                case FishFx.Landing:  FishingFx.Landing(line.At, false); break;
                 case FishFx.Hump:
                     line.Fish?.Surface(power, 1.4f);
-                    FishingFx.FishSplash(line.At, power * 2f);
+                    FishingFx.FishSplash(line.At, power * 2f, false);
                     break;
                 case FishFx.TailSlap:
                     line.Fish?.Surface(power, 0.6f);
-                    FishingFx.FishSplash(line.At, power * 7.2f);
+                    FishingFx.FishSplash(line.At, power * 7.2f, false);
                     Shake(line.At, 0.6f);
                     break;
                 case FishFx.Rear:
                     line.Fish?.Rear(p.transform.position, power, 0.6f, 1.4f, 0.45f);
-                    FishingFx.FishSplash(line.At, power * 2f);
+                    FishingFx.FishSplash(line.At, power * 2f, false);
                     Shake(line.At, 0.8f);
                     break;
                 case FishFx.Crash:
-                    FishingFx.FishSplash(line.At, 2.2f * power);
-                    FishingFx.FishSplash(line.At + (p.transform.position - line.At).normalized * 2f, 1.4f * power);
+                    FishingFx.FishSplash(line.At, 2.2f * power, false);
+                    FishingFx.FishSplash(line.At + (p.transform.position - line.At).normalized * 2f, 1.4f * power, false);
                     Shake(line.At, 1.2f);
                     break;
             }

@@ -97,6 +97,11 @@ public class Terminal : MonoBehaviour
         });
         new ConsoleCommand("spawn", "[prefab] [amount] [level] - spawns in front of you", Spawn, isCheat: true,
             optionsFetcher: () => ZNetScene.instance != null ? ZNetScene.instance.m_prefabs.Where(p => p != null).Select(p => p.name).ToList() : new List<string>());
+        new ConsoleCommand("nocost", "Toggles no placement cost", a =>
+        {
+            var p = Player.m_localPlayer;
+            if (p != null) a.Context.AddString("No placement cost: " + (p.m_noPlacementCost = !p.m_noPlacementCost));
+        }, isCheat: true);
         new ConsoleCommand("pos", "Prints your position", a =>
         {
             var p = Player.m_localPlayer;
