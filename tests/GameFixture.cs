@@ -34,6 +34,7 @@ public sealed class GameFixture
         player.GetInventory().RemoveAll();
         ValheimDeepWaters.Tackle.Get(player).RemoveAll();
         player.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectWet);
+        player.m_noPlacementCost = false;
         // What earlier tests built or left lying on this shore goes.
         Vector3 shore = StandInGame.Places["shore"];
         foreach (var thing in Object.FindObjectsOfType<Piece>().Select(p => p.gameObject)

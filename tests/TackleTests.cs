@@ -143,10 +143,17 @@ public sealed class TackleTests(GameFixture fixture) : IDisposable
         var game = Give(fixture, "rod", "lure_bronze_spoon 3");
         game.Run("equip VDW_FishingRod");
         game.Run("press H");
-        game.Run("hold Attack"); game.Run("wait 1"); game.Run("release Attack"); game.Run("wait 3");
-        Assert.Contains("Work the lure: reel, pause, twitch", game.Run("screen"));
-        game.Run("press Attack"); game.Run("wait 0.3"); game.Run("press Attack");
-        Assert.Contains("Hop retrieve", game.Run("screen"));
+        // A fish may strike before the lure is worked: cast again then, as a player would.
+        string seen = "";
+        for (int cast = 0; cast < 4 && !seen.Contains("Hop retrieve"); cast++)
+        {
+            ValheimDeepWaters.FishingController.Shutdown();
+            game.Run("hold Attack"); game.Run("wait 1"); game.Run("release Attack"); game.Run("wait 3");
+            if (!game.Run("screen").Contains("Work the lure: reel, pause, twitch")) continue;
+            game.Run("press Attack"); game.Run("wait 0.3"); game.Run("press Attack");
+            seen = game.Run("screen");
+        }
+        Assert.Contains("Hop retrieve", seen);
     }
 
     [Fact]
