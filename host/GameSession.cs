@@ -79,6 +79,8 @@ public sealed class GameSession
                 case "inv": Inventory(); break;
                 case "drop": Drop(rest); break;
                 case "tooltip": Tooltip(rest); break;
+                case "model": Model(rest); break;
+                case "language": Localization.instance.SetupLanguage(rest); Say("Language: " + Localization.instance.GetSelectedLanguage()); break;
                 case "rightclick": RightClick(rest); break;
                 case "dragitem": DragItem(words); break;
                 case "mousedrag": MouseDrag(rest); break;
@@ -322,6 +324,15 @@ public sealed class GameSession
 
     private static ItemDrop.ItemData? InChest(string name) => InventoryGui.instance.m_currentContainer?.GetInventory().GetAllItems()
         .FirstOrDefault(i => (i.m_dropPrefab != null && i.m_dropPrefab.name.Equals(name, StringComparison.OrdinalIgnoreCase)) || i.m_shared.m_name.Equals(name, StringComparison.OrdinalIgnoreCase));
+
+    // The meshes an item or piece is drawn with, for checking a model the player dropped into a Models folder.
+    private void Model(string name)
+    {
+        var prefab = ZNetScene.instance.GetPrefab(name);
+        if (prefab == null) { Say("host: no prefab " + name); return; }
+        foreach (var filter in prefab.GetComponentsInChildren<MeshFilter>(true).Where(f => f.sharedMesh != null))
+            Say($"{filter.gameObject.name}: mesh {filter.sharedMesh.name}, {filter.sharedMesh.vertexCount} vertices");
+    }
 
     private void Tooltip(string name)
     {

@@ -20,6 +20,10 @@ public sealed class GameFixture
         Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "trippy.valheimdeepwaters.cfg"),
             "[1 General]\nReel Sound Volume = 0.3\nOld Removed Setting = 7\n");
+        // A model the player made for the rods: a cube, in the user's Models folder.
+        string models = Path.Combine(folder, "BepInEx", "config", "ValheimDeepWaters", "Models");
+        Directory.CreateDirectory(models);
+        File.WriteAllText(Path.Combine(models, "rod.obj"), ModelTests.Cube);
         Game = GameSession.Start(folder);
         Game.Run("devcommands");
     }
