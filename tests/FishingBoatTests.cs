@@ -57,17 +57,7 @@ public sealed class FishingBoatTests(GameFixture fixture)
             game.Run("equip VDW_FishingRod");
             game.Run("press H");
             game.Run("press B");
-            string seen = "";
-            for (int cast = 0; cast < 6 && !seen.Contains("Caught "); cast++)
-            {
-                game.Run("vdw_debug catch perch");
-                string now = game.Run("hold Attack") + game.Run("wait 1") + game.Run("release Attack");
-                for (int i = 0; i < 60 && !now.Contains("FISH ON!"); i++) now += game.Run("wait 0.25");
-                now += game.Run("press Block") + game.Run("hold Block");
-                for (int i = 0; i < 120 && !now.Contains("Caught ") && !now.Contains("reel in your line"); i++) now += game.Run("wait 0.5");
-                game.Run("release Block");
-                seen += now;
-            }
+            string seen = FishingTests.Land(game, "perch");
             Assert.Contains("Caught Perch", seen);
             string perch = ContentRegistry.FishItems["perch"].GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
             Assert.Contains(Player.m_localPlayer.GetInventory().GetAllItems(), i => i.m_shared.m_name == perch && i.m_customData.ContainsKey("vdw_weight_kg"));

@@ -22,19 +22,32 @@ public sealed class FishingTests(GameFixture fixture)
         game.Run("press H");
         game.Run("press B");
         game.Run("go shore");
+        return Land(game, fish);
+    }
+
+    // Casts (Attack held for a while) with vdw_debug catch, sets the hook on "FISH ON!" and reels until the fish
+    // lands; setting the hook is a chance, as in the game, so it casts again after a miss.
+    internal static string Land(GameSession game, string fish, float hold = 1f)
+    {
         string seen = "";
-        // Setting the hook is a chance, as in the game: cast again after a miss.
         for (int cast = 0; cast < 6 && !seen.Contains("Caught "); cast++)
         {
             game.Run("vdw_debug catch " + fish);
-            string now = game.Run("hold Attack") + game.Run("wait 1") + game.Run("release Attack");
-            for (int i = 0; i < 60 && !now.Contains("FISH ON!"); i++) now += game.Run("wait 0.5");
-            now += game.Run("press Block") + game.Run("hold Block");
-            for (int i = 0; i < 120 && !now.Contains("Caught ") && !now.Contains("reel in your line"); i++) now += game.Run("wait 0.5");
-            game.Run("release Block");
-            seen += now;
+            string now = game.Run("hold Attack") + game.Run("wait " + hold) + game.Run("release Attack");
+            for (int i = 0; i < 120 && !now.Contains("FISH ON!"); i++) now += game.Run("wait 0.25");
+            seen += now + StrikeAndReel(game);
         }
         return seen;
+    }
+
+    // Sets the hook and reels until the fish lands or the line is in.
+    internal static string StrikeAndReel(GameSession game)
+    {
+        string now = game.Run("press Block") + game.Run("hold Block");
+        for (int i = 0; i < 120 && !now.Contains("Caught ") && !now.Contains("reel in your line") && !now.Contains("out of the hole"); i++)
+            now += game.Run("wait 0.5");
+        game.Run("release Block");
+        return now;
     }
 
     [Fact]

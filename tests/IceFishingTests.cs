@@ -37,18 +37,7 @@ public sealed class IceFishingTests(GameFixture fixture)
         game.Run("equip VDW_Rod_frostwood");
         game.Run("press H");
         game.Run("press B");
-        string seen = "";
-        // Setting the hook is a chance: drop the line again after a miss.
-        for (int drop = 0; drop < 6 && !seen.Contains("Caught "); drop++)
-        {
-            game.Run("vdw_debug catch burbot");
-            string now = game.Run("hold Attack") + game.Run("wait 3") + game.Run("release Attack");
-            for (int i = 0; i < 60 && !now.Contains("FISH ON!"); i++) now += game.Run("wait 0.25");
-            now += game.Run("press Block") + game.Run("hold Block");
-            for (int i = 0; i < 120 && !now.Contains("Caught ") && !now.Contains("out of the hole"); i++) now += game.Run("wait 0.5");
-            game.Run("release Block");
-            seen += now;
-        }
+        string seen = FishingTests.Land(game, "burbot", hold: 3f);
         Assert.Contains("Down the hole", seen);
         Assert.Contains("Caught Burbot", seen);
         game.Run("use VDW_Fish_burbot");

@@ -52,9 +52,7 @@ public sealed class RodHolderTests(GameFixture fixture)
             Assert.Contains("a bite!", hover);
             seen = game.Run("use VDW_RodHolder");
             Assert.Contains("You grab the rod", seen);
-            seen += game.Run("press Block") + game.Run("hold Block");
-            for (int i = 0; i < 120 && !seen.Contains("Caught ") && !seen.Contains("reel in your line"); i++) seen += game.Run("wait 0.5");
-            game.Run("release Block");
+            seen += FishingTests.StrikeAndReel(game);
         }
         Assert.Contains("Caught Perch!", seen);
         Assert.DoesNotContain("Copper Rod", game.Run("hover VDW_RodHolder"));
