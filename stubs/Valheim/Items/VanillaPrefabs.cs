@@ -43,7 +43,8 @@ public static class VanillaPrefabs
     // name:$token:level
     static readonly string[] Stations = { "piece_workbench:$piece_workbench", "forge:$piece_forge", "blackforge:$piece_blackforge", "piece_cauldron:$piece_cauldron", "piece_preptable:$piece_preptable",
         "piece_stonecutter:$piece_stonecutter", "piece_artisanstation:$piece_artisanstation", "piece_magetable:$piece_magetable" };
-    static readonly string[] Extensions = { "piece_workbench_ext1:piece_workbench", "piece_workbench_ext2:piece_workbench", "forge_ext1:forge", "forge_ext2:forge", "blackforge_ext1:blackforge" };
+    static readonly string[] Extensions = { "piece_workbench_ext1:piece_workbench", "piece_workbench_ext2:piece_workbench", "forge_ext1:forge", "forge_ext2:forge", "blackforge_ext1:blackforge",
+        "piece_cauldron_ext1:piece_cauldron", "piece_cauldron_ext2:piece_cauldron", "piece_cauldron_ext3:piece_cauldron", "piece_cauldron_ext4:piece_cauldron" };
     const string GameWords = "inventory_full=Your inventory is full|msg_added=Added|msg_bought=Bought|msg_built=Built|msg_cantcook=This can't be cooked here|msg_nocookitems=You have nothing to cook|piece_cookingstation=Cooking station|msg_cantuseitem=You can't use that|" +
         "msg_consumed=Consumed|msg_crafted=Crafted|msg_dropped=Dropped|msg_missingrequirement=Missing requirements|msg_nomore=You can't eat more of that|msg_norepairable=Nothing to repair|" +
         "msg_noroom=No room in your inventory|msg_nostamina=Not enough stamina|msg_notenoughcoins=Not enough coins|msg_repaired=Repaired|msg_welcome=Welcome to Valheim|msg_youdied=You died|" +
