@@ -562,7 +562,7 @@ namespace ValheimDeepWaters
                 }
             }
 
-            if (lureBoss != null)
+            if (boss != null)
             {
                 session.Boss = boss;
                 session.OmenStart = Time.time + 1.2f; // let the bobber settle first

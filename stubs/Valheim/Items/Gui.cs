@@ -257,7 +257,12 @@ public class InventoryGui : MonoBehaviour
         int qualityLevel = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
         var shared = m_craftRecipe.m_item.m_itemData.m_shared;
         if (qualityLevel > shared.m_maxQuality) return;
-        if (!player.HaveRequirements(m_craftRecipe, false, qualityLevel)) { player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return; }
+        if (!player.HaveRequirements(m_craftRecipe, false, qualityLevel))
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            System.Console.WriteLine("[Requirements] " + string.Join(", ", m_craftRecipe.m_resources.Where(r => r.m_resItem != null).Select(r => Localization.instance.Localize(r.m_resItem.m_itemData.m_shared.m_name) + " x" + r.GetAmount(qualityLevel))));
+            return;
+        }
         if (m_craftUpgradeItem != null && !player.GetInventory().ContainsItem(m_craftUpgradeItem)) return;
         if (m_craftUpgradeItem == null && m_craftRecipe.m_noCraftOnlyUpgrade) return;
         if (m_craftUpgradeItem == null && !player.GetInventory().CanAddItem(m_craftRecipe.m_item.gameObject, m_craftRecipe.m_amount)) { player.Message(MessageHud.MessageType.Center, "$inventory_full"); return; }
