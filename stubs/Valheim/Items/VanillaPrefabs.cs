@@ -42,12 +42,12 @@ public static class VanillaPrefabs
 
     // name:$token:level
     static readonly string[] Stations = { "piece_workbench:$piece_workbench", "forge:$piece_forge", "blackforge:$piece_blackforge", "piece_cauldron:$piece_cauldron", "piece_preptable:$piece_preptable",
-        "piece_stonecutter:$piece_stonecutter", "piece_artisanstation:$piece_artisanstation", "piece_magetable:$piece_magetable" };
+        "piece_stonecutter:$piece_stonecutter", "piece_artisanstation:$piece_artisanstation", "piece_magetable:$piece_magetable", "piece_MeadCauldron:$piece_MeadCauldron" };
     static readonly string[] Extensions = { "piece_workbench_ext1:piece_workbench", "piece_workbench_ext2:piece_workbench", "forge_ext1:forge", "forge_ext2:forge", "blackforge_ext1:blackforge" };
     const string GameWords = "inventory_full=Your inventory is full|msg_added=Added|msg_bought=Bought|msg_built=Built|msg_cantcook=This can't be cooked here|msg_cantuseitem=You can't use that|" +
         "msg_consumed=Consumed|msg_crafted=Crafted|msg_dropped=Dropped|msg_missingrequirement=Missing requirements|msg_nomore=You can't eat more of that|msg_norepairable=Nothing to repair|" +
         "msg_noroom=No room in your inventory|msg_nostamina=Not enough stamina|msg_notenoughcoins=Not enough coins|msg_repaired=Repaired|msg_welcome=Welcome to Valheim|msg_youdied=You died|" +
-        "npc_dontneedthis=I don't need that|piece_chair=Chair|piece_chest=Chest|piece_fermenter=Fermenter|piece_fire=Fire|piece_itemstand=Item stand|piece_itemstand_cantattach=That can't go on this stand|" +
+        "npc_dontneedthis=I don't need that|piece_chair=Chair|piece_chest=Chest|piece_fermenter=Fermenter|piece_MeadCauldron=Mead ketill|piece_fire=Fire|piece_itemstand=Item stand|piece_itemstand_cantattach=That can't go on this stand|" +
         "piece_itemstand_empty=empty|piece_tombstone=Tombstone|piece_container_empty=Empty|piece_container_open=Open|piece_use=Use|raven_interact=Talk|piece_chest_treasure=Treasure chest|ammo_arrows=Arrows|msg_newrecipe=New recipe|piece_workbench=Workbench|piece_forge=Forge|piece_blackforge=Black forge|piece_cauldron=Cauldron|piece_preptable=Food preparation table|piece_chest_wood=Chest|piece_itemstand=Item stand|piece_firepit=Campfire";
     const string FxPaths = "BowDraugrFang:DraugrFangBow/Particle System|BowDraugrFang:Point light|MaceSilver:effects/soft cloud|MaceSilver:effects/vfx_BloodHit 1|StaffFireball:equiped/embers|" +
         "StaffIceShards:default (1)/effects/embers (1)|StaffLightning:Loaded/Clouds|StaffSkeleton:fi_vil_combs_props_bone_skull/equiped/embers|StaffSkeleton:fi_vil_combs_props_bone_skull/equiped/flames|" +
