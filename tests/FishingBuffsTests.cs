@@ -18,7 +18,7 @@ public sealed class FishingBuffsTests(GameFixture fixture)
         foreach (var se in Me.GetSEMan().GetStatusEffects().OfType<SE_FishingBuff>().ToList()) Me.GetSEMan().RemoveStatusEffect(se, true);
     }
 
-    // A mead drunk shows on the player and adds its bite; a totem built close by adds its own each second,
+    // A mead drunk shows on the player and adds its bite (one of its kind at a time); a totem built close by adds its own each second,
     // and lets it lapse once the player walks off.
     [Fact]
     public void AMeadAndATotemAddTheirBiteToTheTotal()
@@ -29,6 +29,10 @@ public sealed class FishingBuffsTests(GameFixture fixture)
         game.Run("vdw_give buff_angler_minor");
         game.Run("useitem VDW_Buff_angler_minor");
         Assert.Contains("Minor Angler's Mead", game.Run("screen"));
+        Assert.Equal(bite + 0.1f, Bite(), 3);
+        // One angler's mead at a time.
+        game.Run("vdw_give buff_angler_medium");
+        Assert.Contains("can't consume this yet", game.Run("useitem VDW_Buff_angler_medium"));
         Assert.Equal(bite + 0.1f, Bite(), 3);
 
         foreach (string item in new[] { "Wood 10", "FineWood 10", "ElderBark 4", "Guck 2" })

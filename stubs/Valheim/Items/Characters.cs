@@ -338,12 +338,16 @@ public class Player : Humanoid
     {
         if (item == null || inventory == null) return false;
         var s = item.m_shared;
+        var se = s.m_consumeStatusEffect;
+        // one status of a category at a time: a second is refused while the first lasts
+        if (se != null && (m_seman.HaveStatusEffect(se.NameHash()) || (se.m_category.Length > 0 && m_seman.m_statusEffects.Any(x => x.m_category == se.m_category))))
+        { Message(MessageHud.MessageType.Center, "$msg_cantconsume"); return false; }
         if (s.m_food > 0f || s.m_foodStamina > 0f || s.m_foodEitr > 0f)
         {
             if (m_foods.Count >= 3 || m_foods.Any(f => f.m_shared.m_name == s.m_name)) { Message(MessageHud.MessageType.Center, "$msg_nomore"); return false; }
             var food = item.Clone(); food.m_stack = 1; food.m_time = s.m_foodBurnTime; m_foods.Add(food);
         }
-        if (s.m_consumeStatusEffect != null) m_seman.AddStatusEffect(s.m_consumeStatusEffect, true);
+        if (se != null) m_seman.AddStatusEffect(se, true);
         m_consumeItemEffects.Create(transform.position, Quaternion.identity);
         inventory.RemoveOneItem(item);
         Message(MessageHud.MessageType.Center, "$msg_consumed " + s.m_name);
