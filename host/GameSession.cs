@@ -16,7 +16,6 @@ public sealed class GameSession
     public const float FrameTime = 1f / 30f;
     public static GameSession? Current { get; private set; }
     public string GameFolder { get; }
-    private readonly HashSet<string> _held = new(StringComparer.OrdinalIgnoreCase);
 
     private GameSession(string folder) { GameFolder = folder; }
 
@@ -120,15 +119,17 @@ public sealed class GameSession
         {
             if (Enum.TryParse(key, true, out KeyCode code)) Input.SetKey(code, down);
             else ZInput.SetButton(key, down);
-            if (down) _held.Add(key); else _held.Remove(key);
         }
     }
+
+    // An item is named by its prefab, or else by its (token) name.
+    private static bool Named(ItemDrop.ItemData i, string name) =>
+        (i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name).Equals(name, StringComparison.OrdinalIgnoreCase);
 
     private static ItemDrop.ItemData? FindItem(string name)
     {
         var items = Me.GetInventory().GetAllItems();
-        return items.FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name.Equals(name, StringComparison.OrdinalIgnoreCase))
-            ?? items.FirstOrDefault(i => i.m_shared.m_name.Equals(name, StringComparison.OrdinalIgnoreCase));
+        return items.FirstOrDefault(i => Named(i, name)) ?? items.FirstOrDefault(i => i.m_shared.m_name.Equals(name, StringComparison.OrdinalIgnoreCase));
     }
 
     private void Equip(string name)
@@ -220,7 +221,7 @@ public sealed class GameSession
     private static (InventoryGrid grid, ItemDrop.ItemData item)? SlotOf(string name) =>
         Object.FindObjectsOfType<InventoryGrid>().Where(g => g.gameObject.activeInHierarchy && g.GetInventory() != null)
             .SelectMany(g => g.GetInventory().GetAllItems().Select(i => (grid: g, item: i)))
-            .Where(s => (s.item.m_dropPrefab != null ? s.item.m_dropPrefab.name : s.item.m_shared.m_name).Equals(name, StringComparison.OrdinalIgnoreCase))
+            .Where(s => Named(s.item, name))
             .Select(s => ((InventoryGrid, ItemDrop.ItemData)?)s).FirstOrDefault();
 
     // Right-click on an item in the open inventory screen.
@@ -323,7 +324,7 @@ public sealed class GameSession
     }
 
     private static ItemDrop.ItemData? InChest(string name) => InventoryGui.instance.m_currentContainer?.GetInventory().GetAllItems()
-        .FirstOrDefault(i => (i.m_dropPrefab != null && i.m_dropPrefab.name.Equals(name, StringComparison.OrdinalIgnoreCase)) || i.m_shared.m_name.Equals(name, StringComparison.OrdinalIgnoreCase));
+        .FirstOrDefault(i => Named(i, name) || i.m_shared.m_name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
     // The meshes an item or piece is drawn with, for checking a model the player dropped into a Models folder.
     private void Model(string name)
