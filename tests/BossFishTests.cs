@@ -9,9 +9,6 @@ namespace DeepWatersTests;
 [Collection("game")]
 public sealed class BossFishTests(GameFixture fixture)
 {
-    private static int Count(string prefab) => Player.m_localPlayer.GetInventory().GetAllItems()
-        .Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
-
     // The antler lure cast in thunder: the omen, the strike, the flare, the boss bar; landed, it leaves
     // its material and, the first time only, its trophy.
     [Fact]
@@ -51,11 +48,11 @@ public sealed class BossFishTests(GameFixture fixture)
         Assert.Contains("Stormcaller of the Rivers", seen);
         Assert.Contains("I'VE HOOKED THE EIKTHYR ELVER!", seen);
         Assert.Contains("has landed the Eikthyr Elver", seen);
-        Assert.Equal(0, Count("VDW_AnglerFlare"));
+        Assert.Equal(0, Carried.Count("VDW_AnglerFlare"));
         game.Run("use VDW_Trophy_eikthyr_elver");
         game.Run("use VDW_BossMat_eikthyr_elver");
-        Assert.Equal(1, Count("VDW_Trophy_eikthyr_elver"));
-        Assert.InRange(Count("VDW_BossMat_eikthyr_elver"), 1, 2);
+        Assert.Equal(1, Carried.Count("VDW_Trophy_eikthyr_elver"));
+        Assert.InRange(Carried.Count("VDW_BossMat_eikthyr_elver"), 1, 2);
         // A second landing: material again, no second trophy.
         string again = BossFish.OnLanded(me, ContentRegistry.Fish["eikthyr_elver"], me.transform.position);
         Assert.Contains("Storm Barbel", again);

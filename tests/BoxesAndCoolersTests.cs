@@ -8,9 +8,6 @@ namespace DeepWatersTests;
 [Collection("game")]
 public sealed class BoxesAndCoolersTests(GameFixture fixture)
 {
-    private static ItemDrop.ItemData? Bag(string prefab) =>
-        Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
-
     // Time passes on the game's clock (what freshness reads), then a few seconds of frames for the cooler's tick.
     private static void Later(GameSession game, double seconds)
     {
@@ -29,16 +26,16 @@ public sealed class BoxesAndCoolersTests(GameFixture fixture)
         Assert.Contains("[Tackle Box] (empty)", game.Run("press K"));
         Assert.Contains("Only tackle goes in a tackle box.", game.Run("move VDW_Fish_trout"));
         game.Run("move VDW_Hook_small");
-        Assert.Null(Bag("VDW_Hook_small"));
-        var box = Bag("VDW_TackleChest_t1");
+        Assert.Null(Carried.Item("VDW_Hook_small"));
+        var box = Carried.Item("VDW_TackleChest_t1");
         Assert.Equal(box.m_shared.m_weight + TackleBoxes.Contents(box)!.GetTotalWeight(), box.GetWeight());
 
         Assert.Contains("You set the Tackle Box down.", game.Run("press LeftShift+K"));
-        Assert.Null(Bag("VDW_TackleChest_t1"));
+        Assert.Null(Carried.Item("VDW_TackleChest_t1"));
         Assert.Contains("You pick up the Tackle Box.", game.Run("use VDW_TackleChestPlaced_t1 alt"));
-        var back = TackleBoxes.Contents(Bag("VDW_TackleChest_t1"))!;
+        var back = TackleBoxes.Contents(Carried.Item("VDW_TackleChest_t1"))!;
         Assert.Equal(3, back.GetAllItems().Where(i => i.m_dropPrefab.name == "VDW_Hook_small").Sum(i => i.m_stack));
-        Assert.NotNull(Bag("VDW_Fish_trout"));
+        Assert.NotNull(Carried.Item("VDW_Fish_trout"));
     }
 
     [Fact]
@@ -55,7 +52,7 @@ public sealed class BoxesAndCoolersTests(GameFixture fixture)
         Later(game, 660); // past the Wooden Cooler's ten minutes
         Assert.Contains("Fresh", game.Run("tooltip VDW_Fish_trout"));
         game.Run("take VDW_Fish_trout");
-        var fish = Bag("VDW_Fish_trout");
+        var fish = Carried.Item("VDW_Fish_trout");
         Assert.True(Coolers.IsFresh(fish));
         Assert.Equal(UnityEngine.Mathf.RoundToInt(fish.m_shared.m_value * 1.25f), TraderSales.PriceEach("Haldor", fish));
         Later(game, 620); // out of the cooler, it keeps only its ten minutes

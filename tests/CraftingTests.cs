@@ -15,9 +15,6 @@ public sealed class CraftingTests(GameFixture fixture)
         return game;
     }
 
-    private static int Count(string prefab) => Player.m_localPlayer.GetInventory().GetAllItems()
-        .Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
-
     [Fact]
     public void ARodIsCraftedAtTheWorkbenchAndUpgradedWithMoreDurability()
     {
@@ -25,7 +22,7 @@ public sealed class CraftingTests(GameFixture fixture)
         game.Run("build piece_workbench");
         game.Run("wait 2");
         Assert.Contains("Crafted Copper Rod", game.Run("craft VDW_FishingRod"));
-        Assert.Equal(4, Count("Copper"));
+        Assert.Equal(4, Carried.Count("Copper"));
         Assert.Contains("Durability: 100/100", game.Run("tooltip VDW_FishingRod"));
         game.Run("build piece_workbench_ext1");
         game.Run("craft VDW_FishingRod upgrade");
@@ -36,8 +33,8 @@ public sealed class CraftingTests(GameFixture fixture)
         Player.m_localPlayer.GetInventory().RemoveAll();
         Spawn(game, "Wood 6", "LeatherScraps 2");
         Assert.Contains("Missing requirements", game.Run("craft VDW_FishingRod"));
-        Assert.Equal(0, Count("VDW_FishingRod"));
-        Assert.Equal(6, Count("Wood"));
+        Assert.Equal(0, Carried.Count("VDW_FishingRod"));
+        Assert.Equal(6, Carried.Count("Wood"));
     }
 
     [Fact]
@@ -61,11 +58,11 @@ public sealed class CraftingTests(GameFixture fixture)
         game.Run("use Fish5");
         game.Run("wait 2");
         Assert.Contains("Crafted Fish Scales", game.Run("craft VDW_Mat_scales"));
-        Assert.Equal(2, Count("VDW_Mat_scales"));
-        Assert.Equal(0, Count("Fish2"));
+        Assert.Equal(2, Carried.Count("VDW_Mat_scales"));
+        Assert.Equal(0, Carried.Count("Fish2"));
         // A trollfish gives oil, not scales.
         Assert.Contains("Missing requirements", game.Run("craft VDW_Mat_scales"));
-        Assert.Equal(1, Count("Fish5"));
+        Assert.Equal(1, Carried.Count("Fish5"));
     }
 
     [Fact]
@@ -75,12 +72,12 @@ public sealed class CraftingTests(GameFixture fixture)
         game.Run("vdw_give trout 1");
         game.Run("build piece_cookingstation");
         game.Run("use piece_cookingstation");
-        Assert.Equal(0, Count("VDW_Fish_trout"));
+        Assert.Equal(0, Carried.Count("VDW_Fish_trout"));
         Assert.Contains("Trout: cooking", game.Run("hover piece_cookingstation"));
         game.Run("wait 21");
         game.Run("use piece_cookingstation");
         game.Run("wait 1");
-        Assert.Equal(1, Count("VDW_CookedFish_trout"));
+        Assert.Equal(1, Carried.Count("VDW_CookedFish_trout"));
         string tip = game.Run("tooltip VDW_CookedFish_trout");
         Assert.Contains("Health: ", tip);
         Assert.Contains("Value: ", tip);

@@ -52,3 +52,13 @@ public sealed class GameFixture
 
 [CollectionDefinition("game")]
 public sealed class GameCollection : ICollectionFixture<GameFixture> { }
+
+// What the local player carries, by item prefab name.
+public static class Carried
+{
+    public static ItemDrop.ItemData? Item(string prefab) =>
+        Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+
+    public static int Count(string prefab) =>
+        Player.m_localPlayer.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
+}

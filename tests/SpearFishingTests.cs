@@ -9,9 +9,6 @@ namespace DeepWatersTests;
 [Collection("game")]
 public sealed class SpearFishingTests(GameFixture fixture)
 {
-    private static ItemDrop.ItemData? InBag(string prefab) =>
-        Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
-
     private GameSession Armed(string leister)
     {
         var game = fixture.Fresh();
@@ -27,7 +24,7 @@ public sealed class SpearFishingTests(GameFixture fixture)
         string seen = "";
         for (int i = 0; i < tries && !seen.Contains("Speared"); i++)
         {
-            if (InBag(leister) == null) { game.Run("use " + leister); game.Run("equip " + leister); }
+            if (Carried.Item(leister) == null) { game.Run("use " + leister); game.Run("equip " + leister); }
             foreach (var f in Object.FindObjectsOfType<Fish>()) if (Utils.GetPrefabName(f.gameObject) == fish) Object.Destroy(f.gameObject);
             game.Run("spawn " + fish);
             seen += game.Run("press " + key) + game.Run("wait 1");
@@ -41,7 +38,7 @@ public sealed class SpearFishingTests(GameFixture fixture)
         var game = Armed("VDW_Leister_frostcore");
         string seen = Hunt(game, "VDW_Leister_frostcore", "Fish1", "Attack", 6);
         Assert.Contains("Speared Perch!", seen);
-        Assert.True(float.Parse(InBag("Fish1")!.m_customData["vdw_weight_kg"], System.Globalization.CultureInfo.InvariantCulture) > 0f);
+        Assert.True(float.Parse(Carried.Item("Fish1")!.m_customData["vdw_weight_kg"], System.Globalization.CultureInfo.InvariantCulture) > 0f);
     }
 
     [Fact]
@@ -52,7 +49,7 @@ public sealed class SpearFishingTests(GameFixture fixture)
         string seen = Hunt(game, "VDW_Leister_frostcore", "Fish1", "SecondaryAttack", 8);
         game.Run("look 0");
         Assert.Contains("Speared Perch!", seen);
-        Assert.NotNull(InBag("Fish1"));
+        Assert.NotNull(Carried.Item("Fish1"));
     }
 
     [Fact]
@@ -65,6 +62,6 @@ public sealed class SpearFishingTests(GameFixture fixture)
         Assert.DoesNotContain("Speared", game.Run("press Attack") + game.Run("wait 1") + game.Run("press Attack"));
         game.Run("go forest");
         Assert.DoesNotContain("Speared", Hunt(game, "VDW_Leister_flint", "Fish1", "Attack", 3));
-        Assert.Null(InBag("Fish1"));
+        Assert.Null(Carried.Item("Fish1"));
     }
 }

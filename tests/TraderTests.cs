@@ -10,8 +10,7 @@ namespace DeepWatersTests;
 public sealed class TraderTests(GameFixture fixture)
 {
     private static Inventory Pack => Player.m_localPlayer.GetInventory();
-    private static ItemDrop.ItemData? Bag(string prefab) => Pack.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
-    private static int Coins => Bag("Coins")?.m_stack ?? 0;
+    private static int Coins => Carried.Item("Coins")?.m_stack ?? 0;
     private static Trader At(string key) => Object.FindObjectsOfType<Trader>().First(t => t.gameObject.activeInHierarchy && TraderSales.KeyOf(t) == key);
 
     [Fact]
@@ -24,7 +23,7 @@ public sealed class TraderTests(GameFixture fixture)
         Assert.Contains("Haldor's Rod = 1500", game.Run("use Haldor"));
         foreach (var key in new[] { "Haldor", "Hildir", "BogWitch" })
             Assert.DoesNotContain(At(key).m_items, i => i.m_prefab.name == "FishingRod" || i.m_prefab.name.StartsWith("FishingBait"));
-        int price = Bag("VDW_Fish_trout")!.m_shared.m_value;
+        int price = Carried.Item("VDW_Fish_trout")!.m_shared.m_value;
         Assert.Contains(price + " coins", game.Run("screen"));
         Assert.Contains("Sold Trout for " + price + " coins", game.Run("click Sell"));
         Assert.Equal(price, Coins);
@@ -63,7 +62,7 @@ public sealed class TraderTests(GameFixture fixture)
         Assert.DoesNotContain("Charred Tackle Box = 1300", game.Run("use Hildir"));
         Assert.Contains("Give it back", game.Run("screen"));
         Assert.Contains("It's still warm!", game.Run("click Give it back"));
-        Assert.Null(Bag("VDW_TackleBox_swamp"));
+        Assert.Null(Carried.Item("VDW_TackleBox_swamp"));
         string store = game.Run("screen");
         Assert.Contains("Charred Tackle Box = 1300", store);
         Assert.Contains("Ash-Dyed Sou'wester = 250", store);

@@ -9,9 +9,6 @@ namespace DeepWatersTests;
 [Collection("game")]
 public sealed class WorldTests(GameFixture fixture)
 {
-    private static int Count(string prefab) =>
-        Player.m_localPlayer.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
-
     private static string Until(GameSession game, string line, string wanted, int tries)
     {
         string seen = "";
@@ -40,7 +37,7 @@ public sealed class WorldTests(GameFixture fixture)
         game.Run("weather Rain");
         game.Run("wait 20");
         Assert.Contains("Added", game.Run("use VDW_RainWorm"));
-        Assert.Equal(1, Count("VDW_Bait_worm"));
+        Assert.Equal(1, Carried.Count("VDW_Bait_worm"));
         game.Run("weather Clear");
         game.Run("wait 4");
         Assert.Contains("nothing named", game.Run("hover VDW_RainWorm"));
@@ -54,7 +51,7 @@ public sealed class WorldTests(GameFixture fixture)
         game.Run("wait 3");
         string seen = Until(game, "use VDW_Fly", "Caught a fly", 20);
         Assert.Contains("Caught a fly", seen);
-        Assert.True(Count("VDW_Bait_fly") >= 1, seen);
+        Assert.True(Carried.Count("VDW_Bait_fly") >= 1, seen);
     }
 
     [Fact]
@@ -65,7 +62,7 @@ public sealed class WorldTests(GameFixture fixture)
         game.Run("use VDW_Pickable_Worm");
         game.Run("weather Clear");
         for (int i = 0; i < 3; i++) game.Run("use VDW_Bait_worm");
-        Assert.InRange(Count("VDW_Bait_worm"), 2, 3);
+        Assert.InRange(Carried.Count("VDW_Bait_worm"), 2, 3);
     }
 
     [Fact]
