@@ -562,7 +562,7 @@ namespace ValheimDeepWaters
                 }
             }
 
-            if (boss != null)
+            if (lureBoss != null)
             {
                 session.Boss = boss;
                 session.OmenStart = Time.time + 1.2f; // let the bobber settle first

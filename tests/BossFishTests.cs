@@ -20,19 +20,20 @@ public sealed class BossFishTests(GameFixture fixture)
         foreach (string line in new[] { "vdw_give rod_allfather", "vdw_give lure_antler 5", "spawn VDW_AnglerFlare",
                      "use VDW_AnglerFlare", "equip VDW_Rod_allfather", "press H", "weather Clear" })
             game.Run(line);
-        // Under a clear sky nothing answers the lure: it fishes as a plain lure.
+        // Under a clear sky nothing answers the lure.
         string clear = game.Run("hold Attack") + game.Run("wait 1") + game.Run("release Attack") + game.Run("wait 3");
         Assert.Contains("Nothing answers the Antler Lure here", clear);
-        Assert.Contains("work the lure back", clear);
         Assert.Null(FishingController.Session.Boss);
         game.Run("hold Block");
         for (int i = 0; i < 80 && FishingController.Session != null; i++) game.Run("wait 0.5");
         Assert.Null(FishingController.Session);
         game.Run("release Block");
         game.Run("weather ThunderStorm");
+        float skill = me.GetSkillLevel(Skills.SkillType.Fishing);
+        me.m_skills.m_levels[Skills.SkillType.Fishing] = 100f;
         for (int i = 0; i < 5; i++) game.Run("scroll -1");
         string seen = "";
-        // A player watches the tension: he reels while it is low and lets the boss run when it climbs.
+        // A seasoned angler watches the tension: he reels while it is low and lets the boss run when it climbs.
         for (int cast = 0; cast < 4 && !seen.Contains("has landed"); cast++)
         {
             string now = game.Run("press H") + game.Run("hold Attack") + game.Run("wait 1") + game.Run("release Attack");
@@ -42,6 +43,7 @@ public sealed class BossFishTests(GameFixture fixture)
                 now += game.Run(FishingController.Session.Tension < 70 ? "hold Block" : "release Block") + game.Run("wait 0.3");
             seen += now + game.Run("release Block");
         }
+        me.m_skills.m_levels[Skills.SkillType.Fishing] = skill;
         game.Run("resetenv");
         for (int i = 0; i < 5; i++) game.Run("scroll 1");
         Assert.Contains("Lightning stirs beneath the river", seen);

@@ -202,11 +202,6 @@ namespace ValheimDeepWaters
         {
             if (kind == "Fish") return VanillaFishJson;
             using var stream = typeof(ContentRegistry).Assembly.GetManifestResourceStream("ValheimDeepWaters.Data." + kind + ".json");
-            if (stream == null)
-            {
-                Plugin.Log.LogWarning("The mod carries no default " + kind + ".json.");
-                return "[]";
-            }
             using var reader = new StreamReader(stream);
             return reader.ReadToEnd();
         }
@@ -216,10 +211,26 @@ namespace ValheimDeepWaters
         {
             var items = shipped.OfType<JObject>().Where(o => o["Id"] != null).ToList();
             offered[kind] = new JArray(items.Select(o => (string)o["Id"]));
-            offered[kind + "_retired"] = new JArray(RetiredDefaults.Where(r => r.Item1 == kind).Select(r => r.Item2));
-            offered[kind + "_fields"] = new JArray(AddedFields.Where(f => f.Item1 == kind)
-                .SelectMany(f => items.Where(o => o[f.Item2] != null).Select(o => (string)o["Id"] + "." + f.Item2)));
-            offered[kind + "_replaced"] = new JArray(ReplacedFields.Where(f => f.Item1 == kind).Select(f => f.Item3 + "." + f.Item2).Distinct());
+            var retired = new JArray();
+            foreach (var (k, id) in RetiredDefaults)
+            {
+                if (k == kind) retired.Add(id);
+            }
+            var fields = new JArray();
+            foreach (var (k, f) in AddedFields)
+            {
+                if (k != kind) continue;
+                foreach (var item in items.Where(o => o[f] != null))
+                    fields.Add((string)item["Id"] + "." + f);
+            }
+            var replaced = new HashSet<string>();
+            foreach (var (k, oldField, newField) in ReplacedFields)
+            {
+                if (k == kind) replaced.Add(newField + "." + oldField);
+            }
+            offered[kind + "_retired"] = retired;
+            offered[kind + "_fields"] = fields;
+            offered[kind + "_replaced"] = new JArray(replaced);
         }
 
         // Each data file gets the shipped defaults when it is missing, or else the defaults merged into it;

@@ -62,7 +62,7 @@ namespace ValheimDeepWaters
                         break;
                 }
             }
-            if (tris.Count == 0) return null;
+            if (tris.Count == 0) throw new FormatException("it has no faces");
             var mesh = new Mesh { name = Path.GetFileNameWithoutExtension(path) };
             if (verts.Count > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             mesh.vertices = verts.ToArray();

@@ -85,7 +85,7 @@ namespace ValheimDeepWaters
             public override string Name => "vdw_debug";
             public override bool IsCheat => true;
             public override string Help =>
-                "Deep Waters testing tools. Usage: vdw_debug [bite | catch <fish> | boss <fish> | worms | horn | resetlog | rank <points> | resetrank | master <fish> <count> | variant <golden|albino> | rarefish <fish> <golden|albino> | ice | wear <crown|pearl|rune> [axis value] | paint <chest|legs|both|alpha|off|dump> | pose <name> [seconds] [delay] [fps] | tokens | listrods | listhooks | listbuffs | listfish | listbait]";
+                "Deep Waters testing tools. Usage: vdw_debug [bite | catch <fish> | boss <fish> | worms | horn | resetlog | rank <points> | resetrank | master <fish> <count> | variant <golden|albino> | rarefish <fish> <golden|albino> | wear <crown|pearl|rune> [axis value] | paint <chest|legs|both|alpha|off|dump> | pose <name> [seconds] [delay] [fps] | tokens | listrods | listhooks | listbuffs | listfish | listbait]";
 
             public override void Run(string[] args)
             {
