@@ -27,6 +27,8 @@ namespace Jotunn
             Patch("Player", "TakeInput", postfix: nameof(TakeInput), optional: true);
             Patch("PlayerController", "TakeInput", postfix: nameof(TakeInput), optional: true);
             Patch("GameCamera", "UpdateMouseCapture", prefix: nameof(Blocked), optional: true);
+            foreach (var button in new[] { "GetButton", "GetButtonDown", "GetButtonUp" })
+                Patch("ZInput", button, prefix: nameof(ButtonBlocked));
             GUIManager.Instance.CreateCanvases();
             Logger.LogInfo("Jotunn 2.30.0 (stand-in) loaded.");
         }
@@ -65,6 +67,14 @@ namespace Jotunn
         public static void TakeInput(ref bool __result) { if (GUIManager.InputBlocked) __result = false; }
 
         public static bool Blocked() => !GUIManager.InputBlocked;
+
+        // While a mod's panel holds the input, the game's buttons take nothing.
+        public static bool ButtonBlocked(ref bool __result)
+        {
+            if (!GUIManager.InputBlocked) return true;
+            __result = false;
+            return false;
+        }
     }
 
     public static class Logger

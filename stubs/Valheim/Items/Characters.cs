@@ -251,7 +251,9 @@ public class Player : Humanoid
     public string GetPlayerName() => m_playerName;
     public override string GetHoverName() => m_playerName;
     public float GetStamina() => m_stamina;
-    public void UseStamina(float v) { m_stamina = Mathf.Max(0f, m_stamina - v); }
+    // Stamina comes back only a second after it was last used.
+    [NonSerialized] public float m_staminaRegenTimer;
+    public void UseStamina(float v) { m_stamina = Mathf.Max(0f, m_stamina - v); m_staminaRegenTimer = 1f; }
     public bool HaveStamina(float amount = 0f) => m_stamina > amount;
     public bool IsRunning() => m_run;
     public bool IsCrouching() => m_crouch;
@@ -271,7 +273,7 @@ public class Player : Humanoid
         base.Update();
         if (m_localPlayer != this || IsDead()) return;
         float dt = Time.deltaTime;
-        m_stamina = Mathf.Min(m_maxStamina, m_stamina + 6f * dt);
+        if ((m_staminaRegenTimer -= dt) <= 0f) m_stamina = Mathf.Min(m_maxStamina, m_stamina + 6f * dt);
         m_noiseRange = Mathf.Max(0f, m_noiseRange - 4f * dt);
         if (!m_attached && (transform.position - m_lastPos).sqrMagnitude > 1e-4f) m_noiseRange = Mathf.Max(m_noiseRange, m_run ? 30f : m_crouch ? 5f : 15f);
         m_lastPos = transform.position;

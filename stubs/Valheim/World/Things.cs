@@ -307,11 +307,8 @@ public class Ship : MonoBehaviour
 
     public void Awake() => m_nview = GetComponent<ZNetView>();
 
-    public void Forward()
-    {
+    public void Forward() =>
         m_speed = m_speed switch { Speed.Back => Speed.Stop, Speed.Stop => Speed.Slow, Speed.Slow => Speed.Half, _ => Speed.Full };
-        if (!m_hasSail && m_speed > Speed.Slow) m_speed = Speed.Slow;
-    }
 
     public void Backward() =>
         m_speed = m_speed switch { Speed.Full => Speed.Half, Speed.Half => Speed.Slow, Speed.Slow => Speed.Stop, _ => Speed.Back };
