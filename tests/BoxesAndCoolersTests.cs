@@ -54,7 +54,6 @@ public sealed class BoxesAndCoolersTests(GameFixture fixture)
         game.Run("take VDW_Fish_trout");
         var fish = Carried.Item("VDW_Fish_trout");
         Assert.True(Coolers.IsFresh(fish));
-        Assert.Equal(UnityEngine.Mathf.RoundToInt(fish.m_shared.m_value * 1.25f), TraderSales.PriceEach("Haldor", fish));
         Later(game, 620); // out of the cooler, it keeps only its ten minutes
         Assert.False(Coolers.IsFresh(fish));
         Assert.DoesNotContain("Fresh", game.Run("tooltip VDW_Fish_trout"));

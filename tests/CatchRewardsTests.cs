@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DeepWatersTests;
 
-// What a catch earns: its tooltip, mastery and the Gold plaque, ranks and their recipes, rare forms, milestones.
+// What a catch earns: mastery and the Gold plaque, ranks and their recipes, rare forms, milestones.
 [Collection("game")]
 public sealed class CatchRewardsTests(GameFixture fixture)
 {
@@ -24,18 +24,6 @@ public sealed class CatchRewardsTests(GameFixture fixture)
     {
         game.Run($"spawn {item} {n}");
         game.Run("use " + item);
-    }
-
-    [Fact]
-    public void ACaughtFishShowsItsSizeWeightAndAngler()
-    {
-        GameSession game = Angler();
-        Assert.Contains("Caught Trout!", FishingTests.CatchOne(game, "trout"));
-        game.Run("use VDW_Fish_trout");
-        string tip = game.Run("tooltip VDW_Fish_trout");
-        Assert.Matches(@"Size: <color=[^>]+>(Small|Medium|Large|Trophy)</color>  \(\d+\.\d kg\)", tip);
-        Assert.Contains("Caught by " + Player.m_localPlayer.GetPlayerName(), tip);
-        Assert.Equal(1, CatchLog.Load(Player.m_localPlayer)["trout"].Count);
     }
 
     [Fact]

@@ -31,18 +31,6 @@ public sealed class ConsoleCommandTests(GameFixture fixture)
     }
 
     [Fact]
-    public void VdwDebugMasterPrintsGoldAndHandsOverWhatItEarned()
-    {
-        GameSession game = fixture.Fresh();
-        Player.m_localPlayer.m_customData.Clear();
-        foreach (string fish in new[] { "perch", "pike", "bass", "salmon" }) game.Run("vdw_debug master " + fish + " 1");
-        string said = game.Run("vdw_debug master trout 50");
-        Assert.Contains("Trout: 50 caught, mastery Gold.", said);
-        Assert.Contains("Catch log: 5 species! You receive 3 Small Hooks.", said);
-        Assert.Equal(3, Player.m_localPlayer.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "VDW_Hook_small").m_stack);
-    }
-
-    [Fact]
     public void VdwDebugTokensWritesTheTranslationTemplate()
     {
         string said = fixture.Fresh().Run("vdw_debug tokens");

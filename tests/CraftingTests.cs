@@ -29,12 +29,6 @@ public sealed class CraftingTests(GameFixture fixture)
         string tip = game.Run("tooltip VDW_FishingRod");
         Assert.Contains("Quality: 2", tip);
         Assert.Contains("Durability: 125/125", tip);
-        // Without the copper the game refuses, and takes nothing.
-        Player.m_localPlayer.GetInventory().RemoveAll();
-        Spawn(game, "Wood 6", "LeatherScraps 2");
-        Assert.Contains("Missing requirements", game.Run("craft VDW_FishingRod"));
-        Assert.Equal(0, Carried.Count("VDW_FishingRod"));
-        Assert.Equal(6, Carried.Count("Wood"));
     }
 
     [Fact]

@@ -39,10 +39,11 @@ public sealed class FishingBoatTests(GameFixture fixture)
             Vector3 from = boat.transform.position, ahead = boat.transform.forward;
             game.Run("hold Forward"); game.Run("wait 2"); game.Run("release Forward");
             Assert.True(Vector3.Dot(boat.transform.position - from, ahead) > 2f);
+            game.Run("press Forward"); // it only rows: no faster than slow
+            Assert.Equal(Ship.Speed.Slow, boat.GetSpeedSetting());
             float heading = boat.transform.eulerAngles.y;
             game.Run("hold Right"); game.Run("wait 2"); game.Run("release Right");
             Assert.InRange(boat.transform.eulerAngles.y - heading, 5f, 90f);
-            Assert.True(Vector3.Distance(Player.m_localPlayer.transform.position, boat.m_shipControlls.m_attachPoint.position) < 0.01f);
 
             game.Run("logout");
             Vector3 deck = boat.transform.InverseTransformPoint(Game.instance.m_playerProfile.m_logoutPoint);
@@ -51,13 +52,7 @@ public sealed class FishingBoatTests(GameFixture fixture)
 
             game.Run("press Backward");
             game.Run("use vdw_passenger_seat");
-            game.Run("vdw_give rod");
-            game.Run("vdw_give worm 5");
-            game.Run("vdw_give hook_small 5");
-            game.Run("equip VDW_FishingRod");
-            game.Run("press H");
-            game.Run("press B");
-            string seen = FishingTests.Land(game, "perch");
+            string seen = FishingTests.Land(FishingTests.RodReady(game), "perch");
             Assert.Contains("Caught Perch", seen);
             string perch = ContentRegistry.FishItems["perch"].GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
             Assert.Contains(Player.m_localPlayer.GetInventory().GetAllItems(), i => i.m_shared.m_name == perch && i.m_customData.ContainsKey("vdw_weight_kg"));

@@ -38,22 +38,10 @@ public sealed class HudTests(GameFixture fixture) : IDisposable
     [Fact]
     public void TheHudFollowsAFightInProgress()
     {
-        var game = RodOut("rod", "worm 5", "hook_medium 5");
-        game.Run("press B"); game.Run("press H");
-        string screen = "";
-        // Setting the hook is a chance: cast again after a miss.
-        for (int cast = 0; cast < 6 && !screen.Contains("TENSION"); cast++)
-        {
-            game.Run("release Block");
-            game.Run("vdw_debug catch perch");
-            string now = game.Run("hold Attack") + game.Run("wait 1") + game.Run("release Attack");
-            for (int i = 0; i < 60 && !now.Contains("FISH ON!"); i++) now += game.Run("wait 0.5");
-            game.Run("press Block"); game.Run("hold Block");
-            screen = game.Run("screen");
-        }
-        game.Run("release Block");
-        foreach (string part in new[] { "Worm", "Medium Hook", "TENSION", "LINE OUT", " m", "ROD", "Hold RMB", "Reel" })
+        string screen = FishingTests.CatchOne(TackleTests.Clean(fixture), "perch", look: true);
+        foreach (string part in new[] { "Worm", "Small Hook", "TENSION", "ROD", "Hold RMB", "Reel" })
             Assert.Contains(part, screen);
+        Assert.Matches(@"LINE OUT\s+\d+ / \d+ m", screen);
         Assert.True(screen.Contains("Reel it in") || screen.Contains("The fish is running!"), screen);
     }
 
@@ -84,7 +72,8 @@ public sealed class HudTests(GameFixture fixture) : IDisposable
         try
         {
             Assert.Contains("Moving the fishing HUD", game.Run("press LeftAlt+U") + game.Run("screen"));
-            game.Run("mousedrag Bait, tension and line -85 170");
+            // The drag holds the game's buttons: the rod, with no hook on, doesn't try to cast.
+            Assert.DoesNotContain("Put a hook", game.Run("mousedrag Bait, tension and line -85 170") + game.Run("wait 1"));
             game.Run("press Escape");
             Assert.Equal("-100,200", VdwConfig.HudPosColumn.Value);
             Assert.Contains("HUD Position: Bait and Line = -100,200", File.ReadAllText(VdwConfig.HudPosColumn.ConfigFile.ConfigFilePath));

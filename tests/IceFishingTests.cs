@@ -31,13 +31,7 @@ public sealed class IceFishingTests(GameFixture fixture)
         Assert.NotNull(IceHole.Near(Player.m_localPlayer.transform.position, 1f));
         Assert.Contains("Freezes over in 20 min", game.Run("hover VDW_IceHole"));
 
-        game.Run("vdw_give rod_frostwood");
-        game.Run("vdw_give worm 5");
-        game.Run("vdw_give hook_small 5");
-        game.Run("equip VDW_Rod_frostwood");
-        game.Run("press H");
-        game.Run("press B");
-        string seen = FishingTests.Land(game, "burbot", hold: 3f);
+        string seen = FishingTests.Land(FishingTests.RodReady(game, "rod_frostwood", "VDW_Rod_frostwood"), "burbot", hold: 3f);
         Assert.Contains("Down the hole", seen);
         Assert.Contains("Caught Burbot", seen);
         game.Run("use VDW_Fish_burbot");
@@ -75,14 +69,9 @@ public sealed class IceFishingTests(GameFixture fixture)
     {
         var game = OnTheIce();
         game.Run("vdw_give rod_frostwood");
-        game.Run("vdw_give rod");
-        game.Run("vdw_give worm 5");
-        game.Run("vdw_give hook_small 5");
         game.Run("equip VDW_Rod_frostwood");
         Assert.Contains("An ice rod fishes down a hole in the ice", game.Run("hold Attack") + game.Run("wait 1") + game.Run("release Attack"));
-        game.Run("equip VDW_FishingRod");
-        game.Run("press H");
-        game.Run("press B");
+        FishingTests.RodReady(game);
         Assert.Contains("There is no water deep enough to fish there.", game.Run("hold Attack") + game.Run("wait 1") + game.Run("release Attack") + game.Run("wait 1"));
         game.Run("go shore");
         game.Run("equip VDW_IceAuger");

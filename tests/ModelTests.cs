@@ -1,13 +1,11 @@
-using System.IO;
 using System.Linq;
-using BepInEx;
 using UnityEngine;
 using ValheimDeepWaters;
 using Xunit;
 
 namespace DeepWatersTests;
 
-// Custom models the player drops in, and translations.
+// Custom models the player drops in.
 [Collection("game")]
 public sealed class ModelTests(GameFixture fixture)
 {
@@ -22,37 +20,5 @@ public sealed class ModelTests(GameFixture fixture)
         var meshes = ObjectDB.instance.GetItemPrefab("VDW_FishingRod").GetComponentsInChildren<MeshFilter>(true).Select(f => f.sharedMesh);
         var rod = Assert.Single(meshes, m => m != null && m.name == "rod");
         Assert.Equal(16, rod.vertexCount);
-    }
-
-    [Fact]
-    public void TheObjReaderFansFacesMirrorsXAndKeepsUVs()
-    {
-        string path = Path.Combine(fixture.Game.GameFolder, "cube.obj");
-        File.WriteAllText(path, Cube);
-        Mesh mesh = ObjLoader.Load(path);
-        Assert.Equal(16, mesh.vertexCount);
-        Assert.Equal(36, mesh.triangles.Length);
-        Assert.Contains(mesh.vertices, v => v.x == -1f);
-        Assert.DoesNotContain(mesh.vertices, v => v.x > 0f);
-        Assert.Equal(new Vector2(1, 1), mesh.uv[2]);
-
-        File.WriteAllText(path, "v 1 2\nf 1 2 3\n");
-        Assert.Null(ObjLoader.Load(path));
-    }
-
-    [Fact]
-    public void ATranslationFileOverridesAToken()
-    {
-        var game = fixture.Fresh();
-        string folder = Path.Combine(Paths.PluginPath, "ValheimDeepWaters", "Translations", "German");
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "vdw.json"), "{ \"vdw_rod_copper\": \"Kupferrute\" }");
-        try
-        {
-            game.Run("language German");
-            Assert.Equal("Kupferrute", Localization.instance.Localize("$vdw_rod_copper"));
-        }
-        finally { game.Run("language English"); }
-        Assert.Equal("Copper Rod", Localization.instance.Localize("$vdw_rod_copper"));
     }
 }

@@ -46,8 +46,8 @@ public sealed class OtherPlayersTests(GameFixture fixture)
     public void ARemoteAnglersLineIsDrawnFromHisZdoAndHisSplashesAreNotSentOutAgain()
     {
         var game = Fresh();
-        foreach (var line in new[] { "vdw_give rod", "vdw_give worm 5", "vdw_give hook_small 5", "equip VDW_FishingRod", "press H", "press B",
-                     "hold Attack", "wait 1", "release Attack", "wait 2" }) game.Run(line);
+        FishingTests.RodReady(game);
+        foreach (var line in new[] { "hold Attack", "wait 1", "release Attack", "wait 2" }) game.Run(line);
         var mine = FishingController.HandSession.Bobber;
         var there = Object.FindObjectsOfType<BobberVisual>();
         BobberVisual[] Others() => Object.FindObjectsOfType<BobberVisual>().Except(there).ToArray();

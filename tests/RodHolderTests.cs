@@ -17,18 +17,12 @@ public sealed class RodHolderTests(GameFixture fixture)
         var game = fixture.Fresh();
         foreach (var c in Object.FindObjectsOfType<RodHolder>().Cast<Component>().Concat(Object.FindObjectsOfType<RodRack>())) Object.Destroy(c.gameObject);
         if (!Me.m_noPlacementCost) game.Run("nocost");
-        game.Run("vdw_give rod");
-        game.Run("vdw_give worm 5");
-        game.Run("vdw_give hook_small 5");
         return game;
     }
 
     // Casts with a quick bite coming and sets the rod in the holder as soon as the float is down.
     private static string CastAndPark(GameSession game)
     {
-        game.Run("equip VDW_FishingRod");
-        game.Run("press H");
-        game.Run("press B");
         game.Run("vdw_debug catch perch");
         string seen = game.Run("hold Attack") + game.Run("wait 1") + game.Run("release Attack");
         for (int i = 0; i < 40 && !seen.Contains("Its line stays out"); i++) seen += game.Run("wait 0.1") + game.Run("use VDW_RodHolder");
@@ -41,6 +35,7 @@ public sealed class RodHolderTests(GameFixture fixture)
         var game = Fresh();
         game.Run("build VDW_RodHolder");
         Assert.Contains("Take a rod in hand to set it in the holder.", game.Run("use VDW_RodHolder"));
+        FishingTests.RodReady(game);
         string seen = "";
         // The strike in hand is a chance, as in the game: reel in after a miss and park a new cast.
         for (int cast = 0; cast < 6 && !seen.Contains("Caught "); cast++)
@@ -63,7 +58,7 @@ public sealed class RodHolderTests(GameFixture fixture)
     {
         var game = Fresh();
         game.Run("build VDW_RodHolder");
-        game.Run("equip VDW_FishingRod");
+        FishingTests.RodReady(game);
         Me.GetCurrentWeapon().m_durability = 42f;
         Assert.Contains("Its line stays out", CastAndPark(game));
         var holder = Object.FindObjectsOfType<RodHolder>().Single();
@@ -99,7 +94,8 @@ public sealed class RodHolderTests(GameFixture fixture)
         game.Run("build VDW_RodRack");
         Assert.Contains("The rack is empty.", game.Run("use VDW_RodRack"));
         // A rod with its line out belongs in a holder, not on the rack.
-        foreach (var line in new[] { "equip VDW_FishingRod", "press H", "press B", "hold Attack", "wait 1", "release Attack", "wait 2" }) game.Run(line);
+        FishingTests.RodReady(game);
+        foreach (var line in new[] { "hold Attack", "wait 1", "release Attack", "wait 2" }) game.Run(line);
         Assert.Contains("Reel in first", game.Run("use VDW_RodRack"));
         string reeled = game.Run("hold Block");
         for (int i = 0; i < 60 && !reeled.Contains("reel in your line"); i++) reeled += game.Run("wait 0.5");
