@@ -58,6 +58,18 @@ namespace ValheimDeepWaters
             {
                 return null;
             }
+            // Keep only the sprite's own part of the texture.
+            Rect r = raw.textureRect;
+            float sx = (float)tex.width / raw.texture.width;
+            float sy = (float)tex.height / raw.texture.height;
+            int cx = Mathf.Clamp(Mathf.FloorToInt(r.x * sx), 0, tex.width - 1);
+            int cy = Mathf.Clamp(Mathf.FloorToInt(r.y * sy), 0, tex.height - 1);
+            int cw = Mathf.Clamp(Mathf.RoundToInt(r.width * sx), 1, tex.width - cx);
+            int ch = Mathf.Clamp(Mathf.RoundToInt(r.height * sy), 1, tex.height - cy);
+            var crop = new Texture2D(cw, ch, TextureFormat.RGBA32, true, false) { name = tex.name };
+            crop.SetPixels(tex.GetPixels(cx, cy, cw, ch));
+            Object.Destroy(tex);
+            tex = crop;
             var coord = new float[tex.width * tex.height];
             for (int y = 0; y < tex.height; y++)
             {

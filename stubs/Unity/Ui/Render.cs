@@ -254,6 +254,14 @@ namespace UnityEngine
             for (int i = 0; i < c.Length; i++) c[i] = pixels[i];
             return c;
         }
+        // The block of pixels from (x, y), row by row.
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
+        {
+            var c = new Color[blockWidth * blockHeight];
+            for (int row = 0; row < blockHeight; row++)
+                for (int col = 0; col < blockWidth; col++) c[row * blockWidth + col] = pixels[(y + row) * width + x + col];
+            return c;
+        }
         public void SetPixels(Color[] colors) { for (int i = 0; i < pixels.Length && i < colors.Length; i++) pixels[i] = colors[i]; }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
