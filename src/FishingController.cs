@@ -2774,6 +2774,7 @@ namespace ValheimDeepWaters
         {
             FishingSession previous = _session;
             bool wasReeling = _reelingNow;
+            bool wasLowering = _lowering;
             bool wasQuiet = Quiet;
             _session = s;
             Quiet = true;
@@ -2805,6 +2806,7 @@ namespace ValheimDeepWaters
             {
                 _session = previous;
                 _reelingNow = wasReeling;
+                _lowering = wasLowering;
                 Quiet = wasQuiet;
             }
         }

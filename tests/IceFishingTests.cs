@@ -39,6 +39,26 @@ public sealed class IceFishingTests(GameFixture fixture)
     }
 
     [Fact]
+    public void AHandLineGoesDownTheHoleWhileAnotherLineIsParked()
+    {
+        var game = OnTheIce();
+        game.Run("nocost");
+        Drill(game);
+        FishingTests.RodReady(game, "rod_frostwood", "VDW_Rod_frostwood");
+        game.Run("hold Attack"); game.Run("wait 1"); game.Run("release Attack");
+        game.Run("build VDW_RodHolder");
+        Assert.Contains("Its line stays out", game.Run("use VDW_RodHolder"));
+        try
+        {
+            game.Run("vdw_give rod_frostwood");
+            game.Run("equip VDW_Rod_frostwood");
+            game.Run("hold Attack"); game.Run("wait 1"); game.Run("release Attack");
+            Assert.Contains("Your line touches bottom", game.Run("hold Attack") + game.Run("wait 3") + game.Run("release Attack"));
+        }
+        finally { foreach (var holder in RodHolder.All.ToList()) Object.DestroyImmediate(holder.gameObject); }
+    }
+
+    [Fact]
     public void TheShelterSpeedsTheBiteInsideOnlyAndOnlyThroughTheIce()
     {
         var game = OnTheIce();
