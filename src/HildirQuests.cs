@@ -350,6 +350,7 @@ internal static class Hildir
             ItemDrop.ItemData box = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == BoxPrefab(b));
             if (box == null) continue;
             bool owned = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(b.Key);
+            if (owned) continue;
             return new PanelSection
             {
                 Title = Localization.instance.Localize(box.m_shared.m_name),

@@ -66,10 +66,10 @@ public sealed class TraderTests(GameFixture fixture)
         string store = game.Run("screen");
         Assert.Contains("Charred Tackle Box = 1300", store);
         Assert.Contains("Ash-Dyed Sou'wester = 250", store);
-        // A second one of the same box is hers already: nothing more to unlock.
+        // A second one of the same box is hers already: nothing more to unlock, and her bounty board stays.
         Pack.AddItem("VDW_TackleBox_swamp", 1);
         string again = game.Run("screen");
-        Assert.Contains("keep it as a keepsake", again);
+        Assert.Contains("Hildir's bounty", again);
         Assert.DoesNotContain("Give it back", again);
         Pack.RemoveAll();
     }
