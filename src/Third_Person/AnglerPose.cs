@@ -294,7 +294,7 @@ internal static class AnglerPose
         Vector3 New = D;
         for (int i = 0; i <= 10; i++)
         {
-            Vector3 d = Vector3.Slerp(aLocal, D, i / 10f);
+            Vector3 d = Vector3.Slerp(D, aLocal, i / 10f);
             if (Reaches(d, L)) { New = d; break; }
         }
         if (!Reaches(New, L))
