@@ -127,11 +127,11 @@ namespace ValheimDeepWaters
         // Destructible that reuses the pick effect.
         private static void MakeBreakable(GameObject prefab, Pickable pickable)
         {
-            var handle = new GameObject("vdw_hitbox");
-            handle.transform.SetParent(prefab.transform, false);
-            var clutter = LayerMask.NameToLayer("piece_nonsolid");
-            if (clutter >= 0) handle.layer = clutter;
-            var box = handle.AddComponent<BoxCollider>();
+            var hitbox = new GameObject("vdw_hitbox");
+            hitbox.transform.SetParent(prefab.transform, false);
+            var nonSolidLayer = LayerMask.NameToLayer("piece_nonsolid");
+            if (nonSolidLayer >= 0) hitbox.layer = nonSolidLayer;
+            var box = hitbox.AddComponent<BoxCollider>();
             box.center = new Vector3(0f, 0.15f, 0f);
             box.size = new Vector3(0.6f, 0.3f, 0.6f);
             var dest = prefab.AddComponent<Destructible>();

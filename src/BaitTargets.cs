@@ -16,10 +16,10 @@ internal static class BaitTargets
     public static List<FishDefinition> FishFor(BaitDefinition bait)
     {
         // A boss lure names its one quarry: the boss fish.
-        if (BossFish.ForLure(bait.Id) is { } lure)
+        if (BossFish.ForLure(bait.Id) is { } bossInfo)
         {
-            return ContentRegistry.Fish.TryGetValue(lure.FishId, out var boss)
-                ? new List<FishDefinition> { boss } : new List<FishDefinition>();
+            return ContentRegistry.Fish.TryGetValue(bossInfo.FishId, out var bossFish)
+                ? new List<FishDefinition> { bossFish } : new List<FishDefinition>();
         }
 
         // Every non-boss fish without an exclusive bait of its own that takes this one.

@@ -18,7 +18,7 @@ internal static class BogWitch
         public string Name = "";
         public string Desc = "";
         public int Level;
-        public (string Meat, int Amount)[] Recipe = new (string, int)[0];
+        public (string Item, int Amount)[] Recipe = new (string, int)[0];
         public float Health;
         public float Stamina;
         public float Eitr;
@@ -93,34 +93,34 @@ internal static class BogWitch
     {
         string materialId = $"VDW_Feast_{f.Id}_Material";
 
-        var meat = new CustomItem(materialId, "FeastOceans_Material", new ItemConfig
+        var material = new CustomItem(materialId, "FeastOceans_Material", new ItemConfig
         {
             Amount = 1,
             CraftingStation = "piece_cauldron",
             MinStationLevel = f.Level,
             Requirements = f.Recipe
-                .Select(r => new RequirementConfig(r.Meat, r.Amount, 0, true)).ToArray(),
+                .Select(r => new RequirementConfig(r.Item, r.Amount, 0, true)).ToArray(),
         });
-        if (meat.ItemDrop == null)
+        if (material.ItemDrop == null)
         {
             Plugin.Log.LogWarning("Fish feasts: vanilla 'FeastOceans_Material' not found.");
             return;
         }
-        var ms = meat.ItemDrop.m_itemData.m_shared;
+        var ms = material.ItemDrop.m_itemData.m_shared;
         string name = Loc.Token($"vdw_feast_{f.Id}", f.Name);
         ms.m_name = name;
         ms.m_description = Loc.Token($"vdw_feast_{f.Id}_desc", f.Desc + "\n\nSet it down with a Serving Tray.");
         ms.m_value = 0;
-        ItemManager.Instance.AddItem(meat);
+        ItemManager.Instance.AddItem(material);
 
         // The food served from the table, copied from the vanilla fish wraps.
-        var filet = new CustomItem($"VDW_Feast_{f.Id}_Serving", "FishWraps");
-        if (filet.ItemDrop == null)
+        var serving = new CustomItem($"VDW_Feast_{f.Id}_Serving", "FishWraps");
+        if (serving.ItemDrop == null)
         {
             Plugin.Log.LogWarning("Fish feasts: vanilla 'FishWraps' not found.");
             return;
         }
-        var ss = filet.ItemDrop.m_itemData.m_shared;
+        var ss = serving.ItemDrop.m_itemData.m_shared;
         ss.m_name = name;
         ss.m_description = Loc.Token($"vdw_feast_{f.Id}_desc", f.Desc);
         ss.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
@@ -130,8 +130,8 @@ internal static class BogWitch
         ss.m_foodRegen = f.Regen;
         ss.m_foodBurnTime = f.Duration;
         ss.m_value = 0;
-        ItemIcons.ApplyHandMadeOnly(filet.ItemPrefab, $"piece_feast_{f.Id}");
-        ItemManager.Instance.AddItem(filet);
+        ItemIcons.ApplyHandMadeOnly(serving.ItemPrefab, $"piece_feast_{f.Id}");
+        ItemManager.Instance.AddItem(serving);
 
         // The table piece to set out, built from the vanilla ocean feast.
         string pieceId = $"VDW_Feast_{f.Id}";
@@ -143,10 +143,10 @@ internal static class BogWitch
             PieceTable = "_FeasterPieceTable",
             Requirements = new[] { new RequirementConfig(materialId, 1, 0, true) }
         });
-        var cooker = piece.PiecePrefab.GetComponent<Feast>();
-        if (cooker != null)
+        var feast = piece.PiecePrefab.GetComponent<Feast>();
+        if (feast != null)
         {
-            cooker.m_foodItem = filet.ItemDrop;
+            feast.m_foodItem = serving.ItemDrop;
         }
         else
         {
@@ -182,9 +182,9 @@ internal static class BogWitch
             var full = part("food_full", ref holder);
             var half = part("food_half", ref holder);
             var low = part("food_low", ref holder);
-            if (cooker != null && full != null)
+            if (feast != null && full != null)
             {
-                cooker.m_feastParts = new List<Feast.FeastLevel>
+                feast.m_feastParts = new List<Feast.FeastLevel>
                 {
                     new Feast.FeastLevel { m_onAboveEquals = full, m_threshold = 0.66f },
                     new Feast.FeastLevel { m_onBelow = half, m_threshold = 0.66f, m_thresholdBelowMax = 0.33f },
@@ -197,7 +197,7 @@ internal static class BogWitch
             }
         }
 
-        ItemIcons.ApplyHandMadeOnly(meat.ItemPrefab, model);
+        ItemIcons.ApplyHandMadeOnly(material.ItemPrefab, model);
         PieceManager.Instance.AddPiece(piece);
     }
 

@@ -88,7 +88,7 @@ internal sealed class CoolerChill : MonoBehaviour
         holder.transform.position = new Vector3(bounds.center.x,
             bounds.min.y + bounds.size.y * 0.35f, bounds.center.z);
         var target = new Vector3(bounds.size.x * 0.7f, bounds.size.y * 0.3f, bounds.size.z * 0.6f);
-        bool ownInit = ZNetView.m_forceDisableInit;
+        bool wasForceDisableInit = ZNetView.m_forceDisableInit;
         ZNetView.m_forceDisableInit = true;
         try
         {
@@ -120,7 +120,7 @@ internal sealed class CoolerChill : MonoBehaviour
                 copy.transform.localScale = Vector3.one * Mathf.Clamp(target.x / 0.8f, 0.3f, 1f);
             }
         }
-        finally { ZNetView.m_forceDisableInit = ownInit; }
+        finally { ZNetView.m_forceDisableInit = wasForceDisableInit; }
         return holder;
     }
 

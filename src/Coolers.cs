@@ -171,20 +171,20 @@ internal static class Coolers
         box.center = placed.transform.InverseTransformPoint(bounds.center);
         box.size = bounds.size;
 
-        var c2 = placed.GetComponent<Container>();
-        c2.m_name = Loc.Token("vdw_cooler_item_" + t.Id, t.Name);
-        c2.m_width = t.W;
-        c2.m_height = t.H;
-        c2.m_privacy = Container.PrivacySetting.Public;
-        c2.m_checkGuardStone = true;
-        c2.m_autoDestroyEmpty = false;
-        c2.m_open = null;
-        c2.m_closed = null;
-        c2.m_defaultItems = new DropTable();
+        var container = placed.GetComponent<Container>();
+        container.m_name = Loc.Token("vdw_cooler_item_" + t.Id, t.Name);
+        container.m_width = t.W;
+        container.m_height = t.H;
+        container.m_privacy = Container.PrivacySetting.Public;
+        container.m_checkGuardStone = true;
+        container.m_autoDestroyEmpty = false;
+        container.m_open = null;
+        container.m_closed = null;
+        container.m_defaultItems = new DropTable();
         var piece = placed.GetComponent<Piece>();
         if (piece != null)
         {
-            piece.m_name = c2.m_name;
+            piece.m_name = container.m_name;
             piece.m_canBeRemoved = false;
         }
         placed.AddComponent<CoolerChill>();
@@ -257,9 +257,9 @@ internal static class Coolers
         foreach (var item in inv.GetAllItems())
         {
             if (!RareFish.IsFishItem(item)) continue;
-            var has = item.m_customData.TryGetValue(FreshKey, out var s) &&
+            var freshUntil = item.m_customData.TryGetValue(FreshKey, out var s) &&
                       double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : 0;
-            if (has > wanted - 60) continue;
+            if (freshUntil > wanted - 60) continue;
             item.m_customData[FreshKey] = wanted.ToString("0", CultureInfo.InvariantCulture);
             any = true;
         }

@@ -1168,10 +1168,10 @@ namespace ValheimDeepWaters
                 else
                 {
                     // Hand back whatever prepaid tackle wasn't used up.
-                    Player note = Player.m_localPlayer;
-                    if ((object)note != null && !note.IsDead())
+                    Player localPlayer = Player.m_localPlayer;
+                    if ((object)localPlayer != null && !localPlayer.IsDead())
                     {
-                        GiveBack(note, PrepaidLeft(finished));
+                        GiveBack(localPlayer, PrepaidLeft(finished));
                     }
                 }
             }
@@ -2166,8 +2166,8 @@ namespace ValheimDeepWaters
                                          s.Rod.HookBonus + (s.Hook?.HookBonus ?? 0f) +
                                          FishingBuffs.Total(player, "HookChance") +
                                          0.1f * Skill(player));
-            bool tooBigAnswer = HookTooBig(s.Hook, s.FishWeight);
-            if (tooBigAnswer)
+            bool hookTooBig = HookTooBig(s.Hook, s.FishWeight);
+            if (hookTooBig)
             {
                 chance *= HookTooBigChance;
             }
@@ -2176,7 +2176,7 @@ namespace ValheimDeepWaters
             if (s.Boss != null)
             {
                 chance = 1f;
-                tooBigAnswer = false;
+                hookTooBig = false;
             }
 
             if (Random.value <= chance)
@@ -2201,9 +2201,9 @@ namespace ValheimDeepWaters
 
                 s.Biter = null;
                 FishApproach.ScatterAll(s, bobberPos, null);
-                if (ContentRegistry.FishItems.TryGetValue(s.Fish.Id, out GameObject fishFx))
+                if (ContentRegistry.FishItems.TryGetValue(s.Fish.Id, out GameObject fishPrefab))
                 {
-                    s.HookedFish = HookedFishVisual.Create(fishFx, ContentRegistry.ModelKeyFor(s.Fish),
+                    s.HookedFish = HookedFishVisual.Create(fishPrefab, ContentRegistry.ModelKeyFor(s.Fish),
                         BossFish.ScaleFor(s.Fish.Id) * FishSize.ModelScale(s.Fish, s.FishWeight));
                     if (s.HookedFish != null)
                     {
@@ -2244,7 +2244,7 @@ namespace ValheimDeepWaters
             else
             {
                 string message;
-                if (tooBigAnswer)
+                if (hookTooBig)
                 {
                     message = "Missed. The hook's too big for a fish that small.";
                 }
@@ -2318,8 +2318,8 @@ namespace ValheimDeepWaters
                 return;
             }
 
-            ItemDrop.ItemData inv = Tackle.ItemIn(player, 1);
-            if (inv != null && ContentRegistry.BaitByItemName.TryGetValue(inv.m_shared.m_name, out BaitDefinition bait) &&
+            ItemDrop.ItemData item = Tackle.ItemIn(player, 1);
+            if (item != null && ContentRegistry.BaitByItemName.TryGetValue(item.m_shared.m_name, out BaitDefinition bait) &&
                 bait.Id == s.Trailer.Id)
             {
                 Tackle.UseOne(player, 1);
@@ -3085,9 +3085,9 @@ namespace ValheimDeepWaters
                 s.Bobber = BobberVisual.Create(floatPos, lure != null || weight != null);
                 if (s.Phase == FishingPhase.Fighting)
                 {
-                    if (ContentRegistry.FishItems.TryGetValue(fish.Id, out GameObject fishFx))
+                    if (ContentRegistry.FishItems.TryGetValue(fish.Id, out GameObject fishPrefab))
                     {
-                        s.HookedFish = HookedFishVisual.Create(fishFx, ContentRegistry.ModelKeyFor(fish),
+                        s.HookedFish = HookedFishVisual.Create(fishPrefab, ContentRegistry.ModelKeyFor(fish),
                             BossFish.ScaleFor(fish.Id) * FishSize.ModelScale(fish, fishWeight));
                         if (s.HookedFish != null)
                         {

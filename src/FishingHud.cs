@@ -349,7 +349,7 @@ namespace ValheimDeepWaters
 
         private static void DrawHint(FishingSession s)
         {
-            string cast = VdwConfig.CycleBaitKey.Value.ToString();
+            string baitKey = VdwConfig.CycleBaitKey.Value.ToString();
             string drag = FishingController.ControlLabel(VdwConfig.DragControl.Value);
             string reel = FishingController.ControlLabel(VdwConfig.ReelSpeedControl.Value);
             string line;
@@ -358,7 +358,7 @@ namespace ValheimDeepWaters
             if (s == null)
             {
                 line = "Hold to charge, release to cast";
-                keys = new[] { ("LMB", "Cast"), (cast, "Bait"), (VdwConfig.CycleHookKey.Value.ToString(), "Hook"), (drag, "Drag") };
+                keys = new[] { ("LMB", "Cast"), (baitKey, "Bait"), (VdwConfig.CycleHookKey.Value.ToString(), "Hook"), (drag, "Drag") };
             }
             else switch (s.Phase)
             {
@@ -704,9 +704,9 @@ namespace ValheimDeepWaters
             {
                 string unlocks = nextRank.Unlocks.Length == 0 ? "nothing new"
                     : string.Join(", ", nextRank.Unlocks.Select(AnglerRanks.ItemName));
-                string next2 = "Next rank unlocks: " + unlocks;
-                float h = _smallWrap.CalcHeight(new GUIContent(next2), r.width);
-                Label(new Rect(r.x, y, r.width, h), next2, _smallWrap, Dim, TextAnchor.UpperLeft);
+                string unlocksLine = "Next rank unlocks: " + unlocks;
+                float h = _smallWrap.CalcHeight(new GUIContent(unlocksLine), r.width);
+                Label(new Rect(r.x, y, r.width, h), unlocksLine, _smallWrap, Dim, TextAnchor.UpperLeft);
                 y += h + 12f;
             }
             else y += 12f;
@@ -716,10 +716,10 @@ namespace ValheimDeepWaters
             bool nextMarked = false;
             foreach (var (count, reward, got) in CatchLog.Ladder(player))
             {
-                bool next2 = !got && !nextMarked;
-                if (!got && !next2) continue;
-                if (next2) nextMarked = true;
-                Color c = got ? new Color(0.49f, 0.45f, 0.38f) : next2 ? Gold : Cream;
+                bool isNext = !got && !nextMarked;
+                if (!got && !isNext) continue;
+                if (isNext) nextMarked = true;
+                Color c = got ? new Color(0.49f, 0.45f, 0.38f) : isNext ? Gold : Cream;
                 Label(new Rect(r.x, y, 32f, ChipGap), count, _small, c, TextAnchor.MiddleRight);
                 Fill(new Rect(r.x + 8f * 5f, y + 5f, 8f, 8f), got ? new Color(0.85f, 0.62f, 0.2f) : new Color(0f, 0f, 0f, 0.5f));
                 Label(new Rect(r.x + 56f, y, r.width - 56f, ChipGap), reward, _smallClip, c, TextAnchor.MiddleLeft);

@@ -253,9 +253,9 @@ internal static class IceDrill
         var auger = rig.Auger;
         if (wielded != null && rig.Hidden != wielded)
         {
-            Show(rig, false);
+            Hide(rig, false);
             rig.Hidden = wielded;
-            Show(rig, true);
+            Hide(rig, true);
         }
 
         if (auger == null && shape != null && CustomModels.TryGetCustom(AugerModel, out var mesh, out var mat))
@@ -347,7 +347,7 @@ internal static class IceDrill
             return;
         }
 
-        Show(rig, false);
+        Hide(rig, false);
         if (rig.Auger != null)
         {
             Object.Destroy(rig.Auger);
@@ -356,7 +356,7 @@ internal static class IceDrill
         Rigs.Remove(id);
     }
 
-    private static void Show(Rig rig, bool hide)
+    private static void Hide(Rig rig, bool hide)
     {
         if (hide)
         {
@@ -420,7 +420,7 @@ internal static class IceDrill
     {
         foreach (var rig in Rigs.Values)
         {
-            Show(rig, false);
+            Hide(rig, false);
             if (rig.Auger != null)
             {
                 Object.Destroy(rig.Auger);

@@ -63,14 +63,14 @@ namespace ValheimDeepWaters
                 rr.sharedMaterials = rr.sharedMaterials.Select(Gilded).ToArray();
             }
 
-            Bounds modelCenter = LocalBounds(model.GetComponentsInChildren<Renderer>(true), transform);
-            if (modelCenter.size == Vector3.zero) return;
+            Bounds modelBounds = LocalBounds(model.GetComponentsInChildren<Renderer>(true), transform);
+            if (modelBounds.size == Vector3.zero) return;
 
             // The outward axis is the thinner horizontal one; the other spans
             // the board's width.
-            int outAxis = modelCenter.size.x < modelCenter.size.z ? 0 : 2;
+            int outAxis = modelBounds.size.x < modelBounds.size.z ? 0 : 2;
             int axisW = outAxis == 0 ? 2 : 0;
-            float outSign = Mathf.Sign(modelCenter.center[outAxis]);
+            float outSign = Mathf.Sign(modelBounds.center[outAxis]);
             if (outSign == 0f) outSign = 1f;
 
             // Renderers listed in the prefab's first LOD level count; those
@@ -150,28 +150,28 @@ namespace ValheimDeepWaters
 
             // The longest extent lies along the board and the fish's height
             // stands up; flat fish keep their thinnest extent facing out.
-            int thin = sz.x >= sz.y && sz.x >= sz.z ? 0 : (sz.y >= sz.z ? 1 : 2);
+            int longest = sz.x >= sz.y && sz.x >= sz.z ? 0 : (sz.y >= sz.z ? 1 : 2);
             int tall;
             int second;
             if (FlatFish.Contains(FishId))
             {
                 second = sz.x <= sz.y && sz.x <= sz.z ? 0 : (sz.y <= sz.z ? 1 : 2);
-                if (second == thin) second = (thin + 1) % 3;
-                tall = 3 - thin - second;
+                if (second == longest) second = (longest + 1) % 3;
+                tall = 3 - longest - second;
             }
             else
             {
-                tall = thin == 1 ? (sz.x >= sz.z ? 0 : 2) : 1;
-                second = 3 - thin - tall;
+                tall = longest == 1 ? (sz.x >= sz.z ? 0 : 2) : 1;
+                second = 3 - longest - tall;
             }
 
             spec.localRotation = Quaternion.Inverse(
                 Quaternion.LookRotation(Axis(second), Axis(tall)));
             rig.localRotation = Quaternion.LookRotation(Axis(outAxis) * outSign, Vector3.up);
 
-            float plaqueW = modelCenter.size[axisW];
-            float plaqueH = modelCenter.size.y;
-            float fit = Mathf.Min(plaqueW * Fill / Mathf.Max(0.01f, sz[thin]),
+            float plaqueW = modelBounds.size[axisW];
+            float plaqueH = modelBounds.size.y;
+            float fit = Mathf.Min(plaqueW * Fill / Mathf.Max(0.01f, sz[longest]),
                 plaqueH * 0.62f / Mathf.Max(0.01f, sz[tall]));
 
             // Boss fish are shown at a fixed share of their own scale; the
@@ -179,16 +179,16 @@ namespace ValheimDeepWaters
             if (BossFish.IsBoss(FishId))
             {
                 float shown = BossFish.ScaleFor(FishId) * BossShown;
-                float shrink = Mathf.Max(1f, shown / fit);
-                model.localScale *= shrink;
+                float grow = Mathf.Max(1f, shown / fit);
+                model.localScale *= grow;
                 foreach (BoxCollider box in GetComponents<BoxCollider>())
                 {
-                    box.center *= shrink;
-                    box.size *= shrink;
+                    box.center *= grow;
+                    box.size *= grow;
                 }
-                modelCenter = LocalBounds(model.GetComponentsInChildren<Renderer>(true), transform);
-                plaqueW = modelCenter.size[axisW];
-                plaqueH = modelCenter.size.y;
+                modelBounds = LocalBounds(model.GetComponentsInChildren<Renderer>(true), transform);
+                plaqueW = modelBounds.size[axisW];
+                plaqueH = modelBounds.size.y;
                 fit = shown;
             }
 
@@ -197,13 +197,13 @@ namespace ValheimDeepWaters
             // Place the posed fish just outside the board's outer face, at
             // 60% of its height.
             Bounds posed = LocalBounds(copies, transform);
-            Vector3 target = modelCenter.center;
-            target.y = modelCenter.min.y + plaqueH * 0.60f;
-            target[outAxis] = modelCenter.center[outAxis] +
-                              outSign * (modelCenter.size[outAxis] * 0.5f + posed.size[outAxis] * 0.5f + 0.005f);
+            Vector3 target = modelBounds.center;
+            target.y = modelBounds.min.y + plaqueH * 0.60f;
+            target[outAxis] = modelBounds.center[outAxis] +
+                              outSign * (modelBounds.size[outAxis] * 0.5f + posed.size[outAxis] * 0.5f + 0.005f);
             rig.localPosition += target - posed.center;
 
-            Nameplate(fish.Name, modelCenter, outAxis, outSign);
+            Nameplate(fish.Name, modelBounds, outAxis, outSign);
         }
 
         // The fish's name in dark lettering on the board's outer face,

@@ -304,7 +304,7 @@ namespace ValheimDeepWaters
             {
                 if (r is ParticleSystemRenderer) continue;
                 var mats = r.sharedMaterials;
-                bool m_dirty = false;
+                bool changed = false;
                 for (int j = 0; j < mats.Length; j++)
                 {
                     var m = mats[j];
@@ -317,9 +317,9 @@ namespace ValheimDeepWaters
                         made[m] = copy;
                     }
                     mats[j] = copy;
-                    m_dirty = true;
+                    changed = true;
                 }
-                if (m_dirty) r.sharedMaterials = mats;
+                if (changed) r.sharedMaterials = mats;
             }
 
             // No style variants: they would recolour the scale.
@@ -401,9 +401,9 @@ namespace ValheimDeepWaters
                 _model.transform.localScale = spec.Shape * spec.Fit.w;
 
                 // Key for the skinned copy, from everything that shapes it.
-                string _hash = $"{spec.Model}|{spec.Fit:F4}|{spec.Rot:F1}|{spec.Shape}|{spec.Strength}";
+                string skinKey = $"{spec.Model}|{spec.Fit:F4}|{spec.Rot:F1}|{spec.Shape}|{spec.Strength}";
                 // Skinned to the body bones. Failure leaves the fallback below in place.
-                var skinned = WornSkinning.Skin(vis.m_bodyModel, _model, _hash,
+                var skinned = WornSkinning.Skin(vis.m_bodyModel, _model, skinKey,
                     spec.Bones, spec.Parent, spec.Strength);
                 if (skinned != null)
                 {

@@ -82,10 +82,10 @@ namespace ValheimDeepWaters
             int said = z.GetInt("vdw_saidn", 0);
             if (_saidSeen < 0) _saidSeen = said; // first look at this spot: do not replay what was already there
             if (said != _saidSeen) { _saidSeen = said;
-                string line2 = z.GetString("vdw_said", "");
-                if (player != null && line2.Length > 0 && Vector3.Distance(player.transform.position, transform.position) < 60f) {
-                    bool bad = line2.StartsWith("FISH ON") || line2.Contains("hooked") || line2.Contains("set itself") || line2.Contains("Hook set");
-                    player.Message(bad ? MessageHud.MessageType.Center : MessageHud.MessageType.TopLeft, "Rod holder (" + RodHolders.RodName(RodHolders.LoadRod(z, 0)) + "): " + line2, 0, null); }}
+                string text = z.GetString("vdw_said", "");
+                if (player != null && text.Length > 0 && Vector3.Distance(player.transform.position, transform.position) < 60f) {
+                    bool urgent = text.StartsWith("FISH ON") || text.Contains("hooked") || text.Contains("set itself") || text.Contains("Hook set");
+                    player.Message(urgent ? MessageHud.MessageType.Center : MessageHud.MessageType.TopLeft, "Rod holder (" + RodHolders.RodName(RodHolders.LoadRod(z, 0)) + "): " + text, 0, null); }}
 
             // Fishing FX - the owner driving the parked line already played its own; everyone else plays them from the world's counter.
             int fx = z.GetInt("vdw_fxn", 0);

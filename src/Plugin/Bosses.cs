@@ -379,9 +379,9 @@ namespace ValheimDeepWaters
             renderer.sharedMaterial = _material ?? (_material = MakeMaterial());
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 
-            OmenSwirl flare = swirl.AddComponent<OmenSwirl>();
-            flare._born = Time.time;
-            flare._max = 16f * Mathf.Max(1f, bossScale);
+            OmenSwirl omen = swirl.AddComponent<OmenSwirl>();
+            omen._born = Time.time;
+            omen._max = 16f * Mathf.Max(1f, bossScale);
             return swirl;
         }
 

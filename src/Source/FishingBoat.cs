@@ -26,7 +26,7 @@ namespace ValheimDeepWaters
         internal const float Height = 0.929f;
         internal const float Waterline = 0.3f;
         internal const float BenchTop = 0.538f;     // rowing bench
-        internal const float BenchToBow = 0.41f;    // oar pins -> rowing bench
+        internal const float PinsToBench = 0.41f;    // oar pins -> rowing bench
         internal const float OarInboard = 0.51f;
         internal const float SternSeatTop = 0.556f; // rear bench
         internal const float OarlockToSternSeat = 0.93f;
@@ -178,7 +178,7 @@ namespace ValheimDeepWaters
             var oars = body.GetComponentsInChildren<Transform>(true).Where((Transform t) => t.name.StartsWith("oar.")).ToList();
             var pinAt = oars.Count > 0 ? oars.Average((Transform t) => t.localPosition.z) : -0.40f;
             var pinHeight = oars.Count > 0 ? oars.Average((Transform t) => t.localPosition.y) : 0.65f;
-            var benchZ = pinAt + BenchToBow;
+            var benchZ = pinAt + PinsToBench;
 
             // The hull as boxes: floor, bow floor, bow deck, both sides, bow, stern and the rowing bench.
             cols = new GameObject("vdw_colliders");
@@ -244,10 +244,10 @@ namespace ValheimDeepWaters
                     col.transform.localRotation = Quaternion.identity;
                     col.center = new Vector3(0, 0.45f, 0.1f);
                     col.size = new Vector3(Beam * 0.85f, 0.9f, 0.75f);
-                    var layerT = LayerMask.NameToLayer("piece_nonsolid");
-                    if (layerT >= 0)
+                    var nonSolidLayer = LayerMask.NameToLayer("piece_nonsolid");
+                    if (nonSolidLayer >= 0)
                     {
-                        col.gameObject.layer = layerT;
+                        col.gameObject.layer = nonSolidLayer;
                     }
                 }
             }
@@ -277,16 +277,16 @@ namespace ValheimDeepWaters
             chair.m_useDistance = 2f;
 
             // The holdfast at the bow.
-            var ko = new GameObject("vdw_bow_holdfast") { layer = seat.layer };
-            ko.transform.SetParent(root, false);
-            ko.transform.localPosition = new Vector3(BowStandX, BowFloor, BowStandZ);
-            ko.transform.localRotation = Quaternion.AngleAxis(BowStandTurn, Vector3.up);
-            var stand = ko.AddComponent<BoxCollider>();
+            var holdfastObject = new GameObject("vdw_bow_holdfast") { layer = seat.layer };
+            holdfastObject.transform.SetParent(root, false);
+            holdfastObject.transform.localPosition = new Vector3(BowStandX, BowFloor, BowStandZ);
+            holdfastObject.transform.localRotation = Quaternion.AngleAxis(BowStandTurn, Vector3.up);
+            var stand = holdfastObject.AddComponent<BoxCollider>();
             stand.center = new Vector3(0, 0.6f, 0.15f);
             stand.size = new Vector3(0.652f, 1f, 0.4f);
-            var holdfast = ko.AddComponent<Chair>();
+            var holdfast = holdfastObject.AddComponent<Chair>();
             holdfast.m_name = "$ship_holdfast";
-            holdfast.m_attachPoint = ko.transform;
+            holdfast.m_attachPoint = holdfastObject.transform;
             holdfast.m_attachAnimation = "attach_dragon";
             holdfast.m_inShip = true;
             holdfast.m_detachOffset = Vector3.zero;
@@ -304,7 +304,7 @@ namespace ValheimDeepWaters
                 ladder.m_targetPos = targetT;
             }
 
-            prefab.AddComponent<FishingBoatOars>().Setup(body.transform, oars, pinHeight, ko.transform);
+            prefab.AddComponent<FishingBoatOars>().Setup(body.transform, oars, pinHeight, holdfastObject.transform);
             return true;
         }
 
@@ -374,9 +374,9 @@ namespace ValheimDeepWaters
             var oarShafts = boat.GetComponentsInChildren<MeshFilter>(true)
                 .Where((MeshFilter f) => f.name.StartsWith("oar.") && f.sharedMesh != null).ToList();
             var deckMaterial = boat.GetComponentsInChildren<Renderer>(true).FirstOrDefault((Renderer r) => r.name == "hull")?.sharedMaterial;
-            var clonedPlank = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            var quad = clonedPlank.GetComponent<MeshFilter>().sharedMesh;
-            Object.DestroyImmediate(clonedPlank);
+            var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            var cubeMesh = cube.GetComponent<MeshFilter>().sharedMesh;
+            Object.DestroyImmediate(cube);
             var planks = 0;
             var shafts = 0;
             foreach (var piece in wreck.GetComponentsInChildren<MeshFilter>(true)
@@ -405,7 +405,7 @@ namespace ValheimDeepWaters
                 else if (planks < WreckPlanks.Length)
                 {
                     var len = WreckPlanks[planks++];
-                    piece.sharedMesh = quad;
+                    piece.sharedMesh = cubeMesh;
                     t.localScale = new Vector3(0.17f, 0.03f, len);
                     if (renderer != null && deckMaterial != null)
                     {
@@ -447,11 +447,11 @@ namespace ValheimDeepWaters
             })
             {
                 var prefab = PrefabManager.Instance.GetPrefab(source);
-                var ship = prefab?.GetComponentsInChildren<Renderer>(true).SelectMany((Renderer r) => r.sharedMaterials)
+                var planks = prefab?.GetComponentsInChildren<Renderer>(true).SelectMany((Renderer r) => r.sharedMaterials)
                     .FirstOrDefault((Material m) => m != null && m.name.StartsWith("worn_shipplank"));
-                if (ship != null)
+                if (planks != null)
                 {
-                    return ship;
+                    return planks;
                 }
             }
 

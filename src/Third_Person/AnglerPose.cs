@@ -59,17 +59,17 @@ internal static class AnglerPose
         // PoseW blends between the animator's own pose (0) and the placed rod and hands (1). Casting, and idling
         // while standing with a long rod, fade to the animator's pose.
         bool seatedNow = FishingBoatOars.Seated(player, out bool atOars);
-        bool perked = seatedNow || a.Short;       // seated or short rod: no idle hold
+        bool noIdleHold = seatedNow || a.Short;       // seated or short rod: no idle hold
         float sinceCast = a.Since(RodEvent.Cast);
         bool castAnimating = st.Charging || sinceCast < CastAnimTime;
-        bool wantPose = castAnimating || (!perked && st.Phase == 0);
+        bool wantPose = castAnimating || (!noIdleHold && st.Phase == 0);
         a.PoseW = Mathf.MoveTowards(a.PoseW, wantPose ? 0f : 1f, (wantPose ? 8f : 3f) * dt);
-        a.IdleW = perked ? 0f : Mathf.MoveTowards(a.IdleW, st.Phase == 0 && !castAnimating ? 1f : 0f, 4f * dt);
+        a.IdleW = noIdleHold ? 0f : Mathf.MoveTowards(a.IdleW, st.Phase == 0 && !castAnimating ? 1f : 0f, 4f * dt);
         if (a.Fresh)
         {
             a.Fresh = false;           // the first pose snaps to where the rod is actually held
             a.PoseW = wantPose ? 0f : 1f;
-            a.IdleW = perked ? 0f : st.Phase == 0 && !castAnimating ? 1f : 0f;
+            a.IdleW = noIdleHold ? 0f : st.Phase == 0 && !castAnimating ? 1f : 0f;
         }
         if (a.Short)
             RodMotion.SetCarryState(player, a, !seatedNow && !castAnimating && st.Phase == 0);
@@ -100,22 +100,22 @@ internal static class AnglerPose
         // Target elevation and lean per phase, and the hold offsets from the shoulders.
         float targetEl = 35f;
         float targetLean = 0f;
-        float holdRight = Hold.x;
+        float holdFwd = Hold.x;
         float holdUp = Hold.y;
-        float holdFwd = Hold.z;
+        float holdRight = Hold.z;
         if (a.Short && !seatedNow && st.Phase == 1) { targetEl = st.Reeling ? -6f : -12f; }
         // Angled above horizontal: tip end up a little, hands parked chest-height.
-        else if (st.Phase == 1) { targetEl = st.Lure && st.Reeling ? 14f : 30f; if (st.Lure) { holdRight = Hold.x + PopDown; holdUp = Hold.y - 0.02f; } }
+        else if (st.Phase == 1) { targetEl = st.Lure && st.Reeling ? 14f : 30f; if (st.Lure) { holdFwd = Hold.x + PopDown; holdUp = Hold.y - 0.02f; } }
         else if (st.Phase == 2) { targetEl = 30f + Mathf.Sin(now * 35f) * 3f; }
         else if (st.Phase == 3)
         {
             // Fight: the rod rises and leans with the load while the fish pulls, and drops while it runs.
-            if (st.Pulling) { targetEl = 62f + 8f * st.Load; targetLean = 12f + 8f * st.Load; holdRight = Hold.x - 0.10f; holdUp = Hold.y - PopBack; }
-            else if (st.Running) { targetEl = 20f - 6f * st.Load; targetLean = 10f + 6f * st.Load; holdRight = Hold.x + 0.14f; }
+            if (st.Pulling) { targetEl = 62f + 8f * st.Load; targetLean = 12f + 8f * st.Load; holdFwd = Hold.x - 0.10f; holdUp = Hold.y - PopBack; }
+            else if (st.Running) { targetEl = 20f - 6f * st.Load; targetLean = 10f + 6f * st.Load; holdFwd = Hold.x + 0.14f; }
             else if (st.Reeling) { targetEl = 24f; targetLean = 3f; }
             else { targetEl = 34f + 8f * st.Load; targetLean = 5f * st.Load; }
         }
-        if (a.Short && !seatedNow) { holdRight += 0.30f; holdUp += 0.05f; }               // short rod straight out of the chest, not centered on the body
+        if (a.Short && !seatedNow) { holdFwd += 0.30f; holdUp += 0.05f; }               // short rod straight out of the chest, not centered on the body
 
         a.Elevation = a.Placed ? Mathf.MoveTowards(a.Elevation, targetEl, 160f * dt) : targetEl;
         a.Lean = a.Placed ? Mathf.MoveTowards(a.Lean, targetLean, 50f * dt) : targetLean;
@@ -136,11 +136,11 @@ internal static class AnglerPose
         FishingBoatOars.BeginPose(player);
         try
         {
-        float lTw = -(a.Lean + hookSet * 14f + rodSway) / 2f;
+        float spineTwist = -(a.Lean + hookSet * 14f + rodSway) / 2f;
         foreach (string spine in new[] { "Spine1", "Spine2" })
         {
             Transform t = FishingBoatOars.Bone(player, spine);
-            if (t != null) t.rotation = Quaternion.AngleAxis(lTw, playerTransform.right) * t.rotation;
+            if (t != null) t.rotation = Quaternion.AngleAxis(spineTwist, playerTransform.right) * t.rotation;
         }
 
         Transform leftArm = FishingBoatOars.Bone(player, "LeftArm");
@@ -160,9 +160,9 @@ internal static class AnglerPose
         // Rod-local offsets are read in the rod model's scale.
         float scale = Mathf.Max(1e-4f, a.Rod.lossyScale.x);
         Vector3 gripTarget = shoulders
-            + playerTransform.forward * (holdRight - pop * 0.05f)
+            + playerTransform.forward * (holdFwd - pop * 0.05f)
             - playerTransform.up * (holdUp - hookSet * 0.12f - rodWave)
-            + playerTransform.right * holdFwd;
+            + playerTransform.right * holdRight;
 
         // The rod is placed by its reel foot, or by the grip when it has no reel.
         Vector3 anchor = ReelFoot(a);
@@ -234,7 +234,7 @@ internal static class AnglerPose
 
     /// <summary>Upper body for a seated cast, sampled straight from the player's clips: while charging the
     /// "Load" clip at the charge, otherwise the "Throw" clip at the time since release, held at its end.</summary>
-    private static void SeatedCast(Player player, in AnglerState st, float castE)
+    private static void SeatedCast(Player player, in AnglerState st, float sinceCast)
     {
         if (st.Charging)
         {
@@ -244,7 +244,7 @@ internal static class AnglerPose
         else
         {
             var throwClip = FishingBoatOars.PlayerClip(player, new[] { "Throw" });
-            if (throwClip != null) FishingBoatOars.SampleUpper(player, throwClip, Mathf.Min(castE, throwClip.length * 0.999f), true);
+            if (throwClip != null) FishingBoatOars.SampleUpper(player, throwClip, Mathf.Min(sinceCast, throwClip.length * 0.999f), true);
         }
     }
 
@@ -284,46 +284,46 @@ internal static class AnglerPose
         float footAlong = Vector3.Dot(ReelFoot(a) - a.GripLocal, a.AxisLocal) * scale;   // stored metres, this model's scale
         bool Reaches(Vector3 bb, float by) =>
             Overreach(player, "Left", grip + bb * (footAlong + by), 0.95f) <= 0f;
-        Vector3 aLocal = (a.Rod.rotation * a.AxisLocal).normalized;     // rod axis right now
+        Vector3 axisNow = (a.Rod.rotation * a.AxisLocal).normalized;     // rod axis right now
         // Rest point for the left hand: in front of and below the left shoulder.
         Vector3 target = leftArm.position + playerTransform.forward * 0.38f - playerTransform.up * 0.38f + playerTransform.right * 0.12f;
-        Vector3 D = (target - grip).sqrMagnitude > 1e-4f ? (target - grip).normalized : aLocal;  // rest grip direction
+        Vector3 D = (target - grip).sqrMagnitude > 1e-4f ? (target - grip).normalized : axisNow;  // rest grip direction
         // Turn the rod towards the rest direction only as far as the left hand can still reach along it; if even
         // the current axis is out of reach, shorten the hold distance.
         float L = Mathf.Clamp(IdleLeftAlong, 0.05f, 1.5f);
-        Vector3 New = D;
+        Vector3 newAxis = D;
         for (int i = 0; i <= 10; i++)
         {
-            Vector3 d = Vector3.Slerp(D, aLocal, i / 10f);
-            if (Reaches(d, L)) { New = d; break; }
+            Vector3 d = Vector3.Slerp(D, axisNow, i / 10f);
+            if (Reaches(d, L)) { newAxis = d; break; }
         }
-        if (!Reaches(New, L))
+        if (!Reaches(newAxis, L))
         {
             float lo = 0.05f, hi = L;
-            for (int i = 0; i < 12; i++) { float mid = (lo + hi) * 0.5f; if (Reaches(New, mid)) lo = mid; else hi = mid; }
+            for (int i = 0; i < 12; i++) { float mid = (lo + hi) * 0.5f; if (Reaches(newAxis, mid)) lo = mid; else hi = mid; }
             L = lo;
         }
-        New = Vector3.Slerp(aLocal, New, a.IdleW);
-        a.Rod.rotation = Quaternion.FromToRotation(aLocal, New) * a.Rod.rotation;
+        newAxis = Vector3.Slerp(axisNow, newAxis, a.IdleW);
+        a.Rod.rotation = Quaternion.FromToRotation(axisNow, newAxis) * a.Rod.rotation;
 
         // Roll the rod about its axis so its down side faces the ground.
-        Vector3 u = Vector3.ProjectOnPlane(a.Rod.rotation * -a.UpLocal, New);
-        Vector3 down = Vector3.ProjectOnPlane(Vector3.down, New);
+        Vector3 u = Vector3.ProjectOnPlane(a.Rod.rotation * -a.UpLocal, newAxis);
+        Vector3 down = Vector3.ProjectOnPlane(Vector3.down, newAxis);
         if (u.sqrMagnitude > 1e-6f && down.sqrMagnitude > 1e-6f)
-            a.Rod.rotation = Quaternion.AngleAxis(Vector3.SignedAngle(u, down, New) * a.IdleW, New) * a.Rod.rotation;
+            a.Rod.rotation = Quaternion.AngleAxis(Vector3.SignedAngle(u, down, newAxis) * a.IdleW, newAxis) * a.Rod.rotation;
         a.Rod.position += grip - a.Rod.TransformPoint(a.GripLocal);      // grip point back on the hand
-        Vector3 ax = New;                                                // rod axis now
+        Vector3 ax = newAxis;                                                // rod axis now
 
         // Rod-local right at this attitude.
         Vector3 rodRight = Vector3.ProjectOnPlane(playerTransform.right, ax).normalized;
         Vector3 rodUp = Vector3.Cross(ax, rodRight);
 
         // The left hand grasps the rod L along the axis from the reel foot.
-        Vector3 th = ReelFoot(a) + a.AxisLocal * (L / scale);
-        Vector3 target2 = a.Rod.TransformPoint(th)
+        Vector3 holdLocal = ReelFoot(a) + a.AxisLocal * (L / scale);
+        Vector3 leftTarget = a.Rod.TransformPoint(holdLocal)
             + RodNudge(rodRight, rodUp, ax, LeftRight, LeftUp, LeftForward);
         Vector3 lf = Quaternion.AngleAxis(LeftRoll, ax) * Vector3.ProjectOnPlane(playerTransform.right - playerTransform.up * 0.30f, ax);
-        Grasp(player, "Left", target2, -1f, lf, ax, 0.03f);
+        Grasp(player, "Left", leftTarget, -1f, lf, ax, 0.03f);
 
         FishingBoatOars.BlendPose(player, a.IdleW);
         }
@@ -373,21 +373,21 @@ internal static class AnglerPose
     /// the thumb lines up with <c>thumb</c>. Returns the hand's grip point in the new pose.</summary>
     private static Vector3 Orient(Player player, string side, Transform hand, Vector3 fingers, Vector3 thumb)
     {
-        Transform middleTip = FishingBoatOars.Bone(player, side + "HandMiddle1");
-        Transform thumbTip = FishingBoatOars.Bone(player, side + "HandThumb1");
-        if (middleTip == null || fingers.sqrMagnitude < 1e-6f) return hand.position;
+        Transform middle = FishingBoatOars.Bone(player, side + "HandMiddle1");
+        Transform thumbBone = FishingBoatOars.Bone(player, side + "HandThumb1");
+        if (middle == null || fingers.sqrMagnitude < 1e-6f) return hand.position;
         fingers.Normalize();
-        Vector3 toFingers = middleTip.position - hand.position;
+        Vector3 toFingers = middle.position - hand.position;
         if (toFingers.sqrMagnitude > 1e-8f)
             hand.rotation = Quaternion.FromToRotation(toFingers, fingers) * hand.rotation;
-        if (thumbTip != null)
+        if (thumbBone != null)
         {
-            Vector3 fromThumb = Vector3.ProjectOnPlane(thumbTip.position - hand.position, fingers);
+            Vector3 fromThumb = Vector3.ProjectOnPlane(thumbBone.position - hand.position, fingers);
             Vector3 wantThumb = Vector3.ProjectOnPlane(thumb, fingers);
             if (fromThumb.sqrMagnitude > 1e-8f && wantThumb.sqrMagnitude > 1e-8f)
                 hand.rotation = Quaternion.AngleAxis(Vector3.SignedAngle(fromThumb, wantThumb, fingers), fingers) * hand.rotation;
         }
-        return hand.position + (middleTip.position - hand.position) * 0.6f;
+        return hand.position + (middle.position - hand.position) * 0.6f;
     }
 
     /// <summary>Rod-local nudge, with the up and forward parts tilted by 30 degrees.</summary>

@@ -446,10 +446,10 @@ namespace ValheimDeepWaters
             {
                 return null;
             }
-            var z = new GameObject("VDW_TackleBoxView");
-            z.SetActive(false);
-            z.transform.SetParent(p.transform, worldPositionStays: false);
-            var cont = z.AddComponent<Container>();
+            var viewObject = new GameObject("VDW_TackleBoxView");
+            viewObject.SetActive(false);
+            viewObject.transform.SetParent(p.transform, worldPositionStays: false);
+            var cont = viewObject.AddComponent<Container>();
             cont.m_rootObjectOverride = nview;
             cont.m_checkGuardStone = false;
             cont.m_autoDestroyEmpty = false;
@@ -457,7 +457,7 @@ namespace ValheimDeepWaters
             cont.m_defaultItems = new DropTable();
             cont.m_open = null;
             cont.m_closed = null;
-            z.SetActive(true);
+            viewObject.SetActive(true);
             _view = cont;
             return cont;
         }

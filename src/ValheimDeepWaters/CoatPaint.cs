@@ -54,8 +54,8 @@ namespace ValheimDeepWaters
             int hash = LegHash(ve);
             if (hash != 0)
             {
-                Material any = ObjectDB.instance?.GetItemPrefab(hash)?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_armorMaterial;
-                if (any != null && any.HasProperty(LegsTex)) return any.GetTexture(LegsTex);
+                Material legArmor = ObjectDB.instance?.GetItemPrefab(hash)?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_armorMaterial;
+                if (legArmor != null && legArmor.HasProperty(LegsTex)) return legArmor.GetTexture(LegsTex);
             }
             return EmptyLegs(ve);
         }

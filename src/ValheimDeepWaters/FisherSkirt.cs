@@ -40,18 +40,18 @@ sealed class FisherSkirt : MonoBehaviour
     bool EnsureBones()
     {
         if (_smr == null || _smr.sharedMesh == null) return false;
-        int mesh = _smr.sharedMesh.bindposes.Length; // a skin's bone and bindpose arrays always match
+        int boneCount = _smr.sharedMesh.bindposes.Length; // a skin's bone and bindpose arrays always match
         Transform[] bones = _smr.bones;
-        if (bones.Length == mesh && _bones.Length > 0 && _bones[0] != null) return true;
-        if (bones.Length + 8 != mesh && bones.Length != mesh) return false;
+        if (bones.Length == boneCount && _bones.Length > 0 && _bones[0] != null) return true;
+        if (bones.Length + 8 != boneCount && bones.Length != boneCount) return false;
 
-        int body = mesh - 8; // joints that aren't one of our extras
+        int body = boneCount - 8; // joints that aren't one of our extras
         _hips = null;
         for (int i = 0; i < body && i < bones.Length; i++)
             if (bones[i] != null && bones[i].name == HipsName) { _hips = bones[i]; break; }
         if (_hips == null) return false;
 
-        Transform[] rebuilt = new Transform[mesh];
+        Transform[] rebuilt = new Transform[boneCount];
         System.Array.Copy(bones, rebuilt, body);
         _bones = new Transform[8];
         for (int k = 0; k < _bones.Length; k++)
@@ -139,12 +139,12 @@ sealed class FisherSkirt : MonoBehaviour
 
             Matrix4x4 world = _hips.localToWorldMatrix * _smr.sharedMesh.bindposes[_hipsIdx];
             Vector3 dir = world.MultiplyVector(_dirs[b]);               // bone's direction from the hips, in world space
-            Vector3 up = Vector3.ProjectOnPlane(dir, Vector3.up);
-            if (up.sqrMagnitude < 1e-10f) { _bones[b].rotation = _hips.rotation; continue; }
-            up.Normalize();
+            Vector3 outward = Vector3.ProjectOnPlane(dir, Vector3.up);
+            if (outward.sqrMagnitude < 1e-10f) { _bones[b].rotation = _hips.rotation; continue; }
+            outward.Normalize();
 
             // How much of the swing falls on this bone: all of it on the side the offset points to, a little back on the far side.
-            float facing = Mathf.Clamp(Vector3.Dot(axis, up), -0.15f, 1f);
+            float facing = Mathf.Clamp(Vector3.Dot(axis, outward), -0.15f, 1f);
 
             float wind = EnvMan.instance != null ? EnvMan.instance.GetWindIntensity() : 0f;
             float flutter = Mathf.Sin(Time.time * 3.1f + b * 1.3f + _seed) * 1.5f * wind;
@@ -157,13 +157,13 @@ sealed class FisherSkirt : MonoBehaviour
                 Vector3 thigh = (_knees[p].position - _thighs[p].position).normalized;
                 Vector3 side = Vector3.ProjectOnPlane(thigh, Vector3.up);
                 if (side.sqrMagnitude < 1e-6f) continue;                   // thigh straight down, nothing to push
-                float overlap = Vector3.Dot(side.normalized, up);
+                float overlap = Vector3.Dot(side.normalized, outward);
                 if (overlap <= 0f) continue;
                 legPush = Mathf.Max(legPush, Vector3.Angle(Vector3.down, thigh) * overlap * LegPush);
             }
 
             float driven = Mathf.Max(angle * facing + flutter, Mathf.Min(legPush, 110f));
-            Vector3 axisB = Vector3.Cross(Vector3.down, up);             // the +angle direction
+            Vector3 axisB = Vector3.Cross(Vector3.down, outward);             // the +angle direction
             _bones[b].rotation = Quaternion.AngleAxis(driven, axisB) * _hips.rotation;
         }
     }

@@ -187,9 +187,9 @@ sealed class HornBlowVisual : MonoBehaviour
         Transform pt = _player.transform;
         // The horn sits just in front of the head, pointing forward and up toward the sky.
         Transform head = FishingBoatOars.Bone(_player, "Head");
-        Vector3 hip = (head != null ? head.position : pt.position + Vector3.up * 1.65f) + pt.forward * 0.12f - Vector3.up * 0.03f;
-        Vector3 up = (pt.forward * 0.75f + Vector3.up * 0.55f).normalized;   // the direction the horn points
-        transform.SetPositionAndRotation(hip, Quaternion.LookRotation(up, Vector3.up));
+        Vector3 hornAt = (head != null ? head.position : pt.position + Vector3.up * 1.65f) + pt.forward * 0.12f - Vector3.up * 0.03f;
+        Vector3 hornDir = (pt.forward * 0.75f + Vector3.up * 0.55f).normalized;   // the direction the horn points
+        transform.SetPositionAndRotation(hornAt, Quaternion.LookRotation(hornDir, Vector3.up));
         // Each arm chain is solved so its wrist reaches that side's grip point, elbow out to the side and down.
         foreach (var (side, sign, grip) in new[] { ("Right", 1f, RightGrip), ("Left", -1f, LeftGrip) })
         {

@@ -46,7 +46,7 @@ namespace ValheimDeepWaters
         /// <summary>Whether a lure draws the fish.</summary>
         public static bool Draws(BaitDefinition lure, FishDefinition fish)
         {
-            if (KindTargets.TryGetValue(KindOf(lure), out string[] kind) && kind.Contains(fish.Id))
+            if (KindTargets.TryGetValue(KindOf(lure), out string[] targets) && targets.Contains(fish.Id))
             {
                 return true;
             }

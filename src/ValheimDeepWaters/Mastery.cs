@@ -201,20 +201,20 @@ namespace ValheimDeepWaters
                     },
             });
 
-            GameObject gO = piece.PiecePrefab;
+            GameObject prefab = piece.PiecePrefab;
 
             // The plaque holds no item: strip the stand behaviour it was cloned with.
-            foreach (ItemStand stand in gO.GetComponentsInChildren<ItemStand>(true))
+            foreach (ItemStand stand in prefab.GetComponentsInChildren<ItemStand>(true))
             {
                 UnityEngine.Object.DestroyImmediate(stand);
             }
 
-            if (CustomModels.ApplyToPrefab(gO, "piece_plaque"))
+            if (CustomModels.ApplyToPrefab(prefab, "piece_plaque"))
             {
-                PieceDressing.Dress(gO, true);
+                PieceDressing.Dress(prefab, true);
             }
 
-            PlaqueFish plaque = gO.AddComponent<PlaqueFish>();
+            PlaqueFish plaque = prefab.AddComponent<PlaqueFish>();
             plaque.FishId = f.Id;
 
             Sprite icon = ContentRegistry.DropFor(f)?.m_itemData.GetIcon();
@@ -223,11 +223,11 @@ namespace ValheimDeepWaters
                 piece.Piece.m_icon = icon;
             }
 
-            PlaqueFish[gO.name] = f;
+            FishByPlaque[prefab.name] = f;
             PieceManager.Instance.AddPiece(piece);
         }
 
-        private static readonly Dictionary<string, FishDefinition> PlaqueFish =
+        private static readonly Dictionary<string, FishDefinition> FishByPlaque =
             new Dictionary<string, FishDefinition>();
 
         // A plaque can only be built once its species is at Gold.
@@ -236,7 +236,7 @@ namespace ValheimDeepWaters
         {
             private static bool Prefix(Player __instance, Piece piece, ref bool __result)
             {
-                if (piece == null || !PlaqueFish.TryGetValue(Utils.GetPrefabName(piece.gameObject), out FishDefinition f) ||
+                if (piece == null || !FishByPlaque.TryGetValue(Utils.GetPrefabName(piece.gameObject), out FishDefinition f) ||
                     Mastery.Tier(__instance, f) >= Gold)
                 {
                     return true;

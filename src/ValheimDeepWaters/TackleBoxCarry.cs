@@ -52,11 +52,11 @@ namespace ValheimDeepWaters
 
             // With the right hand free (and the player neither attached nor swimming) the
             // box is held in that hand; otherwise it hangs at the hip.
-            bool inHand = RightHash == null || RightHash(_vis) == 0;
-            bool stowed = inHand && !_p.IsAttached() && !_p.IsSwimming() && _vis.m_rightHand != null;
+            bool handFree = RightHash == null || RightHash(_vis) == 0;
+            bool inHand = handFree && !_p.IsAttached() && !_p.IsSwimming() && _vis.m_rightHand != null;
             Quaternion flat = Quaternion.LookRotation(
                 Vector3.ProjectOnPlane(_p.transform.forward, Vector3.up).normalized, Vector3.up);
-            if (stowed)
+            if (inHand)
             {
                 // Drawn at 75% of its size in the hand.
                 const float handScale = 0.75f;

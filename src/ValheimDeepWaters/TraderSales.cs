@@ -69,7 +69,7 @@ namespace ValheimDeepWaters
                     return d.Legendary ? Mathf.RoundToInt(baseV * LegendaryPremium) : 0;
 
                 case "BogWitch":  // roe, oil, ink, leeches and swamp fish
-                    if (WitchGoods.TryGetValue(pn, out int hx)) return hx;
+                    if (WitchGoods.TryGetValue(pn, out int witchPrice)) return witchPrice;
                     return d != null && baseV > 0 && (d.Biomes.Any(b => b.Equals("Swamp", System.StringComparison.OrdinalIgnoreCase)
                             || b.Equals("Mistlands", System.StringComparison.OrdinalIgnoreCase)) || EelLike.Contains(d.Id))
                         ? Mathf.RoundToInt(baseV * WitchPremium) : 0;

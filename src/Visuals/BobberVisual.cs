@@ -353,18 +353,18 @@ internal sealed class BobberVisual : MonoBehaviour
         if (_lookedForLine || ObjectDB.instance == null) return;
         _lookedForLine = true;
         GameObject projectile = ObjectDB.instance.GetItemPrefab("FishingRod")?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_attack.m_attackProjectile;
-        LineRenderer rod = projectile != null
+        LineRenderer vanillaLine = projectile != null
             ? projectile.GetComponentsInChildren<LineRenderer>(true).FirstOrDefault()
             : null;
-        if (rod == null) return;
-        _vanillaLineMat = rod.sharedMaterial;
-        _vanillaLineCurve = rod.widthCurve;
-        _vanillaTextureMode = rod.textureMode;
+        if (vanillaLine == null) return;
+        _vanillaLineMat = vanillaLine.sharedMaterial;
+        _vanillaLineCurve = vanillaLine.widthCurve;
+        _vanillaTextureMode = vanillaLine.textureMode;
 
         // The curve's peak is found rather than assumed, so the line comes out at
         // LineThickness whatever range the curve's own values span.
         float peak = 0f;
-        foreach (Keyframe k in rod.widthCurve.keys) peak = Mathf.Max(peak, k.value);
+        foreach (Keyframe k in vanillaLine.widthCurve.keys) peak = Mathf.Max(peak, k.value);
         _vanillaLineWidth = peak > 0f ? LineThickness / peak : 1f;
     }
 }

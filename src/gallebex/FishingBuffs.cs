@@ -282,7 +282,7 @@ namespace ValheimDeepWaters
         /// mead's recipe for six meads, and the fermenter hands back six.</summary>
         private static void RegisterMeadBase(BuffDefinition b)
         {
-            string bag = PrefabName(b);
+            string meadPrefab = PrefabName(b);
             string baseName = "VDW_MeadBase_" + b.Id;
             float scale = (float)MeadsPerBase / Math.Max(1, b.CraftAmount);
             string vanillaBase = b.VanillaFallbackPrefab ?? "";
@@ -318,7 +318,7 @@ namespace ValheimDeepWaters
                     new FermenterConversionConfig
                     {
                         FromItem = baseName,
-                        ToItem = bag,
+                        ToItem = meadPrefab,
                         ProducedItems = MeadsPerBase,
                     }));
             }

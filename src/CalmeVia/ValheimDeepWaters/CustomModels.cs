@@ -61,9 +61,9 @@ namespace ValheimDeepWaters
             still.transform.SetParent(parent, false);
             still.transform.localScale = smr.transform.lossyScale;
             still.AddComponent<MeshFilter>().sharedMesh = smr.sharedMesh;
-            Renderer r_ = still.AddComponent<MeshRenderer>();
-            r_.sharedMaterials = smr.sharedMaterials;
-            r_.enabled = false;
+            Renderer stillRenderer = still.AddComponent<MeshRenderer>();
+            stillRenderer.sharedMaterials = smr.sharedMaterials;
+            stillRenderer.enabled = false;
             still.AddComponent<StandOnlyModel>().ShowOffItem = true;
         }
 
@@ -741,16 +741,16 @@ namespace ValheimDeepWaters
         /// <summary>Gives the listed rig parts the material of a vanilla prefab, looked up once and cached.</summary>
         private static void UseVanillaMaterials(GameObject go)
         {
-            foreach (Renderer smr in go.GetComponentsInChildren<Renderer>(true))
+            foreach (Renderer renderer in go.GetComponentsInChildren<Renderer>(true))
             {
-                if (!VanillaMaterialParts.TryGetValue(smr.gameObject.name, out string vanilla)) continue;
+                if (!VanillaMaterialParts.TryGetValue(renderer.gameObject.name, out string vanilla)) continue;
                 if (!VanillaMaterialCache.TryGetValue(vanilla, out Material mat))
                 {
                     Material material = PrefabManager.Cache.GetPrefab<GameObject>(vanilla)?.GetComponentsInChildren<MeshRenderer>(true).Select(m => m.sharedMaterial).FirstOrDefault(m => m != null);
-                    if (material == null) { Plugin.Log.LogDebug($"Rod parts: no '{vanilla}' material in this game; '{smr.gameObject.name}' keeps its own."); continue; }
+                    if (material == null) { Plugin.Log.LogDebug($"Rod parts: no '{vanilla}' material in this game; '{renderer.gameObject.name}' keeps its own."); continue; }
                     VanillaMaterialCache[vanilla] = mat = material;
                 }
-                smr.sharedMaterials = Enumerable.Repeat(mat, smr.sharedMaterials.Length).ToArray();
+                renderer.sharedMaterials = Enumerable.Repeat(mat, renderer.sharedMaterials.Length).ToArray();
             }
         }
 
@@ -875,7 +875,7 @@ namespace ValheimDeepWaters
         private static void AddGarnish(Transform model, string baseName)
         {
             if (!Garnish.TryGetValue(baseName, out var extras)) return;
-            foreach (var (part, cx, cz, cy, sy, pitch, roll, kept) in extras)
+            foreach (var (part, cx, cz, cy, yaw, pitch, roll, largestSize) in extras)
             {
                 GameObject source = PrefabManager.Instance.GetPrefab(part);
                 if (source == null) continue;
@@ -918,12 +918,12 @@ namespace ValheimDeepWaters
                     UnityEngine.Object.DestroyImmediate(holder);
                     continue;
                 }
-                float size = kept / Mathf.Max(0.001f, Mathf.Max(box.size.x, Mathf.Max(box.size.y, box.size.z)));
+                float size = largestSize / Mathf.Max(0.001f, Mathf.Max(box.size.x, Mathf.Max(box.size.y, box.size.z)));
                 rig.transform.localPosition = -box.center * size;
                 rig.transform.localScale = Vector3.one * size;
                 // Rests on the chum's surface, ChumLiquid above the model's origin.
                 holder.transform.localPosition = new Vector3(cx, ChumLiquid + cy, cz);
-                holder.transform.localRotation = Quaternion.Euler(pitch, sy, roll);
+                holder.transform.localRotation = Quaternion.Euler(pitch, yaw, roll);
             }
         }
 

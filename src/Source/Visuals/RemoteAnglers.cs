@@ -64,11 +64,11 @@ namespace ValheimDeepWaters
         {
             var (lure, fishId, load) = AnglerSync.ReadLook(p);
             int skin = 0;
-            int sign = fishId.IndexOf('#');
-            if (sign >= 0)
+            int hashAt = fishId.IndexOf('#');
+            if (hashAt >= 0)
             {
-                int.TryParse(fishId.Substring(sign + 1), out skin);
-                fishId = fishId.Substring(0, sign);
+                int.TryParse(fishId.Substring(hashAt + 1), out skin);
+                fishId = fishId.Substring(0, hashAt);
             }
 
             // Where their line is, as nearly as their word can be believed: snap on the first

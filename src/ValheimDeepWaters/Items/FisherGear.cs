@@ -353,9 +353,9 @@ internal static class FisherGear
         AttachSkin(prefab, painted, p);
 
         var trim = CustomModels.LoadBundleAsset<GameObject>("fisher_coat_trim");
-        var bela = trim == null ? null : Build(trim, body, new() { Model = "fisher_coat_trim", Rigid = p.Rigid });
-        if (bela is { Count: > 0 })
-            AttachSkin(prefab, bela.Select(x => (x.mesh, x.materials.Select(m => BodyShaded(m, body)).ToArray())).ToList(), p);
+        var trimParts = trim == null ? null : Build(trim, body, new() { Model = "fisher_coat_trim", Rigid = p.Rigid });
+        if (trimParts is { Count: > 0 })
+            AttachSkin(prefab, trimParts.Select(x => (x.mesh, x.materials.Select(m => BodyShaded(m, body)).ToArray())).ToList(), p);
         else
             Plugin.Log.LogWarning($"Fisherman's gear: no 'fisher_coat_trim' model in the bundles; the coat has no belt or cuffs.");
 
@@ -549,16 +549,16 @@ internal static class FisherGear
             var m = fitToBody * toModel(t);
             var normalMatrix = m.inverse.transpose;
             var verts = mesh.vertices.Select(v => m.MultiplyPoint3x4(v)).ToArray();
-            var go = new Mesh { name = mesh.name.Replace("_model", "") + "_worn" };
+            var wornMesh = new Mesh { name = mesh.name.Replace("_model", "") + "_worn" };
             if (verts.Length > 65000)
-                go.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-            go.vertices = verts;
+                wornMesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+            wornMesh.vertices = verts;
             var normals = mesh.normals;
             if (normals.Length == verts.Length)
-                go.normals = normals.Select(n => normalMatrix.MultiplyVector(n).normalized).ToArray();
+                wornMesh.normals = normals.Select(n => normalMatrix.MultiplyVector(n).normalized).ToArray();
             var tangents = mesh.tangents;
             if (tangents.Length == verts.Length)
-                go.tangents = tangents.Select(tan =>
+                wornMesh.tangents = tangents.Select(tan =>
                 {
                     var td = m.MultiplyVector(tan).normalized;
                     // A mirroring fit flips the tangents' handedness.
@@ -567,8 +567,8 @@ internal static class FisherGear
             var uvs = new List<Vector2>();
             mesh.GetUVs(0, uvs);
             if (uvs.Count == verts.Length)
-                go.SetUVs(0, uvs);
-            go.subMeshCount = mesh.subMeshCount;
+                wornMesh.SetUVs(0, uvs);
+            wornMesh.subMeshCount = mesh.subMeshCount;
             for (int i = 0; i < mesh.subMeshCount; i++)
             {
                 // A mirroring fit turns the faces inside out; the winding is reversed to keep them facing out.
@@ -576,15 +576,15 @@ internal static class FisherGear
                 if (mirrored)
                     for (int q = 0; q + 2 < tris.Length; q += 3)
                         (tris[q + 1], tris[q + 2]) = (tris[q + 2], tris[q + 1]);
-                go.SetTriangles(tris, i);
+                wornMesh.SetTriangles(tris, i);
             }
 
             // A skinned mesh keeps the weights it was painted with, on the body's bones of the same names.
             int used = 0;
-            var skind = fileBones != null ? PaintedWeights(mesh, fileBones, body.bones, out used) : null;
-            if (skind != null)
+            var weights = fileBones != null ? PaintedWeights(mesh, fileBones, body.bones, out used) : null;
+            if (weights != null)
             {
-                go.boneWeights = skind;
+                wornMesh.boneWeights = weights;
                 var skinPoses = bodyMesh.bindposes;
                 if (used > 0 && rigidBone >= 0)
                 {
@@ -592,9 +592,9 @@ internal static class FisherGear
                     var h = bodyMesh.bindposes[rigidBone].inverse.MultiplyPoint3x4(Vector3.zero);
                     SkirtHips = new Vector2(h.x, h.y);
                 }
-                go.bindposes = skinPoses;
-                go.RecalculateBounds();
-                result.Add((go, materials ?? new Material[0]));
+                wornMesh.bindposes = skinPoses;
+                wornMesh.RecalculateBounds();
+                result.Add((wornMesh, materials ?? new Material[0]));
                 Plugin.Log.LogDebug($"Fisherman's gear: '{mesh.name}' uses its painted weights ({fileBones!.Length} bones in the file"
                     + $"{(used > 0 ? ", with the skirt bones" : "")}).");
                 continue;
@@ -687,10 +687,10 @@ internal static class FisherGear
                 poses = poses.Concat(Enumerable.Repeat(poses[rigidBone], SkirtBones)).ToArray();
                 SkirtHips = new Vector2(hipsPt.x, hipsPt.y);
             }
-            go.boneWeights = softened;
-            go.bindposes = poses;
-            go.RecalculateBounds();
-            result.Add((go, materials ?? new Material[0]));
+            wornMesh.boneWeights = softened;
+            wornMesh.bindposes = poses;
+            wornMesh.RecalculateBounds();
+            result.Add((wornMesh, materials ?? new Material[0]));
         }
         Plugin.Log.LogDebug($"Fisherman's gear: '{p.Model}' fitted to the body (mean error {fitError * 1e4f:0.00} cm"
             + $"{(mirrored ? ", mirrored" : "")}), "
@@ -770,21 +770,21 @@ internal static class FisherGear
                 return null;
             }
         }
-        var skind = new BoneWeight[w.Length];
+        var weights = new BoneWeight[w.Length];
         for (int i = 0; i < w.Length; i++)
         {
             var src = w[i];
-            skind[i] = new BoneWeight
+            weights[i] = new BoneWeight
             {
                 boneIndex0 = map[src.boneIndex0], weight0 = src.weight0,
                 boneIndex1 = map[src.boneIndex1], weight1 = src.weight1,
                 boneIndex2 = map[src.boneIndex2], weight2 = src.weight2,
                 boneIndex3 = map[src.boneIndex3], weight3 = src.weight3
             };
-            foreach (int b in new[] { skind[i].boneIndex0, skind[i].boneIndex1, skind[i].boneIndex2, skind[i].boneIndex3 })
+            foreach (int b in new[] { weights[i].boneIndex0, weights[i].boneIndex1, weights[i].boneIndex2, weights[i].boneIndex3 })
                 if (b >= bodyBones.Length) skirtUsed = SkirtBones;
         }
-        return skind;
+        return weights;
     }
 
     /// <summary>

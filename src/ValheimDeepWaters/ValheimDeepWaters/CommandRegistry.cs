@@ -205,10 +205,10 @@ namespace ValheimDeepWaters
                         return;
                     }
                     int n = args.Length > 2 && int.TryParse(args[2], out int v) ? v : 50;
-                    int prevTier = Mastery.Count(p, fd.Id);
+                    int prevCount = Mastery.Count(p, fd.Id);
                     CatchLog.SetCount(p, fd.Id, n);
                     Endgame.RefreshLureCosts(p);
-                    string line = Mastery.OnCatch(fd, prevTier, n);
+                    string line = Mastery.OnCatch(fd, prevCount, n);
                     foreach (string claim in CatchLog.ClaimRewards(p))
                         line += " " + claim;
                     var pb = Heightmap.FindBiome(p.transform.position);

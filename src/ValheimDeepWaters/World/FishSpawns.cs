@@ -89,17 +89,17 @@ internal static class FishSpawns
     private static void ReadVanillaBiomes(SpawnSystem sys)
     {
         _vanillaBiomesRead = true;
-        var oceanish = new Dictionary<string, Heightmap.Biome>();
+        var biomesByFish = new Dictionary<string, Heightmap.Biome>();
         foreach (SpawnSystem.SpawnData s in sys.m_spawnLists.Where(l => l != null).SelectMany(l => l.m_spawners))
         {
             if (s?.m_prefab == null) continue;
             if (ContentRegistry.FishIdByPrefab.TryGetValue(s.m_prefab.name, out string id))
-                oceanish[id] = (oceanish.TryGetValue(id, out var b) ? b : Heightmap.Biome.None) | s.m_biome;
+                biomesByFish[id] = (biomesByFish.TryGetValue(id, out var b) ? b : Heightmap.Biome.None) | s.m_biome;
         }
         // Vanilla fish take their biome list from the spawn lists.
         foreach (FishDefinition f in ContentRegistry.Fish.Values)
         {
-            if (!f.IsVanilla || !oceanish.TryGetValue(f.Id, out var biomes)) continue;
+            if (!f.IsVanilla || !biomesByFish.TryGetValue(f.Id, out var biomes)) continue;
             f.Biomes.Clear();
             foreach (Heightmap.Biome b in Enum.GetValues(typeof(Heightmap.Biome)))
                 if (b != Heightmap.Biome.None && (biomes & b) == b && Mathf.IsPowerOfTwo((int)b))

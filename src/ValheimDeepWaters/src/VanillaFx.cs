@@ -335,7 +335,7 @@ namespace ValheimDeepWaters
                 copy.SetActive(true);
                 // standalone sources carry their leaves inside an inactive child, not on the root
                 if (fx.AllOn)
-                    foreach (var ps in copy.GetComponentsInChildren<Transform>(true)) ps.gameObject.SetActive(true);
+                    foreach (var child in copy.GetComponentsInChildren<Transform>(true)) child.gameObject.SetActive(true);
                 // Logs what each source holds, once per item and prefab, so a missing or
                 // silent effect can be traced.
                 if (Warned.Add("dump:" + what + "/" + fx.Prefab))
@@ -364,7 +364,7 @@ namespace ValheimDeepWaters
                 {
                     var main = ps.main;
                     main.scalingMode = ParticleSystemScalingMode.Shape;
-                    if (fx.Tint is Color winui) main.startColor = winui;
+                    if (fx.Tint is Color tint) main.startColor = tint;
                     main.startSizeMultiplier *= rate * fx.Size;
                     main.startSpeedMultiplier *= 0.4f;
                     float d = rate * fx.Size;
@@ -455,7 +455,7 @@ namespace ValheimDeepWaters
                         lights[l].range = fx.LightRange > 0f ? fx.LightRange : Mathf.Max(lights[l].range, 2f) * Mathf.Clamp(size, 0.6f, 3f);
                         lights[l].intensity *= fx.LightBoost;
                         lights[l].transform.localPosition = mesh.bounds.center;
-                        if (fx.Tint is Color winc) lights[l].color = winc;
+                        if (fx.Tint is Color tint) lights[l].color = tint;
                     }
                 }
                 n++;

@@ -159,8 +159,8 @@ internal static class SpearFishing
             return (leister.MaxKg, leister.Chance, leister.Name);
         // the vanilla spears, by name token
         var shown = weapon.m_shared.m_name ?? "";
-        foreach (var (asset, maxKg, chance) in VanillaSpears)
-            if (shown.StartsWith(asset, System.StringComparison.Ordinal)) return (maxKg, chance, null);
+        foreach (var (token, maxKg, chance) in VanillaSpears)
+            if (shown.StartsWith(token, System.StringComparison.Ordinal)) return (maxKg, chance, null);
         return (PlainSpearMaxKg, PlainSpearChance, null); // anything unrecognised
     }
 
@@ -220,7 +220,7 @@ internal static class SpearFishing
         var ground = ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(at, out var solid)
             ? solid
             : water - 1f;
-        var spear = new FishingSession
+        var session = new FishingSession
         {
             Fish = def,
             FishWeight = size,
@@ -233,7 +233,7 @@ internal static class SpearFishing
         };
         Drops.IntoBag = true;
         string line;
-        try { line = FishingController.Land(player, spear, at, "Speared"); }
+        try { line = FishingController.Land(player, session, at, "Speared"); }
         finally { Drops.IntoBag = false; }
         player.RaiseSkill(Skills.SkillType.Spears, 1 + Mathf.Max(0f, def.FightStrength) * 0.5f);
         FishingFx.FishSplash(at, 1.1f, big: true);

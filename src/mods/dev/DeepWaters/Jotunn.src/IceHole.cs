@@ -155,15 +155,15 @@ namespace ValheimDeepWaters
                     if (_slushMat == null) _slushMat = Mat(new Color(0.72f, 0.8f, 0.86f), 0.35f);
                     if (_chipMat == null) _chipMat = Mat(new Color(0.78f, 0.88f, 0.95f), 0.8f);
 
-                    ix(PrimitiveType.Cylinder, new Vector3(0, 0.005f, 0), new Vector3(1f, 0.012f, 1f), _slushMat).transform.SetParent(_water.transform, true);
-                    ix(PrimitiveType.Cylinder, new Vector3(0, 0.012f, 0), new Vector3(WaterRadius * 2, 0.01f, WaterRadius * 2), _waterMat).transform.SetParent(_water.transform, true);
+                    AddPrimitive(PrimitiveType.Cylinder, new Vector3(0, 0.005f, 0), new Vector3(1f, 0.012f, 1f), _slushMat).transform.SetParent(_water.transform, true);
+                    AddPrimitive(PrimitiveType.Cylinder, new Vector3(0, 0.012f, 0), new Vector3(WaterRadius * 2, 0.01f, WaterRadius * 2), _waterMat).transform.SetParent(_water.transform, true);
 
                     var rnd = new System.Random(GetInstanceID());
                     for (int k = 0; k < 9; k++)
                     {
                         float a = (float)rnd.NextDouble() * Mathf.PI * 2, rr = 0.45f + (float)rnd.NextDouble() * 0.3f;
                         float s = 0.05f + (float)rnd.NextDouble() * 0.09f;
-                        ix(PrimitiveType.Cube, new Vector3(Mathf.Cos(a) * rr, s * 0.3f, Mathf.Sin(a) * rr), new Vector3(s * 1.4f, s * 0.6f, s), _chipMat,
+                        AddPrimitive(PrimitiveType.Cube, new Vector3(Mathf.Cos(a) * rr, s * 0.3f, Mathf.Sin(a) * rr), new Vector3(s * 1.4f, s * 0.6f, s), _chipMat,
                            Quaternion.Euler((float)rnd.NextDouble() * 30, (float)rnd.NextDouble() * 360, (float)rnd.NextDouble() * 30)).transform.SetParent(_water.transform, true);
                     }
                 }
@@ -173,7 +173,7 @@ namespace ValheimDeepWaters
             BuildRim(vanillaMat ?? _skinMat);
 
             // The ice that forms over the hole as it closes; hidden until then.
-            _skin = ix(PrimitiveType.Cylinder, new Vector3(0, 0.016f, 0), Vector3.zero, vanillaMat ?? _skinMat).transform;
+            _skin = AddPrimitive(PrimitiveType.Cylinder, new Vector3(0, 0.016f, 0), Vector3.zero, vanillaMat ?? _skinMat).transform;
             _skinRenderer = _skin.GetComponent<Renderer>();
             _skinRenderer.enabled = false;
 
@@ -359,8 +359,8 @@ namespace ValheimDeepWaters
                 }
                 if (_sheetIce == null)
                 {
-                    var nh = Jotunn.Managers.PrefabManager.Cache.GetPrefab<GameObject>("IceSheet");
-                    _sheetIce = nh?.GetComponentsInChildren<MeshRenderer>(true)
+                    var iceSheet = Jotunn.Managers.PrefabManager.Cache.GetPrefab<GameObject>("IceSheet");
+                    _sheetIce = iceSheet?.GetComponentsInChildren<MeshRenderer>(true)
                        .Select(r => r.sharedMaterial).FirstOrDefault(m => m != null);
                 }
                 return _sheetIce;
@@ -426,7 +426,7 @@ namespace ValheimDeepWaters
             mr.sharedMaterial = mat;
         }
 
-        private GameObject ix(PrimitiveType type, Vector3 pos, Vector3 scale, Material mat, Quaternion? rot = null)
+        private GameObject AddPrimitive(PrimitiveType type, Vector3 pos, Vector3 scale, Material mat, Quaternion? rot = null)
         {
             var g = GameObject.CreatePrimitive(type);
             UnityEngine.Object.Destroy(g.GetComponent<Collider>());
