@@ -150,8 +150,7 @@ internal static class Coolers
             Plugin.Log.LogWarning($"Cooler '{t.Id}': no {model} model; it can't be set down.");
             return;
         }
-        var src = "piece_chest_wood";
-        var placed = Jotunn.Managers.PrefabManager.Instance.CreateClonedPrefab(t.PlacedPrefab, src);
+        var placed = Jotunn.Managers.PrefabManager.Instance.CreateClonedPrefab(t.PlacedPrefab, "piece_chest_wood");
 
         // The chest's own chest body goes; the model and the hitbox are ours.
         foreach (var r in placed.GetComponentsInChildren<Renderer>(true)) r.enabled = false;

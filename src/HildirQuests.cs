@@ -272,7 +272,7 @@ internal static class Hildir
         List<FishDefinition> landed = CatchLog.Load(player).Keys
             .Select(id => ContentRegistry.Fish.TryGetValue(id, out FishDefinition f) ? f : null)
             .Where(f => f != null && !f.Legendary && string.IsNullOrWhiteSpace(f.CatchBait))
-            .Select(f => f).OrderBy(f => f.Id).ToList();
+            .OrderBy(f => f.Id).ToList();
         if (landed.Count == 0) return null;
 
         // Seeded by the day and the player, so it's the same ask all day and
@@ -324,7 +324,7 @@ internal static class Hildir
     private static string WhyNot(Player player, Bounty b)
     {
         string prefab = ContentRegistry.DropFor(b.Fish)?.gameObject.name ?? "";
-        List<ItemDrop.ItemData> have = ((Humanoid)player).GetInventory().GetAllItems()
+        List<ItemDrop.ItemData> have = player.GetInventory().GetAllItems()
             .Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab)
             .OrderByDescending(WeightOf).ToList();
         if (have.Count == 0) return "";
@@ -343,7 +343,7 @@ internal static class Hildir
     {
         if (TraderSales.KeyOf(trader) != "Hildir") return null;
 
-        Inventory inv = ((Humanoid)player).GetInventory();
+        Inventory inv = player.GetInventory();
         // A tackle box in the pack gets handed back to unlock her gear.
         foreach (Box b in Boxes)
         {
@@ -412,7 +412,7 @@ internal static class Hildir
     private static void TurnIn(Player player, Trader trader, Bounty b, ItemDrop.ItemData fish)
     {
         if (fish == null || !Meets(fish, b)) return;
-        Inventory inv = ((Humanoid)player).GetInventory();
+        Inventory inv = player.GetInventory();
         inv.RemoveItem(fish, 1);
 
         void Give(string prefab, int n)

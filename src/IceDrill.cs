@@ -105,8 +105,7 @@ internal static class IceDrill
             return;
         }
 
-        var found = IceFishing.IceAt(spot, out var iceY, out var water);
-        if (!found)
+        if (!IceFishing.IceAt(spot, out var iceY, out var water))
         {
             player.Message(MessageHud.MessageType.Center, "There's no ice here to drill.");
             return;

@@ -159,8 +159,7 @@ namespace ValheimDeepWaters
                     ToItem = cookedName,
                     CookTime = 20f,
                 };
-                var conversion = new CustomItemConversion(config);
-                ItemManager.Instance.AddItemConversion(conversion);
+                ItemManager.Instance.AddItemConversion(new CustomItemConversion(config));
             }
             catch (Exception e)
             {

@@ -104,7 +104,7 @@ namespace ValheimDeepWaters
             Transform attachObj = attach == null ? null : (attach.Find("attachobj") ?? attach);
             Component specRoot = attachObj != null &&
                                  attachObj.GetComponentsInChildren<Renderer>(true).Any(r => !(r is ParticleSystemRenderer))
-                                 ? (Component)attachObj
+                                 ? attachObj
                                  : src;
 
             Vector3 Axis(int axis)

@@ -34,8 +34,7 @@ namespace ValheimDeepWaters
                 var rod = RodHolders.LoadRod(z, k);
                 if (rod == null) continue;
                 var o = Out(k);
-                var up = Vector3.up * Mathf.Cos(LeanOut) + o * Mathf.Sin(LeanOut);
-                var dir = up.normalized;
+                var dir = (Vector3.up * Mathf.Cos(LeanOut) + o * Mathf.Sin(LeanOut)).normalized;
                 _shown[k] = RodDisplay.Build(rod, transform, o * SlotR + Vector3.up * BaseH, dir, o, out _); // a still rod - the rig itself is not kept
             }
         }

@@ -201,8 +201,7 @@ internal sealed class WormCritter : MonoBehaviour, Hoverable, Interactable
         {
             return false;
         }
-        bool held = player.GetInventory().CanAddItem(data, 1);
-        if (held)
+        if (player.GetInventory().CanAddItem(data, 1))
         {
             player.GetInventory().AddItem(bait.name, 1, 1, 0, 0L, "", false);
         }

@@ -211,8 +211,7 @@ namespace ValheimDeepWaters
             ship.m_waterImpactDamage = 5;
 
             // Every box trigger (the "on board" volumes) covers the whole hull.
-            var trig = prefab.GetComponentsInChildren<Collider>(true);
-            foreach (BoxCollider c in trig.Where((c) => c.isTrigger && c is BoxCollider && c != ship.m_floatCollider))
+            foreach (BoxCollider c in prefab.GetComponentsInChildren<Collider>(true).Where((c) => c.isTrigger && c is BoxCollider && c != ship.m_floatCollider))
             {
                 var t = c.transform;
                 t.localPosition = Vector3.zero;

@@ -35,8 +35,7 @@ public sealed class Plugin : BaseUnityPlugin
         PrefabManager.OnVanillaPrefabsAvailable += RegisterContent;
 
         _harmony = new Harmony(Guid);
-        var patch = typeof(Plugin).Assembly.GetTypes();
-        foreach (var type in patch)
+        foreach (var type in typeof(Plugin).Assembly.GetTypes())
         {
             if (type.GetCustomAttributes(typeof(HarmonyPatch), true).Length == 0) continue;
             try { _harmony.CreateClassProcessor(type).Patch(); }

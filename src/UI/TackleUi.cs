@@ -492,7 +492,7 @@ namespace ValheimDeepWaters
 
                         RodDefinition e = Tackle.EffectiveRod(player, rod, rodItem.m_quality);
                         string brag = rodItem.m_shared.m_maxQuality > 1 ? $" <color={Gold}>{rodItem.m_quality}</color>" : "";
-                        string held = ((Humanoid)player).IsItemEquiped(rodItem) ? $" <color={Green}>in hand</color>" : "";
+                        string held = player.IsItemEquiped(rodItem) ? $" <color={Green}>in hand</color>" : "";
                         float reel = e.ReelSpeed * (1f + FishingBuffs.Total(player, "ReelSpeed"));
 
                         // Durability only on a rod that wears, and in whole points.
@@ -801,7 +801,7 @@ namespace ValheimDeepWaters
                     return false;
                 }
 
-                if (Tackle.SlotFor(item) < 0 || !ReferenceEquals(grid.GetInventory(), ((Humanoid)p).GetInventory())) return true;
+                if (Tackle.SlotFor(item) < 0 || !ReferenceEquals(grid.GetInventory(), p.GetInventory())) return true;
                 Tackle.Equip(p, item);
                 return false;
             }
@@ -823,7 +823,7 @@ namespace ValheimDeepWaters
                 }
 
                 if (__instance.IsContainerOpen() || Tackle.SlotFor(item) < 0
-                    || !ReferenceEquals(grid.GetInventory(), ((Humanoid)p).GetInventory())) return true;
+                    || !ReferenceEquals(grid.GetInventory(), p.GetInventory())) return true;
                 Tackle.Equip(p, item);
                 return false;
             }

@@ -549,8 +549,7 @@ namespace ValheimDeepWaters
             {
                 return false;
             }
-            var p = Player.m_localPlayer;
-            p?.Message(MessageHud.MessageType.Center, "Only tackle goes in a tackle box.");
+            Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "Only tackle goes in a tackle box.");
             return true;
         }
 

@@ -73,11 +73,10 @@ namespace ValheimDeepWaters
             if (_paintPx == null) return null;
 
             Color32[] baseColor = under != null ? Read(under) : new Color32[Size * Size];
-            Color32[] minus = _paintPx;
             Color32[] result = new Color32[baseColor.Length];
             for (int i = 0; i < result.Length; i++)
             {
-                Color32 p = minus[i];
+                Color32 p = _paintPx[i];
                 Color32 b = baseColor[i];
                 if (p.a >= 250) { result[i] = new Color32(p.r, p.g, p.b, 255); continue; }
                 if (p.a <= 5) { result[i] = b; continue; }

@@ -51,7 +51,7 @@ namespace ValheimDeepWaters
                     Plugin.Log.LogDebug($"Worn relic: {key.Split('|')[0]} skinned to the body ({parts.Sum(p => p.Item1.vertexCount)} vertices, weights {source}).");
             }
 
-            var holder = new GameObject(model.name.ToString() + "_skinned");
+            var holder = new GameObject(model.name + "_skinned");
             holder.layer = body.gameObject.layer;
             holder.transform.SetParent(body.transform.parent, false);
             holder.transform.localPosition = body.transform.localPosition;

@@ -463,7 +463,7 @@ namespace ValheimDeepWaters
             Folders.SelectMany(d => Directory.GetFiles(d, "*.bundle").Concat(Directory.GetFiles(d, "*.vdwpak")))
                    .Select(Path.GetFileNameWithoutExtension).Distinct(StringComparer.OrdinalIgnoreCase)
                    .Select(BundleFile)
-                   .Where(p => p != null).Select(p => p);
+                   .Where(p => p != null);
 
         private static AssetBundle GetBundle(string path)
         {
@@ -892,8 +892,7 @@ namespace ValheimDeepWaters
                     bool inAttach = false;
                     for (Transform t = mf.transform; t != null && t != source.transform; t = t.parent)
                         if (t.name == "attach") inAttach = true;
-                    bool keep = inAttach;
-                    if (!keep)
+                    if (!inAttach)
                     {
                         GameObject copy = new GameObject(mf.name);
                         copy.transform.SetParent(rig.transform, false);

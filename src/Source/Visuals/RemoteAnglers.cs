@@ -42,7 +42,7 @@ namespace ValheimDeepWaters
                 if (p == null || p == local) continue;
                 int key = p.GetInstanceID();
 
-                var st = AnglerSync.Read(p, out var state);
+                var st = AnglerSync.Read(p, out _);
                 if (st.RodOut && st.Phase >= 1 && st.HasTarget && !p.IsDead()
                     && ContentRegistry.HoldsRod(p)
                     && Vector3.Distance(p.transform.position, local.transform.position) < ShowWithin)
@@ -198,8 +198,7 @@ namespace ValheimDeepWaters
         /// <summary>The camera, if it is close enough to notice.</summary>
         static void Shake(Vector3 at, float strength)
         {
-            var cam = GameCamera.instance;
-            cam?.AddShake(at, 25f, strength, false);
+            GameCamera.instance?.AddShake(at, 25f, strength, false);
         }
 
         static void Clear(Line line)

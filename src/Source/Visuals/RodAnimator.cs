@@ -63,7 +63,7 @@ namespace ValheimDeepWaters
             // The measured length decides whether this is a short rod.
             Short = (tip - GripLocal).magnitude * rod.lossyScale.x < ShortRod;
             Vector3 spine = Rig?.BendDir != null ? -Vector3.ProjectOnPlane(
-                (Vector3)rod.InverseTransformPoint(Rig.BendDir.position) - GripLocal, AxisLocal) :
+                rod.InverseTransformPoint(Rig.BendDir.position) - GripLocal, AxisLocal) :
                 Vector3.ProjectOnPlane(rod.InverseTransformDirection(player.transform.up), AxisLocal);
             UpLocal = spine.sqrMagnitude > 1e-6f ? spine.normalized : Vector3.Cross(AxisLocal, Vector3.right).normalized;
             HasReel = Rig?.Spool != null;

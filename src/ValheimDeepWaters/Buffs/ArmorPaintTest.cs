@@ -101,15 +101,13 @@ namespace ValheimDeepWaters
                 var inv = CultureInfo.InvariantCulture;
                 foreach (var v in mesh.vertices)
                 {
-                    var q = v;
-                    obj.Append("v ").Append((-q.x).ToString(inv)).Append(' ')
-                        .Append(q.y.ToString(inv)).Append(' ').Append(q.z.ToString(inv)).Append('\n');
+                    obj.Append("v ").Append((-v.x).ToString(inv)).Append(' ')
+                        .Append(v.y.ToString(inv)).Append(' ').Append(v.z.ToString(inv)).Append('\n');
                 }
                 var uvs = mesh.uv;
                 foreach (var u in uvs)
                 {
-                    var q = u;
-                    obj.Append("vt ").Append(q.x.ToString(inv)).Append(' ').Append(q.y.ToString(inv)).Append('\n');
+                    obj.Append("vt ").Append(u.x.ToString(inv)).Append(' ').Append(u.y.ToString(inv)).Append('\n');
                 }
                 var tris = mesh.triangles;
                 for (int f = 0; f + 2 < tris.Length; f += 3)

@@ -67,7 +67,7 @@ namespace ValheimDeepWaters
             {
                 try
                 {
-                    float t, b; IceCut.Refresh(transform.position, out t, out b);
+                    IceCut.Refresh(transform.position, out _, out _);
                 }
                 catch
                 {
@@ -101,7 +101,7 @@ namespace ValheimDeepWaters
             // Clearing it resets the time until it freezes over.
             if (hold || _nview == null || !_nview.IsValid()) return false;
             _nview.InvokeRPC("vdw_clear");
-            ((Character)user).Message(MessageHud.MessageType.Center, "You scoop the slush out of the hole. It'll stay open a while longer.");
+            user.Message(MessageHud.MessageType.Center, "You scoop the slush out of the hole. It'll stay open a while longer.");
             return true;
         }
 
