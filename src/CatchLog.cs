@@ -26,7 +26,7 @@ namespace ValheimDeepWaters
                 return result;
             }
 
-            if (!player.m_customData.TryGetValue("vdw_catchlog", out string raw) || string.IsNullOrEmpty(raw))
+            if (!player.m_customData.TryGetValue(Key, out string raw) || string.IsNullOrEmpty(raw))
             {
                 return result;
             }
@@ -67,7 +67,7 @@ namespace ValheimDeepWaters
                   .Append(kv.Value.Count.ToString(CultureInfo.InvariantCulture)).Append(':')
                   .Append(kv.Value.BestKg.ToString("0.00", CultureInfo.InvariantCulture));
             }
-            player.m_customData["vdw_catchlog"] = sb.ToString();
+            player.m_customData[Key] = sb.ToString();
         }
 
         // --- Milestone rewards ---

@@ -53,18 +53,18 @@ namespace ValheimDeepWaters
             List<string> ingredientFish = (from f in ContentRegistry.Fish.Values where !f.Legendary && string.IsNullOrWhiteSpace(f.CatchBait) && !string.IsNullOrWhiteSpace(f.Material) select ContentRegistry.DropFor(f)).Where(d => d != null).Select(d => d.gameObject.name).Distinct().ToList();
             AddIngredient(Fillet, "fillet", "Fish Fillets", "Boneless fillets cut at a cleaning table with a filleting knife rack. Grill them, or cook them into stews and soups.", "FishRaw", new RecipeConfig
             {
-                Amount = 2, CraftingStation = "VDW_CleaningTable", MinStationLevel = 2, RequireOnlyOneIngredient = true,
+                Amount = 2, CraftingStation = FishMaterials.Table, MinStationLevel = 2, RequireOnlyOneIngredient = true,
                 QualityResultAmountMultiplier = 1,
                 Requirements = ingredientFish.Select(f => new RequirementConfig(f, 1, 0, false)).ToArray()
             });
             AddIngredient(Roe, "roe", "Brined Roe", "Fish roe soaked in a brining barrel until it pops. For roe flatbread.", "Honey", new RecipeConfig
             {
-                Amount = 2, CraftingStation = "VDW_CleaningTable", MinStationLevel = 3,
+                Amount = 2, CraftingStation = FishMaterials.Table, MinStationLevel = 3,
                 Requirements = new[] { new RequirementConfig("VDW_Mat_roe", 3, 0, true), new RequirementConfig("VDW_Mat_oil", 1, 0, true) }
             });
             AddIngredient(Dried, "dried", "Dried Fish", "Fillets hung on a drying line until they're hard as wood. They keep for a whole voyage.", "FishRaw", new RecipeConfig
             {
-                Amount = 2, CraftingStation = "VDW_CleaningTable", MinStationLevel = 4,
+                Amount = 2, CraftingStation = FishMaterials.Table, MinStationLevel = 4,
                 Requirements = new[] { new RequirementConfig(Fillet, 3, 0, true) }
             });
         }

@@ -1006,7 +1006,7 @@ namespace ValheimDeepWaters
                         ? "\nYour bag is full - it's at your feet."
                         : "\nLanded! Pick it up.";
 
-                if (item.m_quality >= 4)
+                if (item.m_quality >= FishSize.MaxClass)
                 {
                     message += FishMaterials.GiveTrophyFin(player, Drops.CatchPos(player, 0.4f));
                 }
@@ -1651,7 +1651,7 @@ namespace ValheimDeepWaters
             }
 
             if (s.Hook != null &&
-                Tackle.ItemIn(player, 2)?.m_shared.m_name == ContentRegistry.HookDisplayName(s.Hook))
+                Tackle.ItemIn(player, Tackle.HookSlot)?.m_shared.m_name == ContentRegistry.HookDisplayName(s.Hook))
             {
                 Tackle.UseOne(player, 2);
             }
@@ -2250,7 +2250,7 @@ namespace ValheimDeepWaters
                 }
                 else if (!selfSet)
                 {
-                    message = tooEarly && string.Equals(s.Hook?.Style, "Circle", System.StringComparison.OrdinalIgnoreCase)
+                    message = tooEarly && string.Equals(s.Hook?.Style, HookStyles.Circle, System.StringComparison.OrdinalIgnoreCase)
                         ? "Struck too soon - the circle hook pulled free."
                         : "Missed the hook.";
                 }
@@ -2301,7 +2301,7 @@ namespace ValheimDeepWaters
                 return;
             }
 
-            ItemDrop.ItemData item = Tackle.ItemIn(player, 1);
+            ItemDrop.ItemData item = Tackle.ItemIn(player, Tackle.BaitSlot);
             if (item != null && ContentRegistry.BaitByItemName.TryGetValue(item.m_shared.m_name, out BaitDefinition baitDef) &&
                 baitDef.Id == s.Bait.Id)
             {
@@ -2318,7 +2318,7 @@ namespace ValheimDeepWaters
                 return;
             }
 
-            ItemDrop.ItemData item = Tackle.ItemIn(player, 1);
+            ItemDrop.ItemData item = Tackle.ItemIn(player, Tackle.BaitSlot);
             if (item != null && ContentRegistry.BaitByItemName.TryGetValue(item.m_shared.m_name, out BaitDefinition bait) &&
                 bait.Id == s.Trailer.Id)
             {

@@ -265,7 +265,7 @@ namespace ValheimDeepWaters
             var outer = new Rect(right - W, top, W, H);
             Panel(outer);
             Label(new Rect(outer.x, outer.y + 8f, W, BaitRigRow), "TENSION", _smallBold, Gold, TextAnchor.MiddleCenter);
-            const float breakT = 100f;
+            const float breakT = FishingController.MaxTension;
             float max = Mathf.Max(1f, s.Rod.BreakTension);
             float shown = Mathf.Clamp01(s.Tension / breakT);            // always against 100
             float danger = Mathf.Clamp01(s.Tension / max);              // against this rig's limit
@@ -277,7 +277,7 @@ namespace ValheimDeepWaters
             float hgt = gauge.height * shown;
             Fill(new Rect(gauge.x, gauge.yMax - hgt, gauge.width, hgt), g);
             // Where this rod's line parts.
-            float breakY = gauge.yMax - gauge.height * Mathf.Clamp01(max / 100f);
+            float breakY = gauge.yMax - gauge.height * Mathf.Clamp01(max / breakT);
             Fill(new Rect(gauge.x - 6, breakY - 1f, gauge.width + 12, 2f), Ember);
             Label(new Rect(outer.x, gauge.yMax + 6f, W, 30f), string.Format("{0:0}", s.Tension),
                 _big, danger > 0.85f ? Ember : Cream, TextAnchor.MiddleCenter);

@@ -283,7 +283,7 @@ internal static class Hildir
         if (cond == "night" && string.Equals(fish.ActiveTime, "Day", System.StringComparison.OrdinalIgnoreCase)) cond = "";
 
         // Most asks are over his minimum; "Trophy" asks for his biggest.
-        float want = cond == "trophy" ? 0.85f : 0.35f + 0.3f * (float)rng.NextDouble();
+        float want = cond == "trophy" ? FishingController.TrophyThreshold : 0.35f + 0.3f * (float)rng.NextDouble();
         float kg = fish.MinWeightKg + (fish.MaxWeightKg - fish.MinWeightKg) * want;
 
         // The reward grows with the fish's size and fight, and half again for
@@ -303,7 +303,7 @@ internal static class Hildir
         {
             "rain" => item.m_customData.TryGetValue("vdw_caught_rain", out string r) && r == "1",
             "night" => item.m_customData.TryGetValue("vdw_caught_night", out string n) && n == "1",
-            "trophy" => item.m_quality >= 4,
+            "trophy" => item.m_quality >= FishSize.MaxClass,
             _ => true,
         };
     }

@@ -182,7 +182,7 @@ namespace ValheimDeepWaters
             {
                 if (__instance.m_amount != 0 || __instance.m_resItem == null ||
                     __instance.m_resItem.gameObject.name != TrophyFin) return;
-                __result = qualityLevel >= 4 ? __instance.m_amountPerLevel : 0;
+                __result = qualityLevel >= RodUpgrades.MaxLevel ? __instance.m_amountPerLevel : 0;
             }
         }
 

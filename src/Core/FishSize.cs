@@ -22,13 +22,13 @@ namespace ValheimDeepWaters
 
         /// <summary>Size class for a rank within the fish's range (0-1).</summary>
         public static int ClassFor(float rank) =>
-            rank >= 0.85f ? 4 :
+            rank >= FishingController.TrophyThreshold ? MaxClass :
             rank >= 0.55f ? 3 :
             rank >= 0.25f ? 2 : 1;
 
         private static readonly string[] Names = { "", "Small", "Medium", "Large", "Trophy" };
 
-        public static string NameOf(int quality) => Names[Mathf.Clamp(quality, 1, 4)];
+        public static string NameOf(int quality) => Names[Mathf.Clamp(quality, 1, MaxClass)];
 
         /// <summary>Model scale for a fish at this weight: 0.8-1.3 across its own range, flat 1.0
         /// for legendary catches and for an unknown fish.</summary>
@@ -144,7 +144,7 @@ namespace ValheimDeepWaters
                     __result = $"<color={(item.m_variant == 1 ? "#FFD25A" : "#F2DCDC")}><b>"
                         + RareFish.Name(item.m_variant) + "</b> - a rare variant</color>\n" + __result;
                 string size = NameOf(item.m_quality);
-                string colour = item.m_quality >= 4 ? "#FFC34D" : "orange";
+                string colour = item.m_quality >= MaxClass ? "#FFC34D" : "orange";
                 __result += "\n\nSize: <color=" + colour + ">" + size + "</color>  (" + Units.Kg(kg, "0.0") + ")";
                 if (item.m_stack > 1)
                     __result += "\n<size=85%>Weight of the first fish in this stack</size>";

@@ -62,13 +62,13 @@ namespace ValheimDeepWaters
         {
             switch (slot)
             {
-                case SecRod: return "Rod";
-                case SecReel: return lure ? "Trailer" : "Bait";
-                case SecLine: return lure ? "Lure" : "Hook";
-                case SecFloat: return "Weight";
-                case SecHook: return "Leader";
-                case SecBait: return "Reel";
-                case SecWeight: return "Line";
+                case Tackle.RodSlot: return "Rod";
+                case Tackle.BaitSlot: return lure ? "Trailer" : "Bait";
+                case Tackle.HookSlot: return lure ? "Lure" : "Hook";
+                case Tackle.WeightSlot: return "Weight";
+                case Tackle.LeaderSlot: return "Leader";
+                case Tackle.ReelSlot: return "Reel";
+                case Tackle.LineSlot: return "Line";
                 default: return "Float";
             }
         }
@@ -90,8 +90,8 @@ namespace ValheimDeepWaters
         {
             get
             {
-                if (!Tackle.Separate) return new[] { SecReel, SecLine, SecHook, SecFloat, SecRod };
-                return new[] { SecLeader, SecReel, SecLine, SecHook, SecFloat, SecWeight, SecBait, SecRod };
+                if (!Tackle.Separate) return new[] { Tackle.BaitSlot, Tackle.HookSlot, Tackle.LeaderSlot, Tackle.WeightSlot, Tackle.RodSlot };
+                return new[] { Tackle.FloatSlot, Tackle.BaitSlot, Tackle.HookSlot, Tackle.LeaderSlot, Tackle.WeightSlot, Tackle.LineSlot, Tackle.ReelSlot, Tackle.RodSlot };
             }
         }
         private static UnityEngine.Object _firstElement;        // the grid's first element when _cell0 was taken
@@ -104,10 +104,10 @@ namespace ValheimDeepWaters
             {
                 _space = gui.m_playerGrid.m_elementSpace;
                 _rowH = _space + 22f;                // the icon row plus the name under it
-                _rodW = RodH(4) / 4f;
+                _rodW = RodH(Rows) / 4f;
                 float w = SlotsX + 2 * _space + PadX;
 
-                float h = Top + BarH + 4 * _rowH + Footer + PadBottom;
+                float h = Top + BarH + Rows * _rowH + Footer + PadBottom;
 
                 // ---------------- the panel ----------------
                 // A full copy of the container panel, resized.
@@ -158,7 +158,7 @@ namespace ValheimDeepWaters
                 gt.anchorMin = gt.anchorMax = new Vector2(0f, 1f);
                 gt.pivot = new Vector2(0f, 1f);
                 gt.anchoredPosition = new Vector2(SlotsX, -SlotsY);
-                gt.sizeDelta = new Vector2(_space * Sections, Rows * _rowH);
+                gt.sizeDelta = new Vector2(_space * Tackle.Slots, Rows * _rowH);
 
                 if (titleText != null)
                 {
@@ -221,7 +221,7 @@ namespace ValheimDeepWaters
 
                 AddLabel(rt, "Loadouts", font, 14f, textColor, new Vector2(rowX, rowY - 2f), new Vector2(68f, 22f))
                     .alignment = TextAlignmentOptions.MidlineLeft;
-                for (int slot = 1; slot <= 3; slot++)
+                for (int slot = 1; slot <= Tackle.Loadouts; slot++)
                 {
                     int k = slot;
                     _loadoutBtn[slot] = AddButton(rt, slot.ToString(), font,
@@ -292,7 +292,7 @@ namespace ValheimDeepWaters
         {
             if (Grid == null) return;
             var slots = ElementsField?.GetValue(Grid) as System.Collections.IList;
-            if (slots == null || slots.Count < Sections) return;
+            if (slots == null || slots.Count < Tackle.Slots) return;
 
             var t0 = slots[0] as Component;
             if ((object)t0 == null) return;
@@ -304,7 +304,7 @@ namespace ValheimDeepWaters
             bool lure = Tackle.LureOn(player) != null;
 
             var order = Order;
-            for (int cell = 0; cell < Sections; cell++)
+            for (int cell = 0; cell < Tackle.Slots; cell++)
             {
                 int slot = Array.IndexOf(order, cell);
                 var g = slots[cell] as Component;
@@ -408,7 +408,7 @@ namespace ValheimDeepWaters
         {
             Player p = Player.m_localPlayer;
             if (p == null) return;
-            char[] s = (p.m_customData.TryGetValue(OpenKey, out string v) ? v : "11000000").PadRight(8, '0').ToCharArray();
+            char[] s = (p.m_customData.TryGetValue(OpenKey, out string v) ? v : "11000000").PadRight(Sections, '0').ToCharArray();
             s[i] = s[i] == '1' ? '0' : '1';
             p.m_customData[OpenKey] = new string(s);
         }
@@ -511,7 +511,7 @@ namespace ValheimDeepWaters
                     if (Tackle.Separate)
                     {
                         var reelDef = Tackle.ReelOn(player);
-                        return Piece(Tackle.ItemIn(player, 5), "No reel: the rod's own",
+                        return Piece(Tackle.ItemIn(player, Tackle.ReelSlot), "No reel: the rod's own",
                             reelDef != null ? string.Join("\n", from kv in reelDef.Effects select BuffStat.Describe(kv.Key, kv.Value)) : "");
                     }
                     break;
@@ -519,7 +519,7 @@ namespace ValheimDeepWaters
                     if (Tackle.Separate)
                     {
                         var lineDef = Tackle.LineOn(player);
-                        return Piece(Tackle.ItemIn(player, 6), "No line: the rod's own",
+                        return Piece(Tackle.ItemIn(player, Tackle.LineSlot), "No line: the rod's own",
                             lineDef != null
                                 ? $"Line +{lineDef.LineCapacity:0} m" + (lineDef.LineStrength > 0f ? $"\nStrength +{lineDef.LineStrength:0.#}" : "")
                                 : "");
@@ -529,7 +529,7 @@ namespace ValheimDeepWaters
                     if (Tackle.Separate)
                     {
                         var floatDef = Tackle.FloatOn(player);
-                        return Piece(Tackle.ItemIn(player, 7), "Plain float",
+                        return Piece(Tackle.ItemIn(player, Tackle.FloatSlot), "Plain float",
                             floatDef != null
                                 ? string.Join("\n", from kv in floatDef.Effects select BuffStat.Describe(kv.Key, kv.Value))
                                   + (floatDef.FloatLight ? "\nLit after dark" : "")
@@ -537,13 +537,13 @@ namespace ValheimDeepWaters
                     }
                     break;
                 case SecHook:
-                    return Piece(Tackle.ItemIn(player, 2), lure ? "No lure" : "No hook", "", count: true);
+                    return Piece(Tackle.ItemIn(player, Tackle.HookSlot), lure ? "No lure" : "No hook", "", count: true);
                 case SecBait:
-                    return Piece(Tackle.ItemIn(player, 1), lure ? "No trailer" : "No bait", "", count: true);
+                    return Piece(Tackle.ItemIn(player, Tackle.BaitSlot), lure ? "No trailer" : "No bait", "", count: true);
                 case SecWeight:
-                    return Piece(Tackle.ItemIn(player, 3), "No weight", "", count: true);
+                    return Piece(Tackle.ItemIn(player, Tackle.WeightSlot), "No weight", "", count: true);
                 case SecLeader:
-                    return Piece(Tackle.ItemIn(player, 4), "No leader", "");
+                    return Piece(Tackle.ItemIn(player, Tackle.LeaderSlot), "No leader", "");
             }
             return null;
         }
@@ -731,7 +731,7 @@ namespace ValheimDeepWaters
                     _rodPic.sprite = pic;
                     _rodPic.enabled = pic != null;
                 }
-                for (int i = 1; i <= 3; i++)
+                for (int i = 1; i <= Tackle.Loadouts; i++)
                 {
                     if (_loadoutBtn[i] != null)
                         _loadoutBtn[i].color = Tackle.HasLoadout(player, i)
@@ -754,13 +754,13 @@ namespace ValheimDeepWaters
                 if (__instance == Grid && Tackle.SlotFor(item) != pos.x)
                 {
                     Player.m_localPlayer.Message(MessageHud.MessageType.Center,
-                        pos.x == 0 ? "Only a fishing rod goes in that slot."
-                        : pos.x == 5 ? "Only a reel goes in that slot."
-                        : pos.x == 6 ? "Only a fishing line goes in that slot."
-                        : pos.x == 7 ? "Only a float goes in that slot."
-                        : pos.x == 3 ? "Only a weight (sinker) goes in that slot."
-                        : pos.x == 4 ? "Only a leader goes in that slot."
-                        : pos.x == 1 ? "Only bait (or a trailer) goes in that slot."
+                        pos.x == Tackle.RodSlot ? "Only a fishing rod goes in that slot."
+                        : pos.x == Tackle.ReelSlot ? "Only a reel goes in that slot."
+                        : pos.x == Tackle.LineSlot ? "Only a fishing line goes in that slot."
+                        : pos.x == Tackle.FloatSlot ? "Only a float goes in that slot."
+                        : pos.x == Tackle.WeightSlot ? "Only a weight (sinker) goes in that slot."
+                        : pos.x == Tackle.LeaderSlot ? "Only a leader goes in that slot."
+                        : pos.x == Tackle.BaitSlot ? "Only bait (or a trailer) goes in that slot."
                         : "Only hooks and lures go in that slot.");
                     __result = false;
                     return false;
@@ -791,7 +791,7 @@ namespace ValheimDeepWaters
 
                 if (grid == Grid)
                 {
-                    if (Tackle.SlotFor(item) == 0)
+                    if (Tackle.SlotFor(item) == Tackle.RodSlot)
                     {
                         Tackle.ToggleRod(p);
                         return false;

@@ -351,7 +351,7 @@ namespace ValheimDeepWaters
             {
                 return false;
             }
-            if (Tackle.SlotFor(item) >= 0 && Tackle.SlotFor(item) != 0)
+            if (Tackle.SlotFor(item) >= 0 && Tackle.SlotFor(item) != Tackle.RodSlot)
             {
                 return true;
             }

@@ -64,7 +64,7 @@ static class HornOfAegir
         item.m_customData[ReadyKey] = (now + RestSeconds).ToString("0", CultureInfo.InvariantCulture);
         player.GetSEMan().AddStatusEffect(item.m_shared.m_consumeStatusEffect, true, 0, 0f, -1);
         if (ZRoutedRpc.instance != null)
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rpc, player.GetZDOID());
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc, player.GetZDOID());
         else
             HornBlowVisual.Play(player);
         player.Message(MessageHud.MessageType.Center, "You sound the Horn of Ægir. The fish are coming.", 0, null, false);

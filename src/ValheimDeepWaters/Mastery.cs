@@ -66,7 +66,7 @@ namespace ValheimDeepWaters
 
         public static int Tier(Player p, FishDefinition f)
         {
-            return p == null ? 0 : TierFor(f, Count(p, f.Id));
+            return p == null ? None : TierFor(f, Count(p, f.Id));
         }
 
         /// <summary>The angler's Dex rank: a running total of the mastery earned across their bestiary.</summary>

@@ -263,7 +263,7 @@ internal sealed class TraderPanel : MonoBehaviour
 			y -= RowH + 3;
 			row.Bg.color = idx == _pick ? RowPicked : RowBg;
 			row.Icon.sprite = it.GetIcon();
-			var trophy = it.m_quality >= 4 && it.m_dropPrefab && it.m_dropPrefab.name.StartsWith("VDW_Fish_", StringComparison.Ordinal);
+			var trophy = it.m_quality >= FishSize.MaxClass && it.m_dropPrefab && it.m_dropPrefab.name.StartsWith("VDW_Fish_", StringComparison.Ordinal);
 			row.Name.text = (it.m_stack > 1 ? $"{it.m_stack}x " : "") + Localization.instance.Localize(it.m_shared.m_name) + (trophy ? " <color=#ffcc55>(Trophy)</color>" : "");
 			row.Price.text = $"{TraderSales.PriceEach(key, it) * it.m_stack:N0} coins";
 		}

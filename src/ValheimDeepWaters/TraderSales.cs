@@ -65,7 +65,7 @@ namespace ValheimDeepWaters
                         return RelicPrice;
                     if (d == null || baseV <= 0) return 0;
                     if (state != 0) return Mathf.RoundToInt(baseV * (state == 1 ? 6f : 4f));
-                    if (item.m_quality >= 4) return Mathf.RoundToInt(baseV * TrophyPremium);
+                    if (item.m_quality >= FishSize.MaxClass) return Mathf.RoundToInt(baseV * TrophyPremium);
                     return d.Legendary ? Mathf.RoundToInt(baseV * LegendaryPremium) : 0;
 
                 case "BogWitch":  // roe, oil, ink, leeches and swamp fish

@@ -158,14 +158,14 @@ namespace ValheimDeepWaters
                     shared.m_name = name;
                     string sold = r.TraderPrice > 0 && !r.Craftable ? $"\n\nSold only by Haldor ({r.TraderPrice} coins)." : "";
                     shared.m_description = Loc.Token("vdw_rod_" + r.Id + "_desc", r.Description + sold);
-                    shared.m_maxQuality = graded ? 4 : 1; // graded rods carry four grades; a flat rod carries one
+                    shared.m_maxQuality = graded ? RodUpgrades.MaxLevel : 1; // graded rods carry four grades; a flat rod carries one
                     RodItems[r.Id] = item.ItemDrop;
                     shared.m_weight = 2f;
 
                     // Durability grows by a quarter per grade on graded rods; a broken rod is kept.
                     shared.m_useDurability = r.Durability > 0;
                     shared.m_maxDurability = r.Durability;
-                    shared.m_durabilityPerLevel = graded ? r.Durability * 0.25f : 0f;
+                    shared.m_durabilityPerLevel = graded ? r.Durability * RodUpgrades.DurabilityPerLevel : 0f;
                     shared.m_useDurabilityDrain = 0f;
                     shared.m_canBeReparied = true;
                     shared.m_destroyBroken = false;
@@ -290,7 +290,7 @@ namespace ValheimDeepWaters
             if (pickup != null)
             {
                 var ps = pickup.m_itemData.m_shared;
-                ps.m_maxQuality = Math.Max(ps.m_maxQuality, 4); // room for four size grades
+                ps.m_maxQuality = Math.Max(ps.m_maxQuality, FishSize.MaxClass); // room for four size grades
                 if (Localization.instance != null) fish.Name = Localization.instance.Localize(ps.m_name);
             }
 
@@ -436,7 +436,7 @@ namespace ValheimDeepWaters
                     item.ItemDrop.m_itemData.m_shared.m_name = Loc.Token("vdw_fish_" + fish.Id,
                         string.IsNullOrWhiteSpace(fish.Name) ? fish.Id : fish.Name);
                     item.ItemDrop.m_itemData.m_shared.m_description = Loc.Token("vdw_fish_" + fish.Id + "_desc", fish.Description);
-                    item.ItemDrop.m_itemData.m_shared.m_maxQuality = 4; // one prefab, four sizes: the size sets the grade
+                    item.ItemDrop.m_itemData.m_shared.m_maxQuality = FishSize.MaxClass; // one prefab, four sizes: the size sets the grade
 
                     ItemManager.Instance.AddItem(item);
                     FishItems[fish.Id] = item.ItemPrefab;

@@ -75,7 +75,7 @@ namespace ValheimDeepWaters
                 case FreshBite:     return "In rivers and lakes, fish bite " + P + " sooner";
                 case ColdBite:      return "In the Mountain and Deep North, fish bite " + P + " sooner";
                 case DeepBite:      return string.Format("In water {0:0} m or deeper, fish bite {1} sooner",
-                    10f, P);
+                    FishingBuffs.DeepWater, P);
                 case AshBite:       return "In the Ashlands, fish bite " + P + " sooner";
                 case IceBite:       return "Through a hole in the ice, fish bite " + P + " sooner";
                 default:            return stat + " " + v;

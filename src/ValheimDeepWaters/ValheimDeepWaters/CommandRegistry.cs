@@ -214,7 +214,7 @@ namespace ValheimDeepWaters
                     var pb = Heightmap.FindBiome(p.transform.position);
                     Rewards.RecordCaughtIn(p, fd.Id, pb, pb == Heightmap.Biome.Ocean, false);
                     line += Rewards.ClaimBiomeSets(p);
-                    Console.instance.Print($"{fd.Name}: {n} caught, mastery {(Mastery.Tier(p, fd) == 0 ? "none" : Mastery.TierNames[Mastery.Tier(p, fd)])}.{line.Replace("\n", " ")}");
+                    Console.instance.Print($"{fd.Name}: {n} caught, mastery {(Mastery.Tier(p, fd) == Mastery.None ? "none" : Mastery.TierNames[Mastery.Tier(p, fd)])}.{line.Replace("\n", " ")}");
                     return;
                 }
 

@@ -80,8 +80,8 @@ namespace ValheimDeepWaters
         {
             get
             {
-                if (_nview == null || !_nview.IsValid()) return 1200f;
-                return 1200f - (Now - _nview.GetZDO().GetFloat("vdw_made", Now));
+                if (_nview == null || !_nview.IsValid()) return IceFishing.RefreezeSeconds;
+                return IceFishing.RefreezeSeconds - (Now - _nview.GetZDO().GetFloat("vdw_made", Now));
             }
         }
 
@@ -459,12 +459,12 @@ namespace ValheimDeepWaters
             // then the hole is gone.
             if (_skin != null && _skinRenderer != null)
             {
-                float grow = Mathf.Clamp01((age - 20f * 60f + 2f * 60f) / (2f * 60f));
+                float grow = Mathf.Clamp01((age - IceFishing.RefreezeSeconds + 2f * 60f) / (2f * 60f));
                 _skinRenderer.enabled = grow > 0f;
                 float s = WaterRadius * 2 * Mathf.Sqrt(grow);
                 _skin.localScale = new Vector3(s, 0.004f, s);
             }
-            if (made > 0 && age > 20f * 60f && _nview.IsOwner())
+            if (made > 0 && age > IceFishing.RefreezeSeconds && _nview.IsOwner())
                 ZNetScene.instance.Destroy(gameObject);
         }
     }
