@@ -534,11 +534,11 @@ namespace ValheimDeepWaters
             if (rod.IceRod)
             {
                 // A thinner bobber for the hole.
-                session.Bobber.WidthScale = RearFall;
+                session.Bobber.WidthScale = BobberVisual.ShortRodLine;
             }
             if (iceHole)
             {
-                session.Bobber.Via = new Vector3(spot.x, spot.y + StrayChance, spot.z);
+                session.Bobber.Via = new Vector3(spot.x, spot.y + 0.02f, spot.z);
             }
             Vector3 tip = RodMotion.TryGetTip(out Vector3 rodTip) ? rodTip
                 : player.transform.position + player.transform.forward * 0.6f + Vector3.up * 1.5f;

@@ -202,7 +202,7 @@ internal static class IceDrill
         var moved = p.transform.position - _from;
         moved.y = 0f;
         if (p.IsDead() || p.IsSwimming() || p.IsAttached() || !IceFishing.IsAuger(p.GetCurrentWeapon())
-            || moved.magnitude > Sink)
+            || moved.magnitude > 0.35f)
         {
             Stop(p);
             if (!p.IsDead())

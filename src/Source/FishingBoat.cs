@@ -203,7 +203,7 @@ namespace ValheimDeepWaters
             ship.m_waterLevelOffset = 1.6f;
             ship.m_stearForceOffset = -Length / 2.5f;
             ship.m_stearForce = 0.5f;
-            ship.m_backwardForce = BowStandZ;
+            ship.m_backwardForce = 1.1f;
             ship.m_hasSail = false;
             ship.m_sailForceFactor = 0;
             ship.m_rudderObject = null;

@@ -96,7 +96,7 @@ namespace ValheimDeepWaters
                 line.Bobber = BobberVisual.Create(tip, st.Lure, true, buff);
                 line.Bobber.BeginCastTravel(tip, st.Target);
             }
-            line.Bobber.WidthScale = RodMotion.IsShort(p) ? 0.45f : 1f;
+            line.Bobber.WidthScale = RodMotion.IsShort(p) ? BobberVisual.ShortRodLine : 1f;
 
             var hole = IceHole.Near(line.At, 0.6f);
             var visual = line.Bobber;

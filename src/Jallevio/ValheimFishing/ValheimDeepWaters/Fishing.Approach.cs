@@ -75,7 +75,7 @@ namespace ValheimDeepWaters
               // Stay well above the sea floor: cap the hover height below what the spot can hold.
               f.Depth      = Random.Range(
                   0.5f,
-                  Mathf.Max(StrikeWindow, Mathf.Min(1.6f, PointDepth(f.Home, s.WaterY) - 0.3f)));
+                  Mathf.Max(0.6f, Mathf.Min(1.6f, PointDepth(f.Home, s.WaterY) - 0.3f)));
               f.Pos        = new Vector3(f.Home.x, s.WaterY - f.Depth, f.Home.z);
               f.Waypoint   = f.Pos;
               f.WeightKg   = FishingController.RollWeight(fish, weightBonus);   // the real roll, shown as the real fish
